@@ -1,0 +1,266 @@
+using eLinker.eLinkerClasses;
+using QuabeLia;
+using QuabeLia.NexoHelper;
+using LinkerObjects;
+using ShoperSharp.Entities;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace eLinker.Klienci
+{
+    /// <summary>
+    /// Interaction logic for Synchronizacja.xaml
+    /// </summary>
+    public partial class Synchronizacja : UserControl
+    {
+        /// <summary>
+        /// Its progress and completion handlers run on the UI thread, so they may update the labels
+        /// and the button directly.
+        /// </summary>
+        private BackgroundWorker prestaToErpWorker = new BackgroundWorker();
+        List<products> produktyPresta;
+
+        //Event handlery
+        public Synchronizacja()
+        {
+            InitializeComponent();
+
+            //Eventhandlery
+            prestaToErpWorker.DoWork += prestaToErpWorker_DoWork;
+            // The handler names say Shoper while the field says presta; both refer to this single
+            // worker.
+            prestaToErpWorker.ProgressChanged += shoperToErpWorker_ProgressChanged;
+            prestaToErpWorker.RunWorkerCompleted += ShoperToErpWorker_RunWorkerCompleted;
+
+            // ReportProgress throws unless WorkerReportsProgress is true, so both flags must be
+            // set before RunWorkerAsync.
+            prestaToErpWorker.WorkerSupportsCancellation = true;
+            prestaToErpWorker.WorkerReportsProgress = true;
+        }
+
+        public void UstawProduktyPresty(List<products> listaProduktow)
+        {
+            this.produktyPresta = listaProduktow;
+        }
+
+        //Wybór operacji
+        private void prestaSubiektButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (UstawieniaGlobalne.StatusPolaczeniaShoper == EStatusPolaczeniaShoper.Polaczony)
+            {
+                UstawWybranyRodzajSync();
+
+                // Disabled here and re-enabled only in RunWorkerCompleted, so one click starts at
+                // most one run.
+                shoperSubiektButton.IsEnabled = false;
+
+                // RunWorkerAsync throws if the worker is already running, hence the IsBusy guard.
+                if (!prestaToErpWorker.IsBusy) { prestaToErpWorker.RunWorkerAsync(); }
+
+            }
+            else
+            {
+                MessageBox.Show("Nie połączono ze sklepem. Ustaw połączenie ze API sklepu w zakładce Start.");
+            }
+        }
+
+        #region "SYNCHRONIZATION Shop to ERP"
+
+        private void prestaToErpWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+
+        }
+
+        /// <summary>
+        /// Static, so all instances of this control share these counters. The worker writes them
+        /// and ProgressChanged reads them.
+        /// </summary>
+        private static int customerIdx = 0;
+        private static int customersSum = 0;
+        private static string opisPrac = "";
+
+        private void shoperToErpWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            // Guards the division below. Example: 3 of 8 customers gives 300 / 8 = 37 with integer
+            // division.
+            if (customersSum > 0)
+            {
+                customersLabel.Content = customerIdx.ToString() + "/" + customersSum.ToString();
+                progressBar.Value = customerIdx * 100 / customersSum;
+            }
+            opisLabel.Content = opisPrac;
+        }
+
+        private void ShoperToErpWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            shoperSubiektButton.IsEnabled = true;
+        }
+
+        #endregion
+        #region "SYNCHRONIZATION ERP to Shop"
+        private void UstawWybranyRodzajSync()
+        {
+
+        }
+        #endregion
+
+        #region "Towary ERP -> Shop"
+        /// <summary>
+        /// For each target category, reuses the most specific existing link row: shop+ERP+category,
+        /// then ERP+category, then ERP only. If none exists, it adds a new row. Every field is
+        /// overwritten and the shop-to-ERP sync is marked successful now. p.category_id must have a
+        /// value, or .Value throws. An empty category list writes nothing.
+        /// </summary>
+        private void DodajInfoOSynchronizacji_DoERP(ShoperSharp.Entities.products p, int idTw, LinkerCustomer preC, List<int> idKatPowinno)
+        {
+
+            for (var x = 0; x < idKatPowinno.Count; x++)
+            {
+                bool aktualizuj = true;
+
+                var idKat = idKatPowinno[x];
+                var postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id && pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKat).FirstOrDefault();
+                if (postProdukt == null)
+                {
+                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKat).FirstOrDefault();
+                }
+                if (postProdukt == null)
+                {
+                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).FirstOrDefault();
+                }
+                if (postProdukt == null)
+                {
+                    postProdukt = new Powiazanie();
+                    aktualizuj = false;
+                }
+
+                postProdukt.ID_Kat_Jest = p.category_id.Value;
+                postProdukt.ID_TW_ERP = idTw;
+                postProdukt.ID_TW_Sklep = p.product_id;
+                postProdukt.ID_Kat_Powinno = idKatPowinno[x];
+                postProdukt.OstatnieSyncSdoE_Status = true;
+                postProdukt.OstatnieSyncSdoE = DateTime.Now;
+
+                if (aktualizuj)
+                {
+                    UstawieniaGlobalne.db.Powiazania.Attach(postProdukt);
+                    // Marking the entry Modified makes EF write every column in the UPDATE, not
+                    // only the changed ones.
+                    UstawieniaGlobalne.db.Entry(postProdukt).State = System.Data.Entity.EntityState.Modified;
+                    // Saved per category, so rows written before a failing iteration stay
+                    // committed.
+                    UstawieniaGlobalne.db.SaveChanges();
+                }
+                else
+                {
+                    UstawieniaGlobalne.db.Powiazania.Add(postProdukt);
+                    UstawieniaGlobalne.db.SaveChanges();
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// Same lookup and overwrite as the shop-to-ERP version, but the categories come from the
+        /// rows already linked to idTw. It stamps the ERP-to-shop sync fields instead.
+        /// </summary>
+        private void DodajInfoOSynchronizacji_DoSklepu(ShoperSharp.Entities.products p, int idTw, LinkerCustomer preC)
+        {
+            // Materialised before the loop, so the inserts and SaveChanges inside it don't change
+            // which categories are visited.
+            List<Powiazanie> powinno = new List<Powiazanie>(UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).ToList());
+
+            for (var x = 0; x < powinno.Count; x++)
+            {
+                bool aktualizuj = true;
+
+                var idKat = powinno[x].ID_Kat_Powinno;
+                var postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id && pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKat).FirstOrDefault();
+                if (postProdukt == null)
+                {
+                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKat).FirstOrDefault();
+                }
+                if (postProdukt == null)
+                {
+                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).FirstOrDefault();
+                }
+                if (postProdukt == null)
+                {
+                    postProdukt = new Powiazanie();
+                    aktualizuj = false;
+                }
+
+                postProdukt.ID_Kat_Jest = p.category_id.Value;
+                postProdukt.ID_TW_ERP = idTw;
+                postProdukt.ID_TW_Sklep = p.product_id;
+                postProdukt.ID_Kat_Powinno = powinno[x].ID_Kat_Powinno;
+                postProdukt.OstatnieSyncEdoS_Status = true;
+                postProdukt.OstatnieSyncEdoS = DateTime.Now;
+
+                if (aktualizuj)
+                {
+                    UstawieniaGlobalne.db.Powiazania.Attach(postProdukt);
+                    UstawieniaGlobalne.db.Entry(postProdukt).State = System.Data.Entity.EntityState.Modified;
+                    UstawieniaGlobalne.db.SaveChanges();
+                }
+                else
+                {
+                    UstawieniaGlobalne.db.Powiazania.Add(postProdukt);
+                    UstawieniaGlobalne.db.SaveChanges();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns the cut-off date for the ERP-to-shop sync. It returns 1900-01-01 when the
+        /// product has no link, the latest sync failed, or that sync has no date. Otherwise it
+        /// returns the earlier of the last sync time and the oldest modification date of the linked
+        /// ERP goods. Example: synced at 10:00 and oldest modification at 09:30 gives 09:30.
+        /// </summary>
+        private DateTime PobierzDateOstatniejAktualizacji(ShoperSharp.Entities.products p)
+        {
+            var ostatnie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id).OrderByDescending(pow => pow.OstatnieSyncEdoS).FirstOrDefault();
+            if (ostatnie == null) { return new DateTime(1900, 1, 1); }
+
+            if (!ostatnie.OstatnieSyncEdoS_Status) { return new DateTime(1900, 1, 1); }
+
+            if (ostatnie.OstatnieSyncEdoS.HasValue)
+            {
+                var lista = new List<Powiazanie>(UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id).ToList());
+                var idTwPowiazane = lista.Select(pow => pow.ID_TW_ERP).ToList();
+
+                var dataOstModTw = QuabeLia.NexoHelper.Towary.NajstarszaDataModyfikacji(idTwPowiazane);
+
+                if (dataOstModTw < ostatnie.OstatnieSyncEdoS.Value) { return dataOstModTw; }
+
+                return ostatnie.OstatnieSyncEdoS.Value;
+            }
+            return new DateTime(1900, 1, 1);
+        }
+        #endregion
+
+        /// <summary>
+        /// Can be called from a non-UI thread because both updates are posted through the
+        /// Dispatcher. suma must be positive, since the percentage divides by it.
+        /// </summary>
+        private void GUI_OnPostepPrac(int idx, int suma)
+        {
+
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() =>
+            {
+                progressBar.Value = idx * 100 / suma;
+            }));
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() =>
+            {
+                customersLabel.Content = idx.ToString() + "/" + suma.ToString();
+            }));
+        }
+    }
+}

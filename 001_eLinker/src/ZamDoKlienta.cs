@@ -1,0 +1,20 @@
+namespace eLinker
+{
+    /// <summary>
+    /// Smart is 0 and is the default of an unset value.
+    /// </summary>
+    public enum ERodzajZynchronizacjiZamowien {
+        Smart,
+        OdNowa
+    }
+
+    /// <summary>
+    /// AktualizujImportuj_Smart is 0 and is the default of an unset value.
+    /// </summary>
+    public enum ERodzajSynchroTowarow
+    {
+        AktualizujImportuj_Smart,
+        AktualizujImportuj_Wszystkie,
+        Wybrane
+    }
+}
