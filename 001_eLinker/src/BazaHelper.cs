@@ -103,7 +103,7 @@ namespace eLinker
                 connection.ConnectionString = SqlConnString.ConnectionString;
                 connection.Open();
 
-                UstawieniaGlobalne.db.Dispose();
+                if (UstawieniaGlobalne.db != null) { UstawieniaGlobalne.db.Dispose(); }
                 SqlConnection.ClearAllPools();
 
                 // The double quotes mark an identifier only while QUOTED_IDENTIFIER is ON for the
@@ -219,25 +219,25 @@ namespace eLinker
                 // Mapped fields are stored as EFields member names. PobierzSchematSyncTowarow
                 // reads them back with Enum.TryParse, so renaming an EFields member makes stored
                 // values fail to parse, and that parameter then keeps its previous value.
-                ustawienie.Wartosc = EFields._1_Symbol.ToString();
+                ustawienie.Wartosc = EFields.Hurt.ToString();
                 UstawieniaGlobalne.db.Ustawienia.Add(ustawienie);
                 if (OnPostepPrac != null) { OnPostepPrac(licznik++, ilosc); }
 
                 ustawienie = new Ustawienie();
                 ustawienie.Nazwa = "NEXO_TW_Nazwa";
-                ustawienie.Wartosc = EFields._2_Nazwa.ToString();
+                ustawienie.Wartosc = EFields.Nazwa.ToString();
                 UstawieniaGlobalne.db.Ustawienia.Add(ustawienie);
                 if (OnPostepPrac != null) { OnPostepPrac(licznik++, ilosc); }
 
                 ustawienie = new Ustawienie();
                 ustawienie.Nazwa = "NEXO_TW_Opis";
-                ustawienie.Wartosc = EFields._4_Opis.ToString();
+                ustawienie.Wartosc = EFields.Opis_krotki.ToString();
                 UstawieniaGlobalne.db.Ustawienia.Add(ustawienie);
                 if (OnPostepPrac != null) { OnPostepPrac(licznik++, ilosc); }
 
                 ustawienie = new Ustawienie();
                 ustawienie.Nazwa = "NEXO_TW_Charakterystyka";
-                ustawienie.Wartosc = EFields._opcjonalny_Charakterystyka.ToString();
+                ustawienie.Wartosc = EFields.Opis_HTML.ToString();
                 UstawieniaGlobalne.db.Ustawienia.Add(ustawienie);
                 if (OnPostepPrac != null) { OnPostepPrac(licznik++, ilosc); }
 
@@ -769,7 +769,7 @@ namespace eLinker
             int len = 22;
             int m = 1;
 
-            EFields f = EFields.brak;
+            EFields f = EFields.Brak;
             var u = UstawieniaGlobalne.db.Ustawienia.Where(p => p.Nazwa.Equals("NEXO_TW_Symbol")).FirstOrDefault();
             if (u != null)
             {
@@ -1170,11 +1170,11 @@ namespace eLinker
                 transacion.Dispose();
             }
 
-            // ZablokujBaze is cleared only for this refresh. Afterwards it is always left true,
-            // whatever it was before the call.
+            // ZablokujBaze is cleared only for this refresh, then left as it was before the call.
+            bool zablokowana = UstawieniaGlobalne.ZablokujBaze;
             UstawieniaGlobalne.ZablokujBaze = false;
             UstawieniaGlobalne.RefreshDB();
-            UstawieniaGlobalne.ZablokujBaze = true;
+            UstawieniaGlobalne.ZablokujBaze = zablokowana;
         }
 
         private static Powiazanie PrzygotujPowiazanieNowe(int noweIdKat, int idTw)

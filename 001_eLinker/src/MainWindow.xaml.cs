@@ -1441,7 +1441,7 @@ namespace eLinker
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // The link's address is opened with the default program registered for it.
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -15,6 +15,7 @@ namespace eLinker
     {
         AktualizujImportuj_Smart,
         AktualizujImportuj_Wszystkie,
-        Wybrane
+        Wybrane,
+        AktualizujImport_CzasNewer
     }
 }

@@ -37,25 +37,25 @@ namespace eLinker
 
     /// <summary>
     /// Each NEXO_TW_ field names the ShoperSharp.EFields value it is paired with. Only Symbol,
-    /// Nazwa, Opis and Charakterystyka start paired; the rest start at EFields.none.
+    /// Nazwa, Opis and Charakterystyka start paired; the rest start at EFields.Brak.
     /// </summary>
     public static class eLinker_ParametryTowarow
     {
 
-        public static ShoperSharp.EFields NEXO_TW_Symbol = ShoperSharp.EFields.sku;
-        public static ShoperSharp.EFields NEXO_TW_Nazwa = ShoperSharp.EFields.name;
-        public static ShoperSharp.EFields NEXO_TW_Opis = ShoperSharp.EFields.description;
-        public static ShoperSharp.EFields NEXO_TW_Charakterystyka = ShoperSharp.EFields.short_description;
-        public static ShoperSharp.EFields NEXO_TW_Uwagi = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_KodKreskowyPodstawowy = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW1 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW2 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW3 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW4 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW5 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW6 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW7 = ShoperSharp.EFields.none;
-        public static ShoperSharp.EFields NEXO_TW_PW8 = ShoperSharp.EFields.none;
+        public static ShoperSharp.EFields NEXO_TW_Symbol = ShoperSharp.EFields.Hurt;
+        public static ShoperSharp.EFields NEXO_TW_Nazwa = ShoperSharp.EFields.Nazwa;
+        public static ShoperSharp.EFields NEXO_TW_Opis = ShoperSharp.EFields.Opis_krotki;
+        public static ShoperSharp.EFields NEXO_TW_Charakterystyka = ShoperSharp.EFields.Opis_HTML;
+        public static ShoperSharp.EFields NEXO_TW_Uwagi = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_KodKreskowyPodstawowy = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW1 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW2 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW3 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW4 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW5 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW6 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW7 = ShoperSharp.EFields.Brak;
+        public static ShoperSharp.EFields NEXO_TW_PW8 = ShoperSharp.EFields.Brak;
 
         public static ERodzajSynchroTowarow RodzajSynchronizacjiTw = ERodzajSynchroTowarow.AktualizujImportuj_Smart;
 

@@ -61,7 +61,12 @@ namespace QuabeLia
         /// <summary>
         /// Faktura sprzedażowa (Nexo Pro i Nexo Pro+).
         /// </summary>
-        FS
+        FS,
+
+        /// <summary>
+        /// Zamówienie od odbiorcy, czyli ZK.
+        /// </summary>
+        ZamowienieOdbiorcy = ZK
 
     }
 

@@ -130,6 +130,7 @@ namespace QuabeLia
 				}
 				catch
 				{ }
+				Sfera = null;
 			}
 		}
 

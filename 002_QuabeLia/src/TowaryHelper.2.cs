@@ -271,9 +271,8 @@ namespace QuabeLia
             try
             {
 
-                // In this method the symbol parameter is used whenever the newly created item's
-                // symbol is not empty.
-                if (asor.Dane.Symbol == "") asor.AutoSymbol();
+                // The symbol parameter is used; only an empty one gets an automatic symbol.
+                if (symbol == "") asor.AutoSymbol();
                 else asor.Dane.Symbol = symbol;
 
                 int i = 1;

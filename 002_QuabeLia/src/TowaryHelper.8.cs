@@ -2,7 +2,6 @@ using InsERT.Mox.ObiektyBiznesowe;
 using InsERT.Moria.Asortymenty;
 using InsERT.Moria.ModelDanych;
 using LinkerObjects;
-using QuabeLia.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

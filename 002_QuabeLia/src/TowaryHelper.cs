@@ -1,4 +1,3 @@
-using QuabeLia.Data;
 using LinkerObjects;
 using System;
 using System.Collections.Generic;
@@ -30,8 +29,6 @@ namespace QuabeLia
 
         public string erroryOperacji = "";
         public string warningiOperacji = "";
-        public delegate void PostepPrac(int ile, int operacji);
-        public delegate void PostepPracZOpisem(int ile, int operacji, string opis);
         public PostepPrac? OnPostepPrac;
         public PostepPracZOpisem? OnPostepPracZOpisem;
         public BackgroundWorker? Worker { get; set; }

@@ -1,6 +1,5 @@
 using eLinker.eLinkerClasses;
 using QuabeLia;
-using QuabeLia.NexoHelper;
 using LinkerObjects;
 using ShoperSharp.Entities;
 using System;
@@ -75,7 +74,51 @@ namespace eLinker.Klienci
 
         private void prestaToErpWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-
+            customerIdx = 0;
+            customersSum = 0;
+            opisPrac = "Pobieranie klientów ze sklepu...";
+            prestaToErpWorker.ReportProgress(0);
+            List<LinkerCustomer> klienci;
+            try
+            {
+                klienci = UstawieniaGlobalne.ShoperHelper.Customers.PobierzKlientow();
+            }
+            catch (Exception ex)
+            {
+                opisPrac = "Błąd pobierania klientów ze sklepu: " + ex.Message;
+                prestaToErpWorker.ReportProgress(0);
+                return;
+            }
+            customersSum = klienci.Count;
+            int dodano = 0, zaktualizowano = 0, bledy = 0;
+            foreach (LinkerCustomer klient in klienci)
+            {
+                if (prestaToErpWorker.CancellationPending) break;
+                customerIdx++;
+                try
+                {
+                    opisPrac = klient.Email;
+                    int idKh = NexoHelper.Klienci.CzyIstnieje(klient);
+                    if (idKh < 0 && importuj)
+                    {
+                        NexoHelper.Klienci.Dodaj(klient);
+                        dodano++;
+                    }
+                    else if (idKh >= 0 && aktualizuj)
+                    {
+                        if (NexoHelper.Klienci.Aktualizuj(idKh, klient)) zaktualizowano++;
+                        else bledy++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    bledy++;
+                    opisPrac = klient.Email + ": " + ex.Message;
+                }
+                prestaToErpWorker.ReportProgress(0);
+            }
+            opisPrac = "Zakończono. Dodano: " + dodano + ", zaktualizowano: " + zaktualizowano + ", błędy: " + bledy;
+            prestaToErpWorker.ReportProgress(0);
         }
 
         /// <summary>
@@ -105,9 +148,15 @@ namespace eLinker.Klienci
 
         #endregion
         #region "SYNCHRONIZATION ERP to Shop"
+        private bool importuj = true;
+        private bool aktualizuj = true;
+
         private void UstawWybranyRodzajSync()
         {
-
+            // Oba "Aktualizuj i importuj" dodają i aktualizują; "Tylko importuj" nie aktualizuje,
+            // "Tylko aktualizuj" nie dodaje.
+            importuj = updImpRadioButton.IsChecked.Value || impRadioButton.IsChecked.Value || updImpAllRadioButton.IsChecked.Value;
+            aktualizuj = updImpRadioButton.IsChecked.Value || updRadioButton.IsChecked.Value || updImpAllRadioButton.IsChecked.Value;
         }
         #endregion
 

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using eLinker._Helpers;
 using System.Windows.Input;
 using System.ComponentModel;
 using System.Windows.Threading;
@@ -165,7 +164,7 @@ namespace eLinker.Stany
             {
                 if (UstawieniaGlobalne.NexoDostosowane && NexoHelper.CzySferaUruchomiona())
                 {
-                    if (UstawieniaGlobalne.StatusPolaczeniaShoper == ELogLevel.SUCCESS)
+                    if (UstawieniaGlobalne.StatusPolaczeniaShoper == EStatusPolaczeniaShoper.Polaczony)
                     {
                         bool przerwano = false;
 
@@ -766,7 +765,7 @@ namespace eLinker.Stany
             {
                 // The folder is created if needed before the shell opens it.
                 Logs.SprawdzFolderLogow();
-                Process.Start(Logs.Path);
+                Process.Start(new ProcessStartInfo(Logs.Path) { UseShellExecute = true });
             }
             catch (Exception)
             { }

@@ -6,10 +6,8 @@ using QuabeLia;
 using QuabeLia.eLinkerSupport;
 using System.ComponentModel;
 using System.Media;
-using static eLinker.Towary.FunkcjeUI;
+using static eLinker.FunkcjeUI;
 using System.Windows.Threading;
-using QuabeLia.Helpers;
-using eLinker.Towary.ShoperTowaryPols;
 
 namespace eLinker.Towary
 {
@@ -118,27 +116,32 @@ namespace eLinker.Towary
                                     else
                                     {
                                         wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {NexoHelper.Towary.erroryOperacji}", ERodzajInfo.BLAD);
+                                        blednie++;
                                     }
                                 }
                                 catch (Exception ex)
                                 {
                                     wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {ex.Message}", ERodzajInfo.BLAD);
+                                    blednie++;
                                 }
                                 bgWorkerKonwersjiTw.ReportProgress(-1);
                                 // Clears collected errors so the next variant's error text holds
                                 // only its own messages.
                                 NexoHelper.Towary.ResetujWarningiErrory();
-                                bgWorkerKonwersjiTw.ReportProgress( (int)(Decimal.Divide(k + 1, towaryNaModele[i].Warianty.Count) + 100));
+                                bgWorkerKonwersjiTw.ReportProgress( (int)(Decimal.Divide(k + 1, towaryNaModele[i].Warianty.Count) * 100));
                             }
                         }
                         catch (Exception ex)
                         {
                             wiadomoscLog = new WiadomoscLoga($"{towaryNaModele[i].Symbol} {towaryNaModele[i].Nazwa}: {ex.Message}", ERodzajInfo.BLAD);
+                            blednie++;
                             bgWorkerKonwersjiTw.ReportProgress(-1);
                         }
 
-                        bgWorkerKonwersjiTw.ReportProgress((int)(Decimal.Divide(i + 1, towaryNaModele.Count) + 100));
+                        bgWorkerKonwersjiTw.ReportProgress((int)(Decimal.Divide(i + 1, towaryNaModele.Count) * 100));
                     }
+                    // Pomyślnie: bez błędu i bez zatrzymania
+                    PrzekonwertowanePomyslnie = blednie == 0 && !bgWorkerKonwersjiTw.CancellationPending;
                 }
                 else
                 {

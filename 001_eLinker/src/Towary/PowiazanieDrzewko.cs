@@ -1,9 +1,3 @@
-using eLinker.Baselinker;
-using eLinker.Magazyn.Towary;
-using eLinker.Nexo;
-using LinkerObjects.HttpRequestsModules.Baselinker.Requests;
-using LinkerObjects.Ships;
-
 namespace eLinker.Towary
 {
     public class PowiazanieDrzewko

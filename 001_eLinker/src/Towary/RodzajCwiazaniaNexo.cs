@@ -21,6 +21,7 @@ namespace eLinker.Towary
         PW5,
         PW6,
         PW7,
-        PW8
+        PW8,
+        Kategoria
     }
 }

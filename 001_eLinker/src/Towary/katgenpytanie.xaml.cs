@@ -30,7 +30,7 @@ namespace eLinker.Towary {
       workerImportu.WorkerReportsProgress = true;
       this.typObiektu = typObiektu;
       this.kategorie = kategorie;
-      if (typObiektu == ETypImportowanegoObiektu.GrupaTowarow)
+      if (typObiektu == ETypImportowanegoObiektu.Grupa)
         labelTytul.Content += "Grupy towarów do Subiekta nexo";
       else if (typObiektu == ETypImportowanegoObiektu.Cecha)
         labelTytul.Content += "Cechy do Subiekta nexo";
@@ -99,7 +99,7 @@ namespace eLinker.Towary {
           // -1 tells ProgressChanged to show OpisPrac in the label instead of moving the bar; the
           // handler runs on the UI thread, so the worker never touches controls.
           workerImportu.ReportProgress(-1);
-          if(typObiektu==ETypImportowanegoObiektu.GrupaTowarow)
+          if(typObiektu==ETypImportowanegoObiektu.Grupa)
             NexoHelper.GrupyTowarow_Dodaj(kateg[i]);
           else if(typObiektu == ETypImportowanegoObiektu.Cecha)
             NexoHelper.CechyTowarow_Dodaj(kateg[i]);

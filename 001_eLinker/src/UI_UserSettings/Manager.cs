@@ -1,4 +1,3 @@
-using QuabeLia.Towary.Windows;
 using System;
 using System.IO;
 using System.Xml.Serialization;
@@ -161,7 +160,7 @@ namespace eLinker.UI_UserSettings
             ERP_Podmiot = eLinker.Properties.Settings.Default.Nexo_Podmiot;
             ERP_Operator = eLinker.Properties.Settings.Default.Nexo_Operator;
             ERP_Dostosowano = eLinker.Properties.Settings.Default.Dostosowano;
-            ERP_DostosowanoDoWersji = ERP_DostosowanoDoWersji;
+            ERP_DostosowanoDoWersji = eLinker.Properties.Settings.Default.Dostosowano_DoWersji;
 
             Licencja_NIP = eLinker.Properties.Settings.Default.Licencja_NIP;
             Licencja_Klucz = eLinker.Properties.Settings.Default.Licencja_Klucz;

@@ -117,6 +117,17 @@ namespace eLinker.Zamowienia
 
                 try
                 {
+                    dostepnePwAdvZK = QuabeLia.NexoPwAdvManager.PobierzPwAdvZK();
+                    comboBoxPwAdvZK.ItemsSource = null;
+                    comboBoxPwAdvZK.ItemsSource = dostepnePwAdvZK;
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show("Błąd przy pobieraniu pól własnych ZK z nexo:\n\n" + e.Message, "Błąd wczytywania z nexo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+
+                try
+                {
                     // The saved ID is read only when present. Otherwise the textbox keeps its
                     // current text.
                     if(UstawieniaGlobalne.db.Ustawienia.Where(u => u.Nazwa == "ZAM_ID_OD").Select(u => u.Wartosc).FirstOrDefault() != null)
@@ -145,6 +156,9 @@ namespace eLinker.Zamowienia
                     string pominBledneWczesniej = UstawieniaGlobalne.db.Ustawienia.Where(u => u.Nazwa == "ZAM_POMIN_BLEDNE").Select(u => u.Wartosc).FirstOrDefault();
                     if (pominBledneWczesniej != null && pominBledneWczesniej == "1") checBoxPominBledne.IsChecked = true;
                     else checBoxPominBledne.IsChecked = false;
+
+                    // The combo is editable, so the saved name is restored as text.
+                    comboBoxPwAdvZK.Text = UstawieniaGlobalne.db.Ustawienia.Where(u => u.Nazwa == "ZAM_PW_ADV_STATUSY").Select(u => u.Wartosc).FirstOrDefault() ?? "";
                 }
                 catch (Exception e)
                 {
@@ -170,7 +184,7 @@ namespace eLinker.Zamowienia
                         return;
                     }
 
-                    if (UstawieniaGlobalne.StatusPolaczeniaShoper == Status_API.Polaczono)
+                    if (UstawieniaGlobalne.StatusPolaczeniaShoper == EStatusPolaczeniaShoper.Polaczony)
                     {
                         bool wyjdz = false;
                         if (edytowany && sender != null)
@@ -728,7 +742,7 @@ namespace eLinker.Zamowienia
                     return;
                 }
 
-                if (UstawieniaGlobalne.StatusPolaczeniaShoper == Status_API.Polaczono)
+                if (UstawieniaGlobalne.StatusPolaczeniaShoper == EStatusPolaczeniaShoper.Polaczony)
                 {
                     bool wyjdz = false;
                     if (edytowany && sender != null)
@@ -1075,6 +1089,27 @@ namespace eLinker.Zamowienia
 
         private void buttonSprawdzStatusy_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                string pole = comboBoxPwAdvZK.Text;
+                List<string> statusy = UstawieniaGlobalne.ShoperHelper.Orders.PobierzStatusyZamowien()
+                    .Select(s => UstawieniaGlobalne.ShoperHelper.Orders.PobierzNazweStatusu(s.status_id)).ToList();
+                if (QuabeLia.NexoPwAdvManager.CzyPwAdvZKMaStatusyZamowien(statusy, pole))
+                {
+                    MessageBox.Show("Słownik pola \"" + pole + "\" zawiera wszystkie statusy zamówień sklepu.", "Statusy", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                List<string> brakujace = statusy.Where(s => !QuabeLia.NexoPwAdvManager.CzyPwAdvZKMaStatusyZamowien(new List<string> { s }, pole)).ToList();
+                if (MessageBox.Show("W słowniku pola \"" + pole + "\" brakuje statusów:\n\n" + string.Join("\n", brakujace) + "\n\nDodać je?", "Brakujące statusy", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                {
+                    QuabeLia.NexoPwAdvManager.UzupelnijPwAdvZK(statusy, pole);
+                    MessageBox.Show("Dodano brakujące statusy.", "Statusy", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Błąd sprawdzania statusów:\n\n" + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         /// <summary>
@@ -1336,7 +1371,7 @@ namespace eLinker.Zamowienia
                 // The log folder is checked by SprawdzFolderLogow before it is opened. Failures to
                 // open it are ignored.
                 Logs.SprawdzFolderLogow();
-                System.Diagnostics.Process.Start(Logs.Path);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Logs.Path) { UseShellExecute = true });
             }
             catch (Exception) { }
         }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace eLinker
+{
+    /// <summary>
+    /// Start programu: otwiera MainWindow (StartupUri w App.xaml).
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
