@@ -11,6 +11,8 @@ namespace eLinker
         string nip;
         string www;
         string modul;
+        // Czego dotyczy zgłoszenie; ZglosBladWindow zmienia na "blad/".
+        protected string rodzajZgloszenia = "sugestia/";
 
         public ZglosSugestieWindow(string nip, string www, string modul)
         {
@@ -30,7 +32,7 @@ namespace eLinker
             try
             {
                 // Kategoria mówi, czego dotyczy zgłoszenie i z którego modułu je wysłano.
-                if (ApiZenrilor.WyslijSugestie(textBoxTresc.Text, UstawieniaGlobalne.Wersja, "STD", "nexo", "shoper", nip, www, textBoxEmail.Text, textBoxTelefon.Text, "sugestia/" + modul))
+                if (ApiZenrilor.WyslijSugestie(textBoxTresc.Text, UstawieniaGlobalne.Wersja, "STD", "nexo", "shoper", nip, www, textBoxEmail.Text, textBoxTelefon.Text, rodzajZgloszenia + modul))
                 {
                     MessageBox.Show("Wysłano. Dziękujemy!", "Wysłano", MessageBoxButton.OK, MessageBoxImage.Information);
                     Close();
