@@ -52,7 +52,7 @@ namespace LinkerObjects
         public int ShopID { get; set; }
         public int ErpID { get; set; }
         public int ErpInvoiceNumber { get; set; }
-        public string ShopOrderNumber { get; set; } = "";
+        public string ShopOrderNumber { get; set; }
         public int ShopCartID { get; set; }
         public DateTime Date { get; set; }
         public string Note { get; set; } = "";

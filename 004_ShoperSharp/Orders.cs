@@ -53,7 +53,9 @@ namespace ShoperSharp
         {
             if (platnosci == null)
             {
-                platnosci = sklep.Klient.PobierzWszystkie<payments>("payments").ToDictionary(p => p.payment_id, p => p.name);
+                // Nazwa płatności dla klienta to tytuł w języku sklepu (name to nazwa modułu).
+                platnosci = sklep.Klient.PobierzWszystkie<payments>("payments").ToDictionary(p => p.payment_id,
+                    p => p.translations != null && p.translations.TryGetValue(sklep.Jezyk(), out translation t) ? t.title ?? "" : "");
                 dostawy = sklep.Klient.PobierzWszystkie<shippings>("shippings").ToDictionary(s => s.shipping_id, s => s.name);
                 waluty = sklep.Klient.PobierzWszystkie<currencies>("currencies").ToDictionary(c => c.currency_id, c => c.name);
             }
@@ -64,16 +66,16 @@ namespace ShoperSharp
             zam.Carrier = dostawy.TryGetValue(z.shipping_id, out string dostawa) ? dostawa : "";
             zam.Currency = waluty.TryGetValue(z.currency_id, out string waluta) ? waluta : "";
             zam.CarrierCostsBrutto = z.shipping_cost;
-            zam.CarrierCostsNetto = Netto(z.shipping_cost, z.shipping_vat_value);
-            zam.TotalPaidBrutto = z.paid;
+            zam.CarrierCostsNetto = Netto(z.shipping_cost, z.shipping_tax_value);
+            zam.TotalPaidBrutto = z.sum;
             zam.Customer = new LinkerCustomer
             {
-                ShopID = z.user_id,
+                ShopID = z.user_id ?? 0,
                 Email = z.email ?? "",
-                VatID = z.billingAddress?.tax_id ?? "",
-                Address = Adres(z.billingAddress)
+                VatID = z.billing_address?.tax_identification_number ?? "",
+                Address = Adres(z.billing_address)
             };
-            zam.DeliveryAddress = Adres(z.deliveryAddress);
+            zam.DeliveryAddress = Adres(z.delivery_address);
 
             List<order_products> pozycje = sklep.Klient.PobierzWszystkie<order_products>("order-products",
                 new Dictionary<string, object> { { "order_id", z.order_id } });

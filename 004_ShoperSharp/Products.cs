@@ -117,7 +117,11 @@ namespace ShoperSharp
         /// </summary>
         public int Dodaj(LinkerProduct produkt, int idKategorii)
         {
-            int id = sklep.Klient.Dodaj("products", DaneDoSklepu(produkt.ProductData, idKategorii));
+            // Przy dodawaniu API wymaga też pkwiu i stock z ceną.
+            Dictionary<string, object> dane = DaneDoSklepu(produkt.ProductData, idKategorii);
+            dane["pkwiu"] = "";
+            dane.TryAdd("stock", new Dictionary<string, object> { { "price", 0m } });
+            int id = sklep.Klient.Dodaj("products", dane);
             ZapiszWarianty(id, produkt);
             return id;
         }
@@ -141,8 +145,12 @@ namespace ShoperSharp
                 {
                     { "code", k.ProductData.Reference }, { "ean", k.ProductData.BarCodes.FirstOrDefault() ?? "" }
                 };
+                // Cena własna wariantu (price_type 1); bez niej sklep zostawia cenę produktu.
                 if (k.ProductData.PriceSell != null)
+                {
                     dane["price"] = k.ProductData.PriceSell;
+                    dane["price_type"] = 1;
+                }
                 product_stocks wariant = warianty.FirstOrDefault(w => w.code == k.ProductData.Reference);
                 if (wariant != null)
                 {

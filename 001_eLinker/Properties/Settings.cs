@@ -22,24 +22,24 @@ namespace eLinker.Properties
         public int auto_sync_zam_sklepNexo { get; set; }
         public int auto_sync_zam_nexoSklep { get; set; }
 
-        public long Shop_IdJezyka { get; set; }
+        public long Shop_IdJezyka { get; set; } = -1;
         public bool Dostosowano { get; set; }
         public string Dostosowano_DoWersji { get; set; } = "";
 
-        // Dane połączeń i okna z wersji sprzed Start.xml (czyta je Start.WczytajStare)
-        public string SQL_Adres { get; set; } = "";
+        // Dane połączeń i okna z wersji sprzed Start.xml (czyta je Start.WczytajStare); domyślne jak w Start()
+        public string SQL_Adres { get; set; } = "localhost\\INSERTNEXO";
         public bool SQL_Autentykacja { get; set; }
-        public string SQL_User { get; set; } = "";
+        public string SQL_User { get; set; } = "sa";
         public string SQL_Password { get; set; } = "";
         public bool SkonfigurowanoPolaczenieDb { get; set; }
-        public string ShopUrl { get; set; } = "";
-        public string ApiUser { get; set; } = "";
+        public string ShopUrl { get; set; } = "http://adres-mojego-sklepu.com";
+        public string ApiUser { get; set; } = "np. admin";
         public string ApiKey { get; set; } = "";
         public bool SkonfigurowanoPolaczenieSklep { get; set; }
         public string Nexo_Podmiot { get; set; } = "";
         public string Nexo_Operator { get; set; } = "";
-        public string Licencja_NIP { get; set; } = "";
-        public string Licencja_Klucz { get; set; } = "";
+        public string Licencja_NIP { get; set; } = "demo";
+        public string Licencja_Klucz { get; set; } = "demo";
         public double window_posX { get; set; }
         public double window_posY { get; set; }
         public double window_width { get; set; }

@@ -85,7 +85,7 @@ public static class UstawieniaGlobalne
     /// </summary>
     public static void ElevateApp()
     {
-        RunAsElevated(System.Reflection.Assembly.GetEntryAssembly().Location, "dostosuj", true);
+        RunAsElevated(Environment.ProcessPath, "dostosuj", true);
         System.Threading.Thread.Sleep(1000);
         Application.Current.Shutdown();
     }

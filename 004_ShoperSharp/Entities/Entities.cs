@@ -13,7 +13,7 @@ namespace ShoperSharp.Entities
     }
 
     /// <summary>
-    /// Tłumaczenie obiektu w jednym języku (products, categories, statuses, deliveries).
+    /// Tłumaczenie obiektu w jednym języku (products, categories, statuses, deliveries, payments).
     /// </summary>
     public class translation
     {
@@ -22,6 +22,7 @@ namespace ShoperSharp.Entities
         public string description { get; set; }
         public string seo_title { get; set; }
         public string seo_description { get; set; }
+        public string title { get; set; }
         public bool? active { get; set; }
 
         /// <summary>
@@ -107,7 +108,7 @@ namespace ShoperSharp.Entities
         public string firstname { get; set; }
         public string lastname { get; set; }
         public string company { get; set; }
-        public string tax_id { get; set; }
+        public string tax_identification_number { get; set; }
         public string street1 { get; set; }
         public string street2 { get; set; }
         public string postcode { get; set; }
@@ -119,7 +120,7 @@ namespace ShoperSharp.Entities
     public class orders
     {
         public int order_id { get; set; }
-        public int user_id { get; set; }
+        public int? user_id { get; set; }
         public DateTime date { get; set; }
         public string confirm_date { get; set; }
         public int status_id { get; set; }
@@ -128,12 +129,12 @@ namespace ShoperSharp.Entities
         public int payment_id { get; set; }
         public int shipping_id { get; set; }
         public decimal shipping_cost { get; set; }
-        public decimal shipping_vat_value { get; set; }
+        public decimal shipping_tax_value { get; set; }
         public int currency_id { get; set; }
         public string email { get; set; }
         public string notes { get; set; }
-        public order_address billingAddress { get; set; }
-        public order_address deliveryAddress { get; set; }
+        public order_address billing_address { get; set; }
+        public order_address delivery_address { get; set; }
     }
 
     public class order_products
@@ -158,6 +159,7 @@ namespace ShoperSharp.Entities
     {
         public int payment_id { get; set; }
         public string name { get; set; }
+        public Dictionary<string, translation> translations { get; set; }
     }
 
     public class currencies

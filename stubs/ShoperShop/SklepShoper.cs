@@ -190,6 +190,11 @@ namespace ShoperShop
 
         private int Dodaj(string zasob, JsonObject dane)
         {
+            // Pola, których API wymaga przy dodawaniu produktu; brak jednego to 400.
+            string brak = zasob != "products" ? null : new[] { "category_id", "code", "pkwiu", "stock", "translations" }
+                .FirstOrDefault(p => dane[p] == null) ?? (dane["stock"]["price"] == null ? "stock.price" : null);
+            if (brak != null)
+                throw new InvalidOperationException("Brak wymaganego pola: " + brak);
             string klucz = KluczeZasobow[zasob];
             int id = zasoby[zasob].Select(o => (int)o[klucz]).DefaultIfEmpty(0).Max() + 1;
             JsonObject nowy = (JsonObject)dane.DeepClone();
@@ -283,6 +288,9 @@ namespace ShoperShop
             JsonObject widok = (JsonObject)obiekt.DeepClone();
             if (zasob == "products")
                 widok["stock"] = MagazynDomyslny((int)obiekt["product_id"]).DeepClone();
+            // Wariant bez price_type 1 (ceny własnej) ma cenę produktu.
+            if (zasob == "product-stocks" && Tekst(obiekt["extended"]) == "1" && Tekst(obiekt["price_type"]) != "1")
+                widok["price"] = MagazynDomyslny((int)obiekt["product_id"])["price"]?.DeepClone();
             return widok;
         }
 

@@ -14,7 +14,7 @@ namespace QuabeLia.Tests
     {
         private static LinkerOrder Zamowienie()
         {
-            LinkerOrder z = new LinkerOrder { ShopID = 501, ShopOrderNumber = "501", Date = new DateTime(2026, 12, 1), PaymentType = "Przelew", Carrier = "Kurier", CarrierCostsNetto = 10m, CarrierCostsBrutto = 12.3m, TotalPaidBrutto = 49.2m };
+            LinkerOrder z = new LinkerOrder { ShopID = 501, Note = "Szybko", Date = new DateTime(2026, 12, 1), PaymentType = "Przelew", Carrier = "Kurier", CarrierCostsNetto = 10m, CarrierCostsBrutto = 12.3m, TotalPaidBrutto = 49.2m };
             z.Customer.ShopID = 7;
             z.Customer.Email = "jan@example.com";
             z.Customer.Address = new LinkerAddress { Name = "Jan Kowalski", Name1Line = "Długa", StreetNumber = "1", City = "Kraków", PostCode = "30-001", Country = "PL", Phone = "123456789" };
@@ -81,6 +81,8 @@ namespace QuabeLia.Tests
             Assert.Equal("Polska", zk.MiejsceDostawy.Panstwo.Nazwa);
             Assert.Equal(new[] { 20m, 29.2m }, zk.PlatnosciDokumentow.Select(p => p.KwotaPlatnosci));
             Assert.Equal("Rezerwacja stanu", zk.StatusDokumentu.Nazwa);
+            // Sklep nie podaje indeksu zamówienia, więc w uwagach nie ma pustej linii "Indeks: ".
+            Assert.Equal("Szybko\nForma płatności: Przelew", zk.Uwagi);
 
             Assert.Equal(zk.NumerWewnetrzny.PelnaSygnatura, NexoHelper.Zamowienia.CzyIstnieje("501"));
             LinkerOrder znalezione = Assert.Single(NexoHelper.Zamowienia.ZamowieniaModyfikowanePo(DateTime.MinValue));

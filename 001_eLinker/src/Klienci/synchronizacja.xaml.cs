@@ -52,6 +52,12 @@ namespace eLinker.Klienci
         //Wybór operacji
         private void prestaSubiektButton_Click(object sender, RoutedEventArgs e)
         {
+            if (!UstawieniaGlobalne.NexoDostosowane || !QuabeLia.NexoHelper.CzySferaUruchomiona())
+            {
+                MessageBox.Show("Uwaga!\n\nSfera nexo nie jest uruchomiona, więc moduł można traktować jedynie poglądowo.", "Brak sfery", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+
             if (UstawieniaGlobalne.StatusPolaczeniaShoper == EStatusPolaczeniaShoper.Polaczony)
             {
                 UstawWybranyRodzajSync();
@@ -91,9 +97,16 @@ namespace eLinker.Klienci
             }
             customersSum = klienci.Count;
             int dodano = 0, zaktualizowano = 0, bledy = 0;
+            string demo = "";
             foreach (LinkerCustomer klient in klienci)
             {
                 if (prestaToErpWorker.CancellationPending) break;
+                // Jak import produktów: wersja DEMO kończy po 10 klientach.
+                if (UstawieniaGlobalne.Demo && customerIdx >= 10)
+                {
+                    demo = "Wersja DEMO, więc zatrzymanie po 10 klientach. ";
+                    break;
+                }
                 customerIdx++;
                 try
                 {
@@ -117,7 +130,7 @@ namespace eLinker.Klienci
                 }
                 prestaToErpWorker.ReportProgress(0);
             }
-            opisPrac = "Zakończono. Dodano: " + dodano + ", zaktualizowano: " + zaktualizowano + ", błędy: " + bledy;
+            opisPrac = demo + "Zakończono. Dodano: " + dodano + ", zaktualizowano: " + zaktualizowano + ", błędy: " + bledy;
             prestaToErpWorker.ReportProgress(0);
         }
 

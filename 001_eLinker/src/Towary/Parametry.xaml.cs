@@ -405,7 +405,7 @@ namespace eLinker.Towary
 
                     // The flag is cleared after the reload, so the freshly loaded controls count
                     // as saved.
-                    LadujUstawienia();
+                    LadujUstawienia(true);
                     edytowany = false;
                 }
                 catch (Exception exc)

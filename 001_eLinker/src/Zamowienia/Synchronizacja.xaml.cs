@@ -1055,7 +1055,7 @@ namespace eLinker.Zamowienia
                 }
 
                 daneZakladki = UstawieniaGlobalne.db.Ustawienia.Where(u => u.Nazwa.Equals("ZAM_ID_OD")).FirstOrDefault();
-                if (daneZakladki != null && this.idZamOdTextBox.Text != null && this.idZamOdTextBox.Text != "")
+                if (daneZakladki != null)
                 {
                     daneZakladki.Wartosc = this.idZamOdTextBox.Text;
                     UstawieniaGlobalne.db.Entry(daneZakladki).State = System.Data.Entity.EntityState.Modified;
