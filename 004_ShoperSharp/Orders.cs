@@ -54,8 +54,9 @@ namespace ShoperSharp
             if (platnosci == null)
             {
                 // Nazwa płatności dla klienta to tytuł w języku sklepu (name to nazwa modułu).
+                string jezyk = sklep.Jezyk();
                 platnosci = sklep.Klient.PobierzWszystkie<payments>("payments").ToDictionary(p => p.payment_id,
-                    p => p.translations != null && p.translations.TryGetValue(sklep.Jezyk(), out translation t) ? t.title ?? "" : "");
+                    p => p.translations != null && p.translations.TryGetValue(jezyk, out translation t) ? t.title ?? "" : "");
                 dostawy = sklep.Klient.PobierzWszystkie<shippings>("shippings").ToDictionary(s => s.shipping_id, s => s.name);
                 waluty = sklep.Klient.PobierzWszystkie<currencies>("currencies").ToDictionary(c => c.currency_id, c => c.name);
             }
