@@ -165,9 +165,9 @@ namespace QuabeLia
             {
                 vat *= 100;
             }
-            // The rate is looked up by a symbol built from its text: 23.00 gives "23,00" and then
-            // "23"; 8.50 stays "8,50".
-            string textVat = vat.ToString();
+            // The rate is looked up by a symbol built from its text with two decimals: 23 or
+            // 23.000 give "23,00" and then "23"; 8.5 gives "8,50".
+            string textVat = vat.ToString("0.00");
             textVat = textVat.Replace(".", ",");
             textVat = textVat.Replace(",00", "");
             //checking if vat already exists
@@ -191,8 +191,9 @@ namespace QuabeLia
                     stawkaVat.Dane.Stawka = vat / 100;
                     if (stawkaVat.Zapisz())
                     {
-                        // A newly created rate is set only as the sales rate.
+                        // A newly created rate is used for both sales and purchase, as an existing one.
                         tw.Dane.StawkaVatSprzedaz = stawkaVat.Dane;
+                        tw.Dane.StawkaVatKupno = stawkaVat.Dane;
                     }
                     else
                     {
@@ -264,7 +265,7 @@ namespace QuabeLia
         /// <summary>
         /// Writes the channel prices into the price-list entries whose price list title matches a
         /// configured price level name, rounded to the base currency's precision; each match is
-        /// saved separately.
+        /// saved separately, and a failed save is added to warningiOperacji.
         /// </summary>
         private void DodajZmienCeny(List<PozycjaCennika> pozycjeCennika, LinkerProductBase preTowar, bool import=true)
         {
@@ -278,7 +279,11 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell, precyzja, MidpointRounding.AwayFromZero);
-                        cena.Zapisz();
+                        if (!cena.Zapisz())
+                        {
+                            cena.WypiszBledy();
+                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
+                        }
                     }
                     if (NexoUstawienia.PoziomCenHurt1 != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenHurt1.Nazwa && 
@@ -286,7 +291,11 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell2, precyzja, MidpointRounding.AwayFromZero);
-                        cena.Zapisz();
+                        if (!cena.Zapisz())
+                        {
+                            cena.WypiszBledy();
+                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
+                        }
                     }
                     if (NexoUstawienia.PoziomCenHurt2 != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenHurt2.Nazwa && 
@@ -294,7 +303,11 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell3, precyzja, MidpointRounding.AwayFromZero);
-                        cena.Zapisz();
+                        if (!cena.Zapisz())
+                        {
+                            cena.WypiszBledy();
+                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
+                        }
                     }
                     if (NexoUstawienia.PoziomCenZakupu != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenZakupu.Nazwa && 
@@ -302,7 +315,11 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceBuy, precyzja, MidpointRounding.AwayFromZero);
-                        cena.Zapisz();
+                        if (!cena.Zapisz())
+                        {
+                            cena.WypiszBledy();
+                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
+                        }
                     }
                 }
             }

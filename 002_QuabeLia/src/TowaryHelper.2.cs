@@ -71,7 +71,7 @@ namespace QuabeLia
                                 linkTw.ProductData.Images.Add(media.MediaDokument.DokumentZawartosc.Dane);
                             }
                         }                        
-                        OnPostepPracZOpisem(im + 1, mod.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
+                        OnPostepPracZOpisem?.Invoke(im + 1, mod.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
                     }
 
                     // sprawdzanie zdjęć wariantów:
@@ -109,6 +109,13 @@ namespace QuabeLia
                 LinkerProduct towar = new LinkerProduct(pod);
                 towar.ProductData.ErpDateEdited = NajstarszaDataModyfikacji(asor[0].Id);
                 produkty.Add(towar);
+                // As for every later product, one with order features is its own first variant.
+                if (towar.ProductData.FeaturesForOrder.Count > 0)
+                {
+                    LinkerProductCombination comb = new LinkerProductCombination(towar.ProductData);
+                    produkty.Last().Combinations.Add(comb);
+                    produkty.Last().ErpIdsOfCombinations.Add(comb.ProductData.ErpID);
+                }
                 for (int i = 1; i < ileAsortymentow; i++)
                 {
                     pod = (Konwertuj(asor[i].Id, true));
@@ -142,7 +149,7 @@ namespace QuabeLia
                         }
                         
                     }
-                    OnPostepPracZOpisem(i + 1, ileAsortymentow, null);
+                    OnPostepPracZOpisem?.Invoke(i + 1, ileAsortymentow, null);
                 }
                 
 
@@ -175,15 +182,19 @@ namespace QuabeLia
                 if (asor.Dane.Symbol == null || (asor.Dane.Symbol != null && asor.Dane.Symbol == "")) asor.AutoSymbol();
 
                 int i = 1;
+                string symbolBazowy = asor.Dane.Symbol;
                 // Symbol uniqueness loop: while another item already has this symbol, a "(i)"
-                // suffix is added. Example: "ABC" becomes "ABC(1)"; if "ABC(1)" is also taken, it
-                // becomes "ABC(1)(1)", because i only advances in the truncation branch.
+                // suffix is added to the base symbol. Example: "ABC" becomes "ABC(1)"; if "ABC(1)"
+                // is also taken, it becomes "ABC(2)".
                 while (managerAsortymentow.Dane.WyszukajPoSymbolu(asor.Dane.Symbol) != null)
                 {
                     // The suffix is appended in full only while the symbol stays within about 64
                     // characters; longer symbols go to the truncating branch below.
-                    if (asor.Dane.Symbol.Length <= 62 - Rozszerzenia.IleCyfr(i)) 
-                        asor.Dane.Symbol += "(" + i.ToString() + ")";
+                    if (symbolBazowy.Length <= 62 - Rozszerzenia.IleCyfr(i))
+                    {
+                        asor.Dane.Symbol = symbolBazowy + "(" + i.ToString() + ")";
+                        i = i + 1;
+                    }
                     else
                     {
                         // Truncation keeps 62 minus the digit count of i, less one more character
@@ -276,12 +287,16 @@ namespace QuabeLia
                 else asor.Dane.Symbol = symbol;
 
                 int i = 1;
+                string symbolBazowy = asor.Dane.Symbol;
                 // Same uniqueness loop as in Dodaj: a "(i)" suffix is added until no other item
                 // has the symbol.
                 while (managerAsortymentow.Dane.WyszukajPoSymbolu(asor.Dane.Symbol) != null)
                 {
-                    if (asor.Dane.Symbol.Length <= 62 - Rozszerzenia.IleCyfr(i))
-                        asor.Dane.Symbol += "(" + i.ToString() + ")";
+                    if (symbolBazowy.Length <= 62 - Rozszerzenia.IleCyfr(i))
+                    {
+                        asor.Dane.Symbol = symbolBazowy + "(" + i.ToString() + ")";
+                        i = i + 1;
+                    }
                     else
                     {
                         if (i < 10) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 62 - Rozszerzenia.IleCyfr(i)).ToString();
@@ -335,6 +350,7 @@ namespace QuabeLia
         public bool Aktualizuj(int idTw, LinkerProductBase preTowar)
         {
             ResetujWarningiErrory();
+            IAsortyment asor = null;
             try
             {
                 Asortyment asorDane = managerAsortymentow.Dane.Wszystkie().Where(a => a.Id == idTw).FirstOrDefault();
@@ -343,7 +359,7 @@ namespace QuabeLia
 
                 if (asorDane != null)
                 {
-                    IAsortyment asor = managerAsortymentow.Znajdz(asorDane);
+                    asor = managerAsortymentow.Znajdz(asorDane);
                     DodajZmienJM(asor, preTowar);
                     if (preTowar.TaxRate != null) DodajZmienVAT(asor, (decimal)preTowar.TaxRate);
                     // The unit and VAT changes are saved first, before features, barcodes or
@@ -415,6 +431,7 @@ namespace QuabeLia
             {
                     // Errors are recorded and false is returned; unlike Dodaj, this method never
                     // rethrows.
+                    asor?.Dispose();
                     this.erroryOperacji += e.Message + "\n";
                     return false;
             }

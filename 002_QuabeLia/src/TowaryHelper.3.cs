@@ -26,6 +26,7 @@ namespace QuabeLia
         public bool AktualizujDateModyfikacji(int idTw, DateTime dataModyfikacji)
         {
             ResetujWarningiErrory();
+            IAsortyment twApi = null;
             try
             {
                 // Active products are searched first, then inactive ones. The method returns false
@@ -38,9 +39,9 @@ namespace QuabeLia
                 if (tw != null)
                 {
                     // The business object is disposed on both the success and the failed save
-                    // path. An exception thrown before disposal skips it and is reported through
+                    // path, and in the catch below when an exception is reported through
                     // erroryOperacji.
-                    var twApi = managerAsortymentow.Znajdz(tw);
+                    twApi = managerAsortymentow.Znajdz(tw);
                     twApi.Dane.Naglowek.Zmieniono = dataModyfikacji;
                     if (!twApi.Zapisz())
                     {
@@ -58,6 +59,7 @@ namespace QuabeLia
             }
             catch (Exception e)
             {
+                twApi?.Dispose();
                 erroryOperacji += e.Message + "\n";
                 return false;
             }

@@ -150,7 +150,7 @@ namespace QuabeLia
                         throw new Exception("Bład podczas dodawania wariantu " + listaAsortymentow[i].Symbol + " " + listaAsortymentow[i].Nazwa + ": " + ex.Message);
                     }
 
-                    this.OnPostepPracZOpisem(i + 1, listaAsortymentow.Count, "Analiza: " + nazwaAsor + " (" + listaAsortymentow[i].Symbol+")");
+                    this.OnPostepPracZOpisem?.Invoke(i + 1, listaAsortymentow.Count, "Analiza: " + nazwaAsor + " (" + listaAsortymentow[i].Symbol+")");
                 }
 
                 for (int i = 0; i < result.Count; i++)
@@ -185,7 +185,7 @@ namespace QuabeLia
                         throw new Exception("Błąd podczas porządkowania modelu " + result[i].Symbol + " " + result[i].Nazwa);
                     }
 
-                    this.OnPostepPracZOpisem(i + 1, result.Count, "Porządkowanie: " + result[i].Nazwa + " (" + result[i].Symbol + ")");
+                    this.OnPostepPracZOpisem?.Invoke(i + 1, result.Count, "Porządkowanie: " + result[i].Nazwa + " (" + result[i].Symbol + ")");
                 }
 
                 // Models left with no variants after ordering are dropped from the result.

@@ -105,8 +105,8 @@ namespace QuabeLia
 
                             for (int ii = 0; ii < ileZdjec; ii++)
                             {
-                                // sprawdz czy skasować wątek
-                                if ((Worker?.CancellationPending ?? false))
+                                // sprawdz czy skasować wątek; the photo limit holds for the model as a whole
+                                if ((Worker?.CancellationPending ?? false) || nowyModel.Dane.MediaDokumenty.Count >= NexoUstawienia.Towary_ZDJECIA_MAX)
                                     break;
                                 powtarza = false;
                                 if (asorMaXPod.MediaDokumenty().ElementAt(ii) != null && asorMaXPod.MediaDokumenty().ElementAt(ii).DokumentZawartosc != null && asorMaXPod.MediaDokumenty().ElementAt(ii).DokumentZawartosc.Dane != null)
@@ -134,12 +134,13 @@ namespace QuabeLia
                                         Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęcia do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.ERROR));
                                     }
                                 }
-                                OnPostepPracZOpisem(ii + 1, ileZdjec, "Dodawanie zdjęć wariantu " + asorMaXPod.Dane.Symbol + " do modelu " + preModel.Nazwa);
+                                OnPostepPracZOpisem?.Invoke(ii + 1, ileZdjec, "Dodawanie zdjęć wariantu " + asorMaXPod.Dane.Symbol + " do modelu " + preModel.Nazwa);
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception exc)
                     {
+                        Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęć do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.ERROR));
                     }
                     finally
                     {
@@ -234,10 +235,13 @@ namespace QuabeLia
                         }
                         catch (Exception ewm)
                         {
-                            // A failure to add the property to the model is only recorded in
-                            // erroryOperacji.
+                            // A failure to add the property to the model is recorded in
+                            // erroryOperacji and aborts the variant with its own message.
                             erroryOperacji += "Błąd podczas ustalania właściwości " + nazwaWlasciwosci + ": " + ewm.Message;
+                            throw;
                         }
+                        if (wlasciwoscModelu == null)
+                            throw new Exception("Nie ustalono właściwości " + nazwaWlasciwosci + " w modelu " + symbolModelu);
 
                         // The value is matched against an existing assignment by the property's
                         // Id, so the model and the variant point at the same property record
@@ -291,10 +295,11 @@ namespace QuabeLia
                     {
                         // Any failure while assigning a single value aborts the whole variant, and
                         // the variant is not saved.
+                        asor.Dispose();
                         throw new Exception("Nie dodano Cechy [" + nazwaWlasciwosci + "]:[" + wartoscWlasciwosci + "] do Wariantu modelu:" + ewa.Message);
                     }
                 }
-                OnPostepPracZOpisem(i + 1, preWariant.Wlasciwosci.Count, null);
+                OnPostepPracZOpisem?.Invoke(i + 1, preWariant.Wlasciwosci.Count, null);
             }
 
             // The model link and all property values are saved together in this one save.
@@ -324,6 +329,7 @@ namespace QuabeLia
             }
             catch (Exception exw)
             {
+                modelKeszowany.Dispose();
                 throw new Exception("Błąd przy uzupełnianiu właściwości modelu: " + exw.Message);
             }
 
@@ -362,6 +368,7 @@ namespace QuabeLia
                     }
                     return weMo;
                 }
+                modelKeszowany.Dispose();
                 return null;
             }
             catch (Exception exwmoo)

@@ -45,6 +45,11 @@ namespace QuabeLia
                     }
                 }
             }
+            else
+            {
+                // Without a name there is no property to link a feature to.
+                return null;
+            }
 
             // When the value is blank no feature is linked and only the property is returned.
             if( !String.IsNullOrWhiteSpace( preWlasciwosc.WartoscWlasciwosci ) )
@@ -93,7 +98,7 @@ namespace QuabeLia
                     }
                     if( !nowaCecha.Zapisz() )
                     {
-                        targWlasc.WypiszBledy();
+                        nowaCecha.WypiszBledy();
                         nowaCecha.Dispose();
                         throw new Exception( "Błąd podczas zapisywania właściwości modelu " + preWlasciwosc.WartoscWlasciwosci + ": " + Rozszerzenia.getBledy() );
                     }
@@ -144,7 +149,7 @@ namespace QuabeLia
 
                 // Progress is reported as the count of finished products out of the total, for
                 // example 3 of 10 after the third product.
-                OnPostepPracZOpisem.Invoke( tw + 1, listaTw.Count, "Pobieranie producentów" );
+                OnPostepPracZOpisem?.Invoke( tw + 1, listaTw.Count, "Pobieranie producentów" );
             }
             return listaProducentow;
         }
@@ -222,7 +227,7 @@ namespace QuabeLia
                     }
                 }
 
-                OnPostepPracZOpisem.Invoke( tw + 1, listaTw.Count, "Pobieranie dostawców" );
+                OnPostepPracZOpisem?.Invoke( tw + 1, listaTw.Count, "Pobieranie dostawców" );
             }
             return listaDostawcow;
         }
@@ -248,7 +253,7 @@ namespace QuabeLia
                 {
                     ListaWszystkichCech = ListaWszystkichCech.Union( listaTw[tw].Combinations[wariant].ProductData.FeaturesForDescription )?.ToList();
                 }
-                OnPostepPracZOpisem.Invoke( tw + 1, listaTw.Count, "Pobieranie cech" );
+                OnPostepPracZOpisem?.Invoke( tw + 1, listaTw.Count, "Pobieranie cech" );
             }
         }
 
@@ -271,7 +276,7 @@ namespace QuabeLia
                 {
                     listaWszystkichCech = listaWszystkichCech.Union( listaTw[tw].Combinations[wariant].ProductData.FeaturesForOrder )?.ToList();
                 }
-                OnPostepPracZOpisem.Invoke( tw + 1, listaTw.Count, "Pobieranie atrybutów" );
+                OnPostepPracZOpisem?.Invoke( tw + 1, listaTw.Count, "Pobieranie atrybutów" );
             }
             return listaWszystkichCech;
         }
@@ -360,7 +365,8 @@ namespace QuabeLia
                                     // for stored change times of one, three and five days ago this
                                     // returns five... no, the most recent one, taken from the
                                     // first row.
-                                    najstarsza = ( ( DateTime ) reader[ 0 ] );
+                                    // The change column holds an offset date, read as local time.
+                                    najstarsza = reader[ 0 ] is DateTimeOffset zmieniono ? zmieniono.LocalDateTime : ( ( DateTime ) reader[ 0 ] );
                                     break;
                                 }
                             }
@@ -439,7 +445,7 @@ namespace QuabeLia
 
         public DateTime NajstarszaDataModyfikacji( LinkerProductBase linkTw )
         {
-            DateTime najstarsza = DateTime.Now;
+            DateTime najstarsza = DateTime.MinValue;
             try
             {
                 // Errors from the model lookup are swallowed so the plain product lookup below

@@ -162,7 +162,7 @@ namespace QuabeLia
                     {
                         // Progress restarts at 1 for each list, so with 3 product images and a
                         // combination with 2, the counter shows 1..3 and then 1..2.
-                        OnPostepPracZOpisem(i + 1, preModel.ProductData.Images.Count, "Analiza zdjęć");
+                        OnPostepPracZOpisem?.Invoke(i + 1, preModel.ProductData.Images.Count, "Analiza zdjęć");
                         bool isIn = false;
                         foreach(byte[] pole in result)
                         {
@@ -191,7 +191,7 @@ namespace QuabeLia
 
                         for (int j = 0; j < preModel.Combinations[i].ProductData.Images.Count; j++)
                         {
-                            OnPostepPracZOpisem(j + 1, preModel.Combinations[i].ProductData.Images.Count, "Analiza zdjęć");
+                            OnPostepPracZOpisem?.Invoke(j + 1, preModel.Combinations[i].ProductData.Images.Count, "Analiza zdjęć");
                             bool isIn = false;
                             foreach (byte[] pole in result)
                             {
@@ -356,8 +356,9 @@ namespace QuabeLia
             try
             {
                 // Unlike the barcode attribute above, BarCodes is not null-checked here; a null
-                // list or empty first code throws and is caught as a warning.
-                if (preTowar.BarCodes.Count > 0)
+                // list throws and is caught as a warning. An empty first code, as above, changes
+                // nothing.
+                if (preTowar.BarCodes.Count > 0 && preTowar.BarCodes[0] != "")
                 {
                     string kod = preTowar.BarCodes[0].Length > 64 ? preTowar.BarCodes[0].Substring(0, 64) : preTowar.BarCodes[0];
                     JednostkaMiaryAsortymentu podstawa = asor.JednostkiMiary.PobierzPodstawowaJednostkaMiary();

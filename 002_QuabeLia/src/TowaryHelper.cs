@@ -147,7 +147,7 @@ namespace QuabeLia
                 }
                 // Progress is reported for every product, including the ones skipped as model
                 // members.
-                OnPostepPracZOpisem.Invoke(i + 1, lista.Count, null);
+                OnPostepPracZOpisem?.Invoke(i + 1, lista.Count, null);
             }
 
             return ret;
@@ -163,7 +163,7 @@ namespace QuabeLia
                     // When cancelled, the models read so far are still returned.
                     if (Worker?.CancellationPending == true) break;
                     {
-                        OnPostepPracZOpisem.Invoke(i, modele.Count, "Analiza modelu " + modele[i].Nazwa);
+                        OnPostepPracZOpisem?.Invoke(i, modele.Count, "Analiza modelu " + modele[i].Nazwa);
 
                         try
                         {
@@ -280,7 +280,7 @@ namespace QuabeLia
                                 }
                             }
                         }
-                        OnPostepPracZOpisem.Invoke(i + 1, modelI.Dane.Asortymenty.Count, "Pobieranie wariantów modelu");
+                        OnPostepPracZOpisem?.Invoke(i + 1, modelI.Dane.Asortymenty.Count, "Pobieranie wariantów modelu");
                     }
 
 
@@ -361,39 +361,45 @@ namespace QuabeLia
                 nexTw = managerAsortymentow.Znajdz(tw.Symbol);
             }
 
-            // With a limit of 0 or less, no photos are attached at all.
-            if (NexoUstawienia.Towary_ZDJECIA_MAX > 0)
+            try
             {
-                for (int i = 0; i < nexTw.Dane.MediaDokumenty.Count; i++)
+                // With a limit of 0 or less, no photos are attached at all.
+                if (NexoUstawienia.Towary_ZDJECIA_MAX > 0)
                 {
-                    if (Worker?.CancellationPending == true) break;
-                    // Scanning stops only when the extra photos are full and the main photo has
-                    // been found. With a limit of 3 and the main photo in position 5, the loop
-                    // keeps going past the third extra photo until it reaches the main one.
-                    if (linkTw.Images.Count >= NexoUstawienia.Towary_ZDJECIA_MAX && linkTw.DefaultImage != null) break;
-
-                    var mediaElement = nexTw.Dane.MediaDokumenty.ElementAt(i);
-                    // Media entries without content data are skipped but still count toward
-                    // progress.
-                    if (mediaElement.MediaDokument != null && mediaElement.MediaDokument.DokumentZawartosc != null && mediaElement.MediaDokument.DokumentZawartosc.Dane != null)
+                    for (int i = 0; i < nexTw.Dane.MediaDokumenty.Count; i++)
                     {
-                        if (nexTw.Dane.MediaDokumenty.ElementAt(i).ZdjecieGlowne)
+                        if (Worker?.CancellationPending == true) break;
+                        // Scanning stops only when the extra photos are full and the main photo has
+                        // been found. With a limit of 3 and the main photo in position 5, the loop
+                        // keeps going past the third extra photo until it reaches the main one.
+                        if (linkTw.Images.Count >= NexoUstawienia.Towary_ZDJECIA_MAX && linkTw.DefaultImage != null) break;
+
+                        var mediaElement = nexTw.Dane.MediaDokumenty.ElementAt(i);
+                        // Media entries without content data are skipped but still count toward
+                        // progress.
+                        if (mediaElement.MediaDokument != null && mediaElement.MediaDokument.DokumentZawartosc != null && mediaElement.MediaDokument.DokumentZawartosc.Dane != null)
                         {
-                            linkTw.DefaultImage = mediaElement.MediaDokument.DokumentZawartosc.Dane;
+                            if (nexTw.Dane.MediaDokumenty.ElementAt(i).ZdjecieGlowne)
+                            {
+                                linkTw.DefaultImage = mediaElement.MediaDokument.DokumentZawartosc.Dane;
+                            }
+                            else
+                            {
+                                // Extra photos beyond the limit are ignored, while a later main photo
+                                // can still replace DefaultImage.
+                                if (linkTw.Images.Count < NexoUstawienia.Towary_ZDJECIA_MAX)
+                                    linkTw.Images.Add(mediaElement.MediaDokument.DokumentZawartosc.Dane);
+                            }
                         }
-                        else
-                        {
-                            // Extra photos beyond the limit are ignored, while a later main photo
-                            // can still replace DefaultImage.
-                            if (linkTw.Images.Count < NexoUstawienia.Towary_ZDJECIA_MAX)
-                                linkTw.Images.Add(mediaElement.MediaDokument.DokumentZawartosc.Dane);
-                        }
+                        OnPostepPracZOpisem?.Invoke(i + 1, nexTw.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
                     }
-                    OnPostepPracZOpisem.Invoke(i + 1, nexTw.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
                 }
             }
-            // The handle opened by Znajdz is released here.
-            nexTw.Dispose();
+            finally
+            {
+                // The handle opened by Znajdz is released here, also when the scan throws.
+                nexTw.Dispose();
+            }
 
             return;
         }

@@ -6,6 +6,7 @@ using InsERT.Moria.ModelDanych;
 using InsERT.Moria.ModelOrganizacyjny;
 using LinkerObjects;
 using QuabeLia;
+using QuabeLia.eLinkerSupport;
 using Xunit;
 
 namespace QuabeLia.Tests
@@ -146,6 +147,70 @@ namespace QuabeLia.Tests
             DateTime data = NexoHelper.Towary.NajstarszaDataModyfikacji(new List<int> { id });
 
             Assert.InRange(data, przed, DateTime.Now);
+        }
+
+        [Fact]
+        public void Dodaj_StawkaVatZTrzemaMiejscamiPoPrzecinku()
+        {
+            Nexo.Start();
+            LinkerProductBase kubek = Nexo.Towar("KUB-1", "Kubek", 10m);
+            kubek.TaxRate = 23.000m;
+
+            NexoHelper.Towary.Dodaj(kubek);
+
+            Asortyment wNexo = NexoHelper.Sfera.PodajObiektTypu<IAsortymenty>().Dane.Wszystkie().Single();
+            Assert.Equal("23", wNexo.StawkaVatSprzedaz.Symbol);
+        }
+
+        [Fact]
+        public void Aktualizuj_PustyKodKreskowyNieNadpisujeKodu()
+        {
+            Nexo.Start();
+            LinkerProductBase kubek = Nexo.Towar("KUB-1", "Kubek", 10m);
+            kubek.BarCodes.Add("5901234123457");
+            int id = NexoHelper.Towary.Dodaj(kubek);
+            LinkerProductBase zmiana = Nexo.Towar("KUB-1", "Kubek", 10m);
+            zmiana.BarCodes.Add("");
+
+            Assert.True(NexoHelper.Towary.Aktualizuj(id, zmiana));
+
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("5901234123457", ERozpozaj_TowaryWg.KodKreskowy));
+        }
+
+        [Fact]
+        public void PobierzLinkerProducts_BezObslugiPostepu()
+        {
+            Nexo.Start();
+            NexoHelper.Towary.OnPostepPracZOpisem = null;
+            NexoHelper.Towary.Dodaj(Nexo.Towar("KUB-1", "Kubek", 10m));
+
+            Assert.Single(NexoHelper.Towary.PobierzLinkerProducts());
+        }
+
+        [Fact]
+        public void PobierzLinkerProducts_Stare_PierwszyTowarZAtrybutamiJestWariantem()
+        {
+            Nexo.Start();
+            int m = NexoHelper.Towary.Dodaj(Nexo.Towar("KOSZ-M", "Koszulka", 30m));
+            int s = NexoHelper.Towary.Dodaj(Nexo.Towar("KOSZ-S", "Koszulka", 30m));
+            NexoHelper.Towary.DodajCecheDoTowaru(m, "Rozmiar:M");
+            NexoHelper.Towary.DodajCecheDoTowaru(s, "Rozmiar:S");
+
+            LinkerProduct produkt = Assert.Single(NexoHelper.Towary.PobierzLinkerProducts_Stare());
+
+            Assert.Equal(new[] { m, s }, produkt.ErpIdsOfCombinations.OrderBy(x => x));
+        }
+
+        [Fact]
+        public void NajstarszaDataModyfikacji_ModelBezTowarowBierzeDateTowaru()
+        {
+            Nexo.Start();
+            int id = NexoHelper.Towary.Dodaj(Nexo.Towar("KOSZ", "Koszulka", 30m));
+            DateTime data = new DateTime(2020, 1, 1, 12, 0, 0);
+            Assert.True(NexoHelper.Towary.AktualizujDateModyfikacji(id, data));
+            Assert.True(NexoHelper.Towary.UzupelnijDaneModelu(new EltarelModel { Symbol = "KOSZ", Nazwa = "Koszulka" }) > 0);
+
+            Assert.Equal(data, NexoHelper.Towary.NajstarszaDataModyfikacji(new LinkerProductBase { Reference = "KOSZ" }));
         }
 
         [Fact]
