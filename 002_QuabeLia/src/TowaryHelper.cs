@@ -361,45 +361,39 @@ namespace QuabeLia
                 nexTw = managerAsortymentow.Znajdz(tw.Symbol);
             }
 
-            try
+            // With a limit of 0 or less, no photos are attached at all.
+            if (NexoUstawienia.Towary_ZDJECIA_MAX > 0)
             {
-                // With a limit of 0 or less, no photos are attached at all.
-                if (NexoUstawienia.Towary_ZDJECIA_MAX > 0)
+                for (int i = 0; i < nexTw.Dane.MediaDokumenty.Count; i++)
                 {
-                    for (int i = 0; i < nexTw.Dane.MediaDokumenty.Count; i++)
-                    {
-                        if (Worker?.CancellationPending == true) break;
-                        // Scanning stops only when the extra photos are full and the main photo has
-                        // been found. With a limit of 3 and the main photo in position 5, the loop
-                        // keeps going past the third extra photo until it reaches the main one.
-                        if (linkTw.Images.Count >= NexoUstawienia.Towary_ZDJECIA_MAX && linkTw.DefaultImage != null) break;
+                    if (Worker?.CancellationPending == true) break;
+                    // Scanning stops only when the extra photos are full and the main photo has
+                    // been found. With a limit of 3 and the main photo in position 5, the loop
+                    // keeps going past the third extra photo until it reaches the main one.
+                    if (linkTw.Images.Count >= NexoUstawienia.Towary_ZDJECIA_MAX && linkTw.DefaultImage != null) break;
 
-                        var mediaElement = nexTw.Dane.MediaDokumenty.ElementAt(i);
-                        // Media entries without content data are skipped but still count toward
-                        // progress.
-                        if (mediaElement.MediaDokument != null && mediaElement.MediaDokument.DokumentZawartosc != null && mediaElement.MediaDokument.DokumentZawartosc.Dane != null)
+                    var mediaElement = nexTw.Dane.MediaDokumenty.ElementAt(i);
+                    // Media entries without content data are skipped but still count toward
+                    // progress.
+                    if (mediaElement.MediaDokument != null && mediaElement.MediaDokument.DokumentZawartosc != null && mediaElement.MediaDokument.DokumentZawartosc.Dane != null)
+                    {
+                        if (nexTw.Dane.MediaDokumenty.ElementAt(i).ZdjecieGlowne)
                         {
-                            if (nexTw.Dane.MediaDokumenty.ElementAt(i).ZdjecieGlowne)
-                            {
-                                linkTw.DefaultImage = mediaElement.MediaDokument.DokumentZawartosc.Dane;
-                            }
-                            else
-                            {
-                                // Extra photos beyond the limit are ignored, while a later main photo
-                                // can still replace DefaultImage.
-                                if (linkTw.Images.Count < NexoUstawienia.Towary_ZDJECIA_MAX)
-                                    linkTw.Images.Add(mediaElement.MediaDokument.DokumentZawartosc.Dane);
-                            }
+                            linkTw.DefaultImage = mediaElement.MediaDokument.DokumentZawartosc.Dane;
                         }
-                        OnPostepPracZOpisem?.Invoke(i + 1, nexTw.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
+                        else
+                        {
+                            // Extra photos beyond the limit are ignored, while a later main photo
+                            // can still replace DefaultImage.
+                            if (linkTw.Images.Count < NexoUstawienia.Towary_ZDJECIA_MAX)
+                                linkTw.Images.Add(mediaElement.MediaDokument.DokumentZawartosc.Dane);
+                        }
                     }
+                    OnPostepPracZOpisem?.Invoke(i + 1, nexTw.Dane.MediaDokumenty.Count, "Pobieranie zdjęć modelu");
                 }
             }
-            finally
-            {
-                // The handle opened by Znajdz is released here, also when the scan throws.
-                nexTw.Dispose();
-            }
+            // The handle opened by Znajdz is released here.
+            nexTw.Dispose();
 
             return;
         }
