@@ -228,11 +228,11 @@ namespace QuabeLia
                     }
                 }
             }
-            // The currency is looked up again by symbol only, and here a missing one throws, while
-            // in Przygotuj a missing currency only logs and keeps the default.
-            if (preZamowienie.Currency != "" && preZamowienie.Currency != "PLN")
+            // The currency is looked up again by symbol or name, and here a missing one throws,
+            // while in Przygotuj a missing currency only logs and keeps the default.
+            if (preZamowienie.Currency != null && preZamowienie.Currency != "" && preZamowienie.Currency != "PLN")
             {
-                var waluta = Sfera.PodajObiektTypu<InsERT.Moria.Waluty.IWaluty>().Dane.Wszystkie().Where(w => w.Symbol.ToLower() == preZamowienie.Currency.ToLower()).FirstOrDefault();
+                var waluta = Sfera.PodajObiektTypu<InsERT.Moria.Waluty.IWaluty>().Dane.Wszystkie().Where(w => w.Symbol.ToLower() == preZamowienie.Currency.ToLower() || w.Nazwa.ToLower() == preZamowienie.Currency.ToLower()).FirstOrDefault();
                 if (waluta != null)
                 {
                     Zamowienie.Dane.Waluta = waluta;
@@ -345,9 +345,9 @@ namespace QuabeLia
                 {
                     //pobieram obiekt towaru
                     IAsortymenty asortymenty = Sfera.PodajObiektTypu<IAsortymenty>();
-                    // The item is looked up by id; FirstOrDefault gives null for an unknown id and
-                    // the next line then reads its sales unit.
+                    // The item is looked up by id; an unknown id throws.
                     Asortyment towar = asortymenty.Dane.Wszystkie().Where(a => a.Id.Equals(idTw)).FirstOrDefault();
+                    if (towar == null) throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw.ToString());
                     PozycjaDokumentu woz = Zamowienie.Pozycje.Dodaj(towar, pozycja.Quantity, towar.JednostkaSprzedazy);
 
                     // Equal net and gross unit prices mean no tax, so the item is given the 0%
@@ -385,6 +385,7 @@ namespace QuabeLia
                     //pobieram obiekt towaru
                     IAsortymenty asortymenty = Sfera.PodajObiektTypu<IAsortymenty>();
                     Asortyment towar = asortymenty.Dane.Wszystkie().Where(a => a.Id.Equals(idTw)).FirstOrDefault();
+                    if (towar == null) throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw.ToString());
                     PozycjaDokumentu woz = Zamowienie.Pozycje.Dodaj(towar, ilosc, towar.JednostkaSprzedazy);
                     // Same 0% rule as in the other overload; here prices are set unrounded and
                     // only after discount.
@@ -514,15 +515,15 @@ namespace QuabeLia
         public DateTime OstatniaDataModyfikacji(List<int> idiki)
         {
             // On a database error the current time is returned, as the catch only prints the
-            // message.
+            // message. An empty list matches no rows.
+            if (idiki.Count == 0) return NajstarszaData;
             DateTime zwrot = DateTime.Now;
             using (DbConnection connection = Sfera.PodajObiektTypu<IDbConnectionFactory>().CreateConnection(DbConnectionFlags.SelfUpgrade | DbConnectionFlags.IgnoreError))
             {
                 List<string> nazwyParametrow = new List<string>();
                 for (int i = 0; i < idiki.Count; i++)
                     nazwyParametrow.Add("@id" + i.ToString());
-                // One parameter is created per id, e.g. three ids give "IN (@id0,@id1,@id2)"; an
-                // empty list gives "IN ()".
+                // One parameter is created per id, e.g. three ids give "IN (@id0,@id1,@id2)".
                 String statement = "SELECT Naglowek_Zmieniono FROM ModelDanychContainer.Dokumenty WHERE ID IN (" + String.Join(",", nazwyParametrow) + ") ORDER BY Naglowek_Zmieniono DESC;";
                 try
                 {

@@ -87,7 +87,10 @@ namespace QuabeLia
             if (preKh.ShopID > 0)
                 sygnatura += preKh.ShopID.ToString();
             else
-                sygnatura += preKh.Email;
+                if (preKh.ShopRef != "")
+                    sygnatura += preKh.ShopRef;
+                else
+                    sygnatura += preKh.Email;
 
             if (preKh.VatID != null)
                 nip = preKh.VatID?.Replace("-", "").Replace(" ", "");
@@ -99,9 +102,7 @@ namespace QuabeLia
             if (email != null && email != "")
                 return CzyIstnieje(email, ERozpoznaj_KlientowWg.Email);
 
-            // This signature always uses ShopID or Email and ignores ShopRef, while Dodaj uses
-            // ShopRef when ShopID is not positive. A customer stored with a ShopRef signature is
-            // not found here by signature.
+            // The signature is built as in Dodaj: ShopID, else ShopRef, else Email.
             return CzyIstnieje(sygnatura, ERozpoznaj_KlientowWg.Symbol);
         }
 
@@ -177,8 +178,8 @@ namespace QuabeLia
                 if (preKontrahent.Address.Country.Contains("Polish"))
                     preKontrahent.Address.Country = "Polska";
             }
-            // A null Country throws here, because the earlier check only skips the translation.
-            var panstwo = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == preKontrahent.Address.Country.ToLower()).FirstOrDefault();
+            // A null Country is matched as an empty name, so the address keeps no country.
+            var panstwo = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == (preKontrahent.Address.Country ?? "").ToLower()).FirstOrDefault();
             if (panstwo != null)
             {
                 adres.Panstwo = panstwo;
@@ -316,8 +317,7 @@ namespace QuabeLia
         /// <returns></returns>
         public bool Aktualizuj(int idKh, LinkerCustomer preKontrahent)
         {
-            // Aktualizuj returns false when the Id is not found or any step throws. It returns
-            // true without checking the result of Zapisz, so a failed save still reports success.
+            // Aktualizuj returns false when the Id is not found, any step throws or Zapisz fails.
             Podmiot pod = podmiotyManager.Dane.Wszystkie().Where(p => p.Id == idKh).FirstOrDefault();
             try
             {
@@ -348,7 +348,7 @@ namespace QuabeLia
                     if (!string.IsNullOrEmpty(preKontrahent.Address?.Country))
                         if (preKontrahent.Address.Country.Contains("Polish"))
                             preKontrahent.Address.Country = "Polska";
-                    var panstwo = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == preKontrahent.Address.Country.ToLower()).FirstOrDefault();
+                    var panstwo = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == (preKontrahent.Address.Country ?? "").ToLower()).FirstOrDefault();
                     if (panstwo != null)
                     {
                         adr.Panstwo = panstwo;
@@ -440,10 +440,10 @@ namespace QuabeLia
                         // ignored
                     }
 
-                    // The save result is ignored, and the errors are neither printed nor thrown.
-                    frm.Zapisz();
+                    // A failed save returns false; the errors are neither printed nor thrown.
+                    bool zapisano = frm.Zapisz();
                     frm.Dispose();
-                    return true;
+                    return zapisano;
                 }
 
                 return false;

@@ -123,9 +123,16 @@ namespace QuabeLia
 				{
 					if (Sfera != null)
 					{
-						// The underlying connection is closed before the handle is disposed.
-						Sfera.PodajPolaczenie().Close();
-						Sfera.Dispose();
+						// The underlying connection is closed before the handle is disposed, which
+						// happens even when closing fails.
+						try
+						{
+							Sfera.PodajPolaczenie().Close();
+						}
+						finally
+						{
+							Sfera.Dispose();
+						}
 					}
 				}
 				catch

@@ -97,6 +97,7 @@ namespace QuabeLia
 							{
 								// Entries saved before a failure stay in the dictionary; the
 								// message names the status that failed.
+								song.Dispose();
 								throw new Exception("Błąd podczas dodawania wpisu " + statusySklep[i] + " do słownika własnego nexo:\n\n" + e.Message);
 							}
 								

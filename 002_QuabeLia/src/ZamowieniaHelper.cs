@@ -287,7 +287,7 @@ namespace QuabeLia
             //jeżeli zamówienie ze sklepu jest w walucie innej niż PLN, to zamówienie w nexo ustawiamy na tę walutę
             if(preZamowienie.Currency != null && preZamowienie.Currency != "" && preZamowienie.Currency != "PLN")
             {
-                var waluta = walutyManager.Dane.Wszystkie().Where(w => w.Symbol.ToLower() == preZamowienie.Currency.ToLower()).FirstOrDefault();
+                var waluta = walutyManager.Dane.Wszystkie().Where(w => w.Symbol.ToLower() == preZamowienie.Currency.ToLower() || w.Nazwa.ToLower() == preZamowienie.Currency.ToLower()).FirstOrDefault();
                 if(waluta != null)
                 {
                     Zamowienie.Dane.Waluta = waluta;
@@ -387,6 +387,8 @@ namespace QuabeLia
                 if (idTw > 0)
                 {
                     InsERT.Moria.ModelDanych.Asortyment asortyment = managerAsor.Dane.Wszystkie().Where(a => a.Id == idTw).FirstOrDefault();
+                    if (asortyment == null)
+                        throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw);
                     InsERT.Moria.ModelDanych.PozycjaDokumentu poz = Zamowienie.Pozycje.Dodaj(asortyment, pozycja.Quantity, asortyment.JednostkaSprzedazy);
                     if (pozycja.UnitPriceNetto_WithDiscount == pozycja.UnitPriceBrutto_WithDiscount)
                     {
@@ -420,6 +422,8 @@ namespace QuabeLia
                 if (idTw > 0)
                 {
                     Asortyment asortyment = managerAsor.Dane.Wszystkie().Where(a => a.Id == idTw).FirstOrDefault();
+                    if (asortyment == null)
+                        throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw);
                     PozycjaDokumentu poz = Zamowienie.Pozycje.Dodaj(asortyment, ilosc, asortyment.JednostkaSprzedazy);
                     if (cenaBruttoJm == cenaNettoJm)
                     {
@@ -562,11 +566,13 @@ namespace QuabeLia
         }
         /// <summary>
         /// Returns the newest header change time among the given documents. Because the sort is
-        /// descending, the first row is the newest. With no rows the result is 1900-01-01. If the
-        /// query fails, the current time is returned.
+        /// descending, the first row is the newest. With no rows (or no ids) the result is
+        /// 1900-01-01. If the query fails, the current time is returned.
         /// </summary>
         public DateTime OstatniaDataModyfikacji(List<int> idiki)
         {
+            if (idiki.Count == 0)
+                return NajstarszaData;
             DateTime out1 = DateTime.Now;
 
             using (DbConnection connection = Sfera.PodajObiektTypu<InsERT.Mox.DatabaseAccess.IDbConnectionFactory>().CreateConnection(InsERT.Moria.Sfera.Sesja.Polaczenia.PrimaryFlags))

@@ -73,5 +73,44 @@ namespace QuabeLia.Tests
 
             Assert.False(NexoHelper.Klienci.Aktualizuj(999, Klient()));
         }
+
+        [Fact]
+        public void Aktualizuj_NieudanyZapisDajeFalse()
+        {
+            Nexo.Start();
+            int id = NexoHelper.Klienci.Dodaj(Klient());
+            LinkerCustomer zmiana = Klient();
+            zmiana.Address.Name = "";
+
+            Assert.False(NexoHelper.Klienci.Aktualizuj(id, zmiana));
+        }
+
+        [Fact]
+        public void DodajIAktualizuj_KlientBezKraju()
+        {
+            Nexo.Start();
+            LinkerCustomer k = Klient();
+            k.Address.Country = null;
+
+            int id = NexoHelper.Klienci.Dodaj(k);
+
+            Assert.Null(Podmiot(id).AdresPodstawowy.Panstwo);
+            Assert.True(NexoHelper.Klienci.Aktualizuj(id, k));
+        }
+
+        [Fact]
+        public void CzyIstnieje_KlientBezIdSklepuPoSygnaturzeZReferencji()
+        {
+            Nexo.Start();
+            LinkerCustomer k = Klient();
+            k.ShopID = 0;
+            k.ShopRef = "gosc-9";
+            k.Email = "";
+            k.VatID = "";
+            int id = NexoHelper.Klienci.Dodaj(k);
+
+            Assert.Equal("eL:gosc-9", Podmiot(id).Sygnatura.PelnaSygnatura);
+            Assert.Equal(id, NexoHelper.Klienci.CzyIstnieje(k));
+        }
     }
 }

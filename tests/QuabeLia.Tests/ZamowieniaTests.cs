@@ -136,6 +136,21 @@ namespace QuabeLia.Tests
         }
 
         [Fact]
+        public void DokumentySprzedazy_ZamowienieBezWaluty()
+        {
+            Start();
+            LinkerOrder z = Zamowienie();
+            z.Currency = null;
+            z.ErpInvoiceNumber = 12;
+            NexoHelper.DokumentySprzedazy.Przygotuj(z);
+            NexoHelper.DokumentySprzedazy.DodajPozycje(NexoHelper.Towary.CzyIstnieje(z.Products[0].Product), z.Products[0]);
+
+            NexoHelper.DokumentySprzedazy.DodajFormePlatnosci(z, 0m);
+
+            Assert.True(NexoHelper.DokumentySprzedazy.Zapisz(z) > 0);
+        }
+
+        [Fact]
         public void PrzypiszFlage_NieznanaFlagaRzuca()
         {
             Start();
