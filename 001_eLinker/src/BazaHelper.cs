@@ -706,7 +706,7 @@ namespace eLinker
             if (u != null) { eLinker_ParametryZamowien.Kategoria = u.Wartosc; }
 
             u = UstawieniaGlobalne.db.Ustawienia.Where(p => p.Nazwa.Equals("ZAM_AUTO_DOD_TW")).FirstOrDefault();
-            if (u != null) { eLinker_ParametryZamowien.DodajBrakujaceTowary = false; }
+            if (u != null) { eLinker_ParametryZamowien.DodajBrakujaceTowary = u.Wartosc == "1" ? true : false; }
 
             u = UstawieniaGlobalne.db.Ustawienia.Where(p => p.Nazwa.Equals("ZAM_POMIN_BLEDNE")).FirstOrDefault();
             // Only "1" gives true; any other text gives false.
@@ -970,7 +970,7 @@ namespace eLinker
                 foreach (PowiazanieUstawienie powUst in powiazanieUst)
                 {
                     kategoria.Add(powUst.ID_KatSklep);
-                    OnPostepPrac(idx++, ilosc);
+                    OnPostepPrac?.Invoke(idx++, ilosc);
                 }
 
             }
@@ -1065,14 +1065,16 @@ namespace eLinker
             // two different categories therefore ends up with two links. Links no rule claims keep
             // -1.
             var transacion = UstawieniaGlobalne.db.Database.BeginTransaction();
+            Exception blad = null;
 
             try
             {
                 //najpierw pobieramy wszystkie powiazania
                 if (listaUstawien == null) { listaUstawien = new List<PowiazanieUstawienie>(UstawieniaGlobalne.db.PowiazaniaUstawienia.ToList()); }
-                // The -1 reset is only made on tracked entities here. It reaches the database with
-                // the first SaveChanges in the loop below.
+                // The -1 reset is saved at once, because the link lookup below queries the
+                // database and would not see a reset made only on tracked entities.
                 new List<Powiazanie>(UstawieniaGlobalne.db.Powiazania.ToList()).ForEach(a => { a.ID_Kat_Powinno = -1; });
+                UstawieniaGlobalne.db.SaveChanges();
 
                 int ilosc = listaUstawien.Count;
 
@@ -1153,17 +1155,18 @@ namespace eLinker
                         }
                         // Progress restarts for each rule, running from 0 to Count - 1 of that
                         // rule's products.
-                        OnPostepPrac(idTw, listaTw.Count);
+                        OnPostepPrac?.Invoke(idTw, listaTw.Count);
                     }
                 }
 
                 transacion.Commit();
             }
-            catch
+            catch (Exception Exc)
             {
-                // Any exception rolls back every link change made in this call. It is not
-                // rethrown, and the refresh below still runs.
+                // Any exception rolls back every link change made in this call. The refresh below
+                // still runs, then the exception is rethrown to the caller.
                 transacion.Rollback();
+                blad = Exc;
             }
             finally
             {
@@ -1175,6 +1178,8 @@ namespace eLinker
             UstawieniaGlobalne.ZablokujBaze = false;
             UstawieniaGlobalne.RefreshDB();
             UstawieniaGlobalne.ZablokujBaze = zablokowana;
+
+            if (blad != null) { throw blad; }
         }
 
         private static Powiazanie PrzygotujPowiazanieNowe(int noweIdKat, int idTw)

@@ -149,6 +149,7 @@ namespace eLinker.Controllers
                                 if (UstawieniaGlobalne.Demo && productIdx >= 10)
                                 {
                                     worker.ReportProgress(1, new WiadomoscLoga("Wersja DEMO, więc zatrzymanie po 10 produktach", ERodzajInfo.Ostrzezenie));
+                                    lProduct.Dispose();
                                     break;
                                 }
 
@@ -157,6 +158,7 @@ namespace eLinker.Controllers
                                     OnOpisPrac.Invoke("Import do Subiekta " + PrestaHelper.Produkty.PodajNazwePL(product));
                                     worker.ReportProgress(1);
 
+                                    lProduct.Dispose();
                                     lProduct = PrestaHelper.Produkty.PobierzProdukt(product, false);
 
                                     // Conversion runs before the barcode comparison below, so
@@ -386,7 +388,9 @@ namespace eLinker.Controllers
                     }
                     if (powiazanie == null)
                     {
-                        powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).FirstOrDefault();
+                        // Only a record whose category is not another target of this product
+                        // is taken over.
+                        powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw && !idKatPowinno.Contains(pow.ID_Kat_Powinno)).FirstOrDefault();
                     }
                     if (powiazanie == null)
                     {
@@ -422,9 +426,16 @@ namespace eLinker.Controllers
             }
             else
             {
-                // With no mapped categories, a new record is always added, with the default
-                // category as both current and intended.
-                var powiazanie = new Powiazanie();
+                // With no mapped categories, the record with the default category as both
+                // current and intended is updated, or added when there is none yet.
+                bool aktualizacja = true;
+                int idKatDomyslna = (int)p.id_category_default;
+                var powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.id && pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKatDomyslna).FirstOrDefault();
+                if (powiazanie == null)
+                {
+                    powiazanie = new Powiazanie();
+                    aktualizacja = false;
+                }
 
                 powiazanie.ID_Kat_Jest = (int)p.id_category_default;
 
@@ -440,7 +451,7 @@ namespace eLinker.Controllers
                 powiazanie.OstatnieSyncSdoE_Status = true;
                 powiazanie.OstatnieSyncSdoE = DateTime.Now;
 
-                UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
+                if (!aktualizacja) UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
                 UstawieniaGlobalne.db.SaveChanges();
             }
         }

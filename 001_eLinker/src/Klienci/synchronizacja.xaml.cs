@@ -176,7 +176,8 @@ namespace eLinker.Klienci
         #region "Towary ERP -> Shop"
         /// <summary>
         /// For each target category, reuses the most specific existing link row: shop+ERP+category,
-        /// then ERP+category, then ERP only. If none exists, it adds a new row. Every field is
+        /// then ERP+category, then ERP only with a category outside the list, so another target's
+        /// row is not taken over. If none exists, it adds a new row. Every field is
         /// overwritten and the shop-to-ERP sync is marked successful now. p.category_id must have a
         /// value, or .Value throws. An empty category list writes nothing.
         /// </summary>
@@ -195,7 +196,7 @@ namespace eLinker.Klienci
                 }
                 if (postProdukt == null)
                 {
-                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).FirstOrDefault();
+                    postProdukt = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw && !idKatPowinno.Contains(pow.ID_Kat_Powinno)).FirstOrDefault();
                 }
                 if (postProdukt == null)
                 {

@@ -25,8 +25,9 @@ namespace eLinker.Towary
         int pomyslnie = 0;
         int blednie = 0;
         /// <summary>
-        /// The worker stores the current message and work description in these fields, and
-        /// ProgressChanged reads them on the UI thread; the message is cleared once shown.
+        /// The worker stores the current message and work description in these fields. Each
+        /// message also travels with its own report, since the worker may overwrite the field
+        /// before ProgressChanged runs on the UI thread.
         /// </summary>
         static string OpisPrac = "";
 
@@ -44,8 +45,9 @@ namespace eLinker.Towary
 
             this.labelPodTytul.Content += ("\"" + separator + "\"");
             // Progress events raised inside NexoHelper.Towary update the bar and label through
-            // ErpAPI_OnPostepPrac.
+            // ErpAPI_OnPostepPrac, until the window is closed.
             NexoHelper.Towary.OnPostepPracZOpisem += ErpAPI_OnPostepPrac;
+            this.Closed += (s, e) => NexoHelper.Towary.OnPostepPracZOpisem -= ErpAPI_OnPostepPrac;
         }
 
         private void buttonAnuluj_Click(object sender, RoutedEventArgs e)
@@ -102,7 +104,7 @@ namespace eLinker.Towary
                             wiadomoscLog = new WiadomoscLoga($"Dodano model {towaryNaModele[i].Symbol} {towaryNaModele[i].Nazwa}", ERodzajInfo.OK_INFO);
                             // -1 means "show the pending log message and description" rather than
                             // a percentage.
-                            bgWorkerKonwersjiTw.ReportProgress(-1);
+                            bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                             OpisPrac = "Dodawanie wariatnów do " + towaryNaModele[i].Nazwa;
                             for (int k = 0; k < towaryNaModele[i].Warianty.Count; k++)
                             {
@@ -124,7 +126,7 @@ namespace eLinker.Towary
                                     wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {ex.Message}", ERodzajInfo.BLAD);
                                     blednie++;
                                 }
-                                bgWorkerKonwersjiTw.ReportProgress(-1);
+                                bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                                 // Clears collected errors so the next variant's error text holds
                                 // only its own messages.
                                 NexoHelper.Towary.ResetujWarningiErrory();
@@ -135,7 +137,7 @@ namespace eLinker.Towary
                         {
                             wiadomoscLog = new WiadomoscLoga($"{towaryNaModele[i].Symbol} {towaryNaModele[i].Nazwa}: {ex.Message}", ERodzajInfo.BLAD);
                             blednie++;
-                            bgWorkerKonwersjiTw.ReportProgress(-1);
+                            bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                         }
 
                         bgWorkerKonwersjiTw.ReportProgress((int)(Decimal.Divide(i + 1, towaryNaModele.Count) * 100));
@@ -146,14 +148,14 @@ namespace eLinker.Towary
                 else
                 {
                     wiadomoscLog = new WiadomoscLoga("Nie znaleziono asortymentów do konwersji", ERodzajInfo.INFO);
-                    bgWorkerKonwersjiTw.ReportProgress(-1);
+                    bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                 }
 
             }
             catch (Exception ex)
             {
                 wiadomoscLog = new WiadomoscLoga($"Błąd: {ex.Message}", ERodzajInfo.BLAD);
-                bgWorkerKonwersjiTw.ReportProgress(-1);
+                bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
             }
         }
 
@@ -170,10 +172,10 @@ namespace eLinker.Towary
             }
             else
             {
-                if (wiadomoscLog != null)
+                WiadomoscLoga wiadomosc = e.UserState as WiadomoscLoga;
+                if (wiadomosc != null)
                 {
-                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, wiadomoscLog);
-                    wiadomoscLog = null;
+                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, wiadomosc);
                 }
                 this.labelOpisPrac.Content = OpisPrac;
             }

@@ -549,7 +549,7 @@ namespace eLinker.Towary
         {
             if ((!e.Data.GetDataPresent("myFormat")) || sender == e.Source)
             {
-                e.Effects = System.Windows.DragDropEffects.Move;
+                e.Effects = System.Windows.DragDropEffects.None;
             }
         }
 
@@ -567,7 +567,7 @@ namespace eLinker.Towary
                         KategoriaDrzewka kat = ZnajdzKategorie(wyb.IdKategoriiDrzewka);
                         if (kat != null)
                         {
-                            int idx = kat.Powiazania.FindIndex(p => p.Wartosc == wyb.Wartosc);
+                            int idx = kat.Powiazania.FindIndex(p => p.Rodzaj == wyb.Rodzaj && p.Wartosc == wyb.Wartosc);
                             if (idx >= 0)
                             {
                                 kat.Powiazania.RemoveAt(idx);
@@ -583,7 +583,7 @@ namespace eLinker.Towary
         
 
         /// <summary>
-        /// Searches by ID level by level: roots first, then each deeper level in turn, down to six
+        /// Searches by ID level by level: roots first, then each deeper level in turn, down to seven
         /// levels below the roots. A category deeper than that is not found and null is returned.
         /// If two categories shared an ID, the shallower one would win.
         /// </summary>
@@ -614,7 +614,12 @@ namespace eLinker.Towary
                                     kat = lista5.Where(k => k.ID == idKategorii).FirstOrDefault();
                                     if (kat == null)
                                     {
-                                        kat = lista5.SelectMany(k => k.Podkategorie).ToList().Where(k => k.ID == idKategorii).FirstOrDefault();
+                                        var lista6 = lista5.SelectMany(k => k.Podkategorie).ToList();
+                                        kat = lista6.Where(k => k.ID == idKategorii).FirstOrDefault();
+                                        if (kat == null)
+                                        {
+                                            kat = lista6.SelectMany(k => k.Podkategorie).ToList().Where(k => k.ID == idKategorii).FirstOrDefault();
+                                        }
                                     }
                                 }
                             }
@@ -872,6 +877,7 @@ namespace eLinker.Towary
         {
             // DoWork runs on a worker thread. The tree and lists are disabled while it runs, so
             // kategorieZbudowane is not edited while it is being read.
+            BazaHelper.OnPostepPrac -= SQL_OnPostepPrac;
             BazaHelper.OnPostepPrac += SQL_OnPostepPrac;
 
             //zapisywanie do bazy eLinkera
@@ -882,6 +888,7 @@ namespace eLinker.Towary
             bgWorkerZapisu.ReportProgress(powiazaniaUstawienia.Count);
             // Replaces the whole table. All stored rows are deleted and the current tree's links
             // are inserted inside one transaction, so a failure rolls back to the previous rows.
+            Exception bladZapisu = null;
             using (var transaction = UstawieniaGlobalne.db.Database.BeginTransaction())
             {
                 try
@@ -893,13 +900,16 @@ namespace eLinker.Towary
                     UstawieniaGlobalne.db.SaveChanges();
                     transaction.Commit();
                 }
-                catch
+                catch (Exception ex)
                 {
                     transaction.Rollback();
+                    bladZapisu = ex;
                 }
             }
 
             UstawieniaGlobalne.RefreshDB();
+            // A failed save stops here, before the ERP side; RunWorkerCompleted reports it.
+            if (bladZapisu != null) { throw bladZapisu; }
 
             // The same row list is then passed to BazaHelper for the ERP side, after the local
             // database has been refreshed.
@@ -926,6 +936,11 @@ namespace eLinker.Towary
             this.labelLadowanie.Content = "";
             UstawKontrolkiZapisuKategorii(true);
             this.progressBarPowiazania.Value = 100;
+            if (e.Error != null)
+            {
+                System.Windows.MessageBox.Show("Błąd zapisu:\n\n" + e.Error.Message, "Błąd", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                return;
+            }
             System.Windows.MessageBox.Show("Zapisano przypisania do kategorii", "Zapisno", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         }
 
@@ -961,7 +976,7 @@ namespace eLinker.Towary
         }
 
         /// <summary>
-        /// Flattens the links of the root level and the five levels below it into database rows.
+        /// Flattens the links of the root level and the seven levels below it into database rows.
         /// ID_KatSklep comes from the category holding the link. Rodzaj is stored as the enum name
         /// so LadujPowiazaniaZBazyDoDrzewka can parse it back with Enum.TryParse.
         /// </summary>
@@ -1044,6 +1059,34 @@ namespace eLinker.Towary
                                         pk.Wartosc_Nazwa = powiazanie.Wartosc;
                                         pk.OstatniaZmiana = DateTime.Now;
                                         powiazaniaKategorii.Add(pk);
+                                    }
+
+                                    foreach (KategoriaDrzewka kat6 in kat5.Podkategorie)
+                                    {
+                                        foreach (PowiazanieDrzewko powiazanie in kat6.Powiazania)
+                                        {
+                                            PowiazanieUstawienie pk = new PowiazanieUstawienie();
+                                            pk.ID_KatSklep = kat6.ID;
+                                            pk.Rodzaj = powiazanie.Rodzaj.ToString();
+                                            pk.Wartosc_ID = powiazanie.IdRodzaju;
+                                            pk.Wartosc_Nazwa = powiazanie.Wartosc;
+                                            pk.OstatniaZmiana = DateTime.Now;
+                                            powiazaniaKategorii.Add(pk);
+                                        }
+
+                                        foreach (KategoriaDrzewka kat7 in kat6.Podkategorie)
+                                        {
+                                            foreach (PowiazanieDrzewko powiazanie in kat7.Powiazania)
+                                            {
+                                                PowiazanieUstawienie pk = new PowiazanieUstawienie();
+                                                pk.ID_KatSklep = kat7.ID;
+                                                pk.Rodzaj = powiazanie.Rodzaj.ToString();
+                                                pk.Wartosc_ID = powiazanie.IdRodzaju;
+                                                pk.Wartosc_Nazwa = powiazanie.Wartosc;
+                                                pk.OstatniaZmiana = DateTime.Now;
+                                                powiazaniaKategorii.Add(pk);
+                                            }
+                                        }
                                     }
                                 }
                             }

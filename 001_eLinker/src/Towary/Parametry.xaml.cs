@@ -64,6 +64,7 @@ namespace eLinker.Towary
         {
             if (!edytowany || odswiez)
             {
+                BazaHelper.OnPostepPrac -= new BazaHelper.PostepPrac(SQL_OnPostepPrac);
                 BazaHelper.OnPostepPrac += new BazaHelper.PostepPrac(SQL_OnPostepPrac);
                 // Raised while values are written below, so the separator texts can pass through
                 // equal states without triggering the warning and undo in TextBox_TextChanged.
@@ -99,8 +100,8 @@ namespace eLinker.Towary
                     // not the stored settings object. When no name matches, FirstOrDefault gives
                     // null and the combo is cleared.
                     comboBoxErpTwCenyPodstawowa.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenSprzedazy.Nazwa).FirstOrDefault();
-                    comboBoxErpTwCenyHurt1.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenHurt1.Nazwa).FirstOrDefault();
-                    comboBoxErpTwCenyHurt2.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenHurt2.Nazwa).FirstOrDefault();
+                    comboBoxErpTwCenyHurt1.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenHurt1?.Nazwa).FirstOrDefault();
+                    comboBoxErpTwCenyHurt2.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenHurt2?.Nazwa).FirstOrDefault();
                     comboBoxErpTwCenyZakupu.SelectedItem = ceny.Where((QuabeLia.eLinkerSupport.PoziomCenowy c) => c.Nazwa == NexoUstawienia.PoziomCenZakupu.Nazwa).FirstOrDefault();
                 }
 
@@ -156,9 +157,6 @@ namespace eLinker.Towary
                     System.Windows.MessageBox.Show("Błąd przy pobieraniu nazw pól własnych:\n" + ex.Message);
                 }
 
-                // Cleared after the assignments above, because those can raise
-                // Combo_SelectionChanged and set the flag while the control is visible.
-                edytowany = false;
                 LadowanieGUI = false;
 
                 //OBŁUGA POSTĘPU
@@ -168,6 +166,11 @@ namespace eLinker.Towary
                 // LadowanieGUI was true. They must come after LadowanieGUI is set false.
                 this.checkBoxSynchronizujZdjecia_Checked(null, null);
                 this.checkBoxOgraniczZdjecia_Checked(null, null);
+
+                // Cleared after the assignments and calls above, because those can raise
+                // Combo_SelectionChanged or the picture handlers and set the flag while the
+                // control is visible.
+                edytowany = false;
             }
         }
 
@@ -191,6 +194,7 @@ namespace eLinker.Towary
                     return;
                 }
 
+                BazaHelper.OnPostepPrac -= new BazaHelper.PostepPrac(SQL_OnPostepPrac);
                 BazaHelper.OnPostepPrac += new BazaHelper.PostepPrac(SQL_OnPostepPrac);
 
                 try
