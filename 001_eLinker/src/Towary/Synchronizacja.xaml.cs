@@ -638,7 +638,7 @@ namespace eLinker.Towary
 
         /// <summary>
         /// Tworzy lub aktualizuje powiązanie towaru (OstatnieSyncSdoE) dla każdej kategorii z reguł;
-        /// bez reguł - jedno nowe z kategorią główną produktu.
+        /// bez reguł - jedno z kategorią główną produktu (istniejące jest aktualizowane).
         /// </summary>
         private void DodajInfoOSynchronizacji_SdoE(products p, int idTw, List<int> idKatPowinno, int idKombinacji = 0)
         {
@@ -658,7 +658,8 @@ namespace eLinker.Towary
                     }
                     if (powiazanie == null)
                     {
-                        powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw).FirstOrDefault();
+                        // Tylko powiązanie z kategorią spoza listy, aby nie przejąć wiersza innej kategorii.
+                        powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_ERP == idTw && !idKatPowinno.Contains(pow.ID_Kat_Powinno)).FirstOrDefault();
                     }
                     if (powiazanie == null)
                     {
@@ -688,7 +689,13 @@ namespace eLinker.Towary
             }
             else
             {
-                var powiazanie = new Powiazanie();
+                bool aktualizacja = true;
+                var powiazanie = UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id && pow.ID_TW_ERP == idTw && pow.ID_Kat_Powinno == idKatJest).FirstOrDefault();
+                if (powiazanie == null)
+                {
+                    powiazanie = new Powiazanie();
+                    aktualizacja = false;
+                }
                 powiazanie.ID_Kat_Jest = idKatJest;
                 powiazanie.ID_TW_ERP = idTw;
                 powiazanie.ID_TW_Sklep = p.product_id;
@@ -698,7 +705,7 @@ namespace eLinker.Towary
                 powiazanie.OstatnieSyncSdoE_Status = true;
                 powiazanie.OstatnieSyncSdoE = DateTime.Now;
 
-                UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
+                if (!aktualizacja) UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
                 UstawieniaGlobalne.db.SaveChanges();
             }
         }
