@@ -117,7 +117,7 @@ public static class ApiZenrilor
     {
 
 
-        String API = "z=1&msg=" + tresc + "&v=" + wersja + "&r=" + rodzaj + "&s=" + sklep + "&e=" + erp + "&n=" + FormatujNip(nip) + "&d=" + FormatujWWW(www) + "&em=" + email + "&tel=" + telefon + "&kat=" + kategoria;
+        String API = "z=1&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + wersja + "&r=" + rodzaj + "&s=" + sklep + "&e=" + erp + "&n=" + WebUtility.UrlEncode(FormatujNip(nip)) + "&d=" + WebUtility.UrlEncode(FormatujWWW(www)) + "&em=" + WebUtility.UrlEncode(email) + "&tel=" + WebUtility.UrlEncode(telefon) + "&kat=" + WebUtility.UrlEncode(kategoria);
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + API);
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         {
@@ -171,9 +171,9 @@ public static class ApiZenrilor
     {
         try
         {
-            String API = "l=1&d=" + www + "&n=" + nip + "&d=" + www + "&op=" + operacja + "&msg=" + tresc + "&v=" + UstawieniaGlobalne.Wersja + "&r=STD&s=shoper&e=nexo";
+            String API = "l=1&d=" + www + "&n=" + nip + "&d=" + www + "&op=" + WebUtility.UrlEncode(operacja) + "&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + UstawieniaGlobalne.Wersja + "&r=STD&s=shoper&e=nexo";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + API);
-            await request.GetResponseAsync();
+            using (await request.GetResponseAsync()) { }
         }
         catch (Exception)
         {

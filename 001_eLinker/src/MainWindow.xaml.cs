@@ -50,6 +50,7 @@ namespace eLinker
         Profile Profile;
         bool pytaloZapisParametrow = false;
         bool JestNowszaWersja = false;
+        bool ZreinstalowanoBaze = false;
         string nipLicencji = "";
         string adresWww = "";
 
@@ -269,20 +270,9 @@ namespace eLinker
                     textBoxWersjaNajnowszaWartosc.Text = wersjeNoweInfo[0];
                     try
                     {
-                        // Versions are compared as digit strings with the dots removed.
-                        // Three-digit results are scaled by 10 so they line up with four-digit
-                        // ones: "2.4.5" becomes 245, then 2450; "2.5.12" becomes 2512 and stays.
-                        // 2450 < 2512, so a newer version is reported.
-                        int wncz = int.Parse("2.4.5".Replace(".", ""));
-                        if (wncz < 1000)
-                        {
-                            wncz = wncz * 10;
-                        }
-                        int wnwep = int.Parse(wersjeNoweInfo[0].Replace(".", ""));
-                        if (wnwep < 1000)
-                        {
-                            wnwep = wnwep * 10;
-                        }
+                        // Versions are compared part by part: "2.4.10" is newer than "2.4.5".
+                        Version wncz = new Version("2.4.5");
+                        Version wnwep = new Version(wersjeNoweInfo[0]);
                         if (wnwep == wncz)
                         {
                             textBoxWersjaNajnowszaWartosc.Foreground = UstawieniaGlobalne.KolorSukces;
@@ -573,6 +563,7 @@ namespace eLinker
                     adresWww = textBoxWWW.Text;
 
                     Dostosowywacz2.PorzadanaWersja = WersjaPodmiotu(comboBoxPodmiotErp.Text); 
+                    Dostosowywacz2.OnPostepPrac -= new Dostosowywacz2.PostepPrac(Dostosowywanie_OnPostepPrac);
                     Dostosowywacz2.OnPostepPrac += new Dostosowywacz2.PostepPrac(Dostosowywanie_OnPostepPrac);
                     DanePolaczeniaZeStartu.Ustaw(textBoxSqlSerwer.Text, comboBoxPodmiotErp.Text, comboBoxOperatorErp.Text, passwordBoxHasloErp.Password,
                                             checkBoxAutentykacja.IsChecked.Value, textBoxSqlUser.Text, passwordBoxSqlPassword.Password);
@@ -907,8 +898,9 @@ namespace eLinker
 
         private void buttonOdswiezBazeElinkera_Click(object sender, RoutedEventArgs e)
         {
+            ZreinstalowanoBaze = false;
             SprawdzInstalcjeBazyElinkera(true);
-            if (UstawieniaGlobalne.eLinkerZainstalowany && labelWczytanaBazaElinkera.Content.ToString() != "---")
+            if (ZreinstalowanoBaze && UstawieniaGlobalne.eLinkerZainstalowany && labelWczytanaBazaElinkera.Content.ToString() != "---")
             {
                 // The engine is stopped without an error state and started again, so the modules
                 // reload their settings from the reinstalled database.
@@ -966,6 +958,7 @@ namespace eLinker
                     if (!BazaHelper.CzyIstniejeJuzBaza(nazwaBazy)) //sprawdzenie czy istnieje już w SQL baza sklepu
                     {
                         BazaHelper.Instaluj(nazwaBazy);
+                        ZreinstalowanoBaze = true;
                     }
                     else
                     {
@@ -979,6 +972,7 @@ namespace eLinker
                             {
                                 BazaHelper.UsunBaze(nazwaBazy);
                                 BazaHelper.Instaluj(nazwaBazy);
+                                ZreinstalowanoBaze = true;
                             }
                         }
                     }
@@ -1805,7 +1799,7 @@ namespace eLinker
                                 // Switching to another company or operator while the engine runs
                                 // ends it first. The engine is bound to the company and operator
                                 // it was started with.
-                                if (profil.ERP_Podmiot != comboBoxPodmiotErp.Text || profil.ERP_Operator != comboBoxOperatorErp.Text)
+                                if (profil.ERP_Podmiot != comboBoxPodmiotErp.Text || profil.ERP_Operator != comboBoxOperatorErp.SelectedValue?.ToString())
                                 {
                                     NexoHelper.ZakonczSfere();
                                     UstawNexoNieuruchomione(false);
@@ -1856,14 +1850,12 @@ namespace eLinker
                                 if (labelWersjaDostosowana.Content.ToString().Contains("brak"))
                                 {
                                     profil.ERP_Uruchamiaj = false;
-                                    PrzygotujProfilDoZapisu(profil);
                                     Manager.Zapisz(Profile);
                                     MessageBox.Show("Nie dostosowano jeszcze eLinkera do wybranego podmiotu nexo, więc nie można go uruchomić automatycznie. Uruchom dostosowywanie eLinkera do wybranego podmiotu klikając w przycisk \"Dostosuj do tego podmiotu\".", "Niedostosowana wersja eLinkera", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 }
                                 else if(labelWersjaDostosowana.Content.ToString() != labelWersjaWybranegoPodmiotu.Content.ToString())
                                 {
                                     profil.ERP_Uruchamiaj = false;
-                                    PrzygotujProfilDoZapisu(profil);
                                     Manager.Zapisz(Profile);
                                     MessageBox.Show("Subiekt nexo nie mógł zostać uruchomiony automatycznie, ponieważ wersja nexo różni się od wersji, do której eLinker jest dostosowany. Uruchom dostosowywanie eLinkera do wybranego podmiotu klikając w przycisk \"Dostosuj do tego podmiotu\".", "Niedostosowana wersja eLinkera", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 } else
@@ -1882,7 +1874,6 @@ namespace eLinker
                                         // stored profile, so the next selection of this profile
                                         // does not retry.
                                         profil.ERP_Uruchamiaj = false;
-                                        PrzygotujProfilDoZapisu(profil);
                                         Manager.Zapisz(Profile);
                                         throw new Exception("Błąd podczas automatycznego uruchamiania nexo:\n\n" + ex.Message);
                                     }

@@ -21,5 +21,12 @@ namespace eLinker.Tests
                 eLinker.Properties.Settings.Default.Dostosowano_DoWersji = bylo;
             }
         }
+
+        [Fact]
+        public void WczytajBezPlikuDajeDomyslneStanyIZamowienia()
+        {
+            Assert.IsType<eLinker.UI_UserSettings.Stany>(Manager.Wczytaj(typeof(eLinker.UI_UserSettings.Stany)));
+            Assert.IsType<eLinker.UI_UserSettings.Zamowienia>(Manager.Wczytaj(typeof(eLinker.UI_UserSettings.Zamowienia)));
+        }
     }
 }

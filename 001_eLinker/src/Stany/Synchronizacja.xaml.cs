@@ -251,12 +251,15 @@ namespace eLinker.Stany
 
             UstawieniaGlobalne.ShoperHelper.Stocks.Worker = erpToShoperWorker;
             // The helpers get the worker so they can check cancellation and report through it.
+            UstawieniaGlobalne.ShoperHelper.Stocks.OnPostepPrac -= GUI_OnPostepPrac;
             UstawieniaGlobalne.ShoperHelper.Stocks.OnPostepPrac += GUI_OnPostepPrac;
 
             UstawieniaGlobalne.ShoperHelper.Executor.Worker = erpToShoperWorker;
+            UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac -= GUI_OnPostepPrac;
             UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac += GUI_OnPostepPrac;
 
             NexoHelper.Towary.Worker = erpToShoperWorker;
+            NexoHelper.Towary.OnPostepPracZOpisem -= GUI_OnPostepPrac;
             NexoHelper.Towary.OnPostepPracZOpisem += GUI_OnPostepPrac;
 
             BazaHelper.PobierzUstawieniaSyncStanow();
@@ -516,6 +519,8 @@ namespace eLinker.Stany
             productsProgressBar.Value = 0;
             subProductsProgressBar.Value = 0;
 
+            if (e.Error != null)
+                FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga(e.Error.Message, ERodzajInfo.ERROR), ETypyLogow.STANY_ErpToShop);
             FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.SUCCESS), ETypyLogow.STANY_ErpToShop);
             // The save is not awaited, so the handler returns before the log is written.
             Logs.Zapisz_Stock_ErpToShop(listBoxLogi.Items).ConfigureAwait(false);

@@ -130,6 +130,8 @@ namespace eLinker.Towary
                 // Whatever part of the tree was built before the failure is still bound.
                 bladBgWorkerDrzewka = ec.Message;
             }
+            UstawieniaGlobalne.ShoperHelper.Products.OnPostepPrac -= UI_OnPostepPrac;
+            UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac -= UI_OnPostepPrac;
 
             // Runs after both success and failure, so the label always ends on this text.
             opisPrac = "Zakończono pobieranie kategorii";
@@ -236,6 +238,11 @@ namespace eLinker.Towary
             {
                 // The original message is kept in the text of the new exception.
                 throw new Exception("Błąd podczas pobierania listy produktów:\n\n" + ec.Message);
+            }
+            finally
+            {
+                UstawieniaGlobalne.ShoperHelper.Products.OnPostepPrac -= UI_OnPostepPrac;
+                UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac -= UI_OnPostepPrac;
             }
         }
 
@@ -355,7 +362,15 @@ namespace eLinker.Towary
                     // On a parse failure TryParse sets id to 0, not -1.
                     int.TryParse(text.ToolTip.ToString(), out id);
 
-                    PobierzProdukty(id);
+                    try
+                    {
+                        PobierzProdukty(id);
+                        DataGridSklepReload();
+                    }
+                    catch (Exception ec)
+                    {
+                        MessageBox.Show("Błąd podczas pobierania produktów:\n\n" + ec.Message);
+                    }
                 }
             }
         }

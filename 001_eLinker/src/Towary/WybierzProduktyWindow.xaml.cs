@@ -225,6 +225,9 @@ namespace eLinker.Towary
         /// </summary>
         private void BgWorkerProduktow_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // The next search subscribes again, so a closed window is not kept by the helpers.
+            UstawieniaGlobalne.ShoperHelper.Products.OnPostepPrac -= UI_OnPostepPrac;
+            UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac -= UI_OnPostepPrac;
             if (!string.IsNullOrWhiteSpace(bladBgWorkerProduktow))
                 MessageBox.Show($"Błąd podczas pobierania danych ze sklepu:\n\n{bladBgWorkerProduktow}", "Błąd pobierania danych", MessageBoxButton.OK, MessageBoxImage.Error);
 

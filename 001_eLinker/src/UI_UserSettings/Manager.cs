@@ -72,8 +72,14 @@ namespace eLinker.UI_UserSettings
         }
     }
 
-    class Stany
+    public class Stany : UI_Setting
     {
+        private readonly string _Path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Zenrilor\\eLinker\\nexo_shoper\\UI\\Stany.xml";
+        public override string Path
+        {
+            get { return _Path; }
+        }
+
         public Stany() { }
         
     }
@@ -191,8 +197,14 @@ namespace eLinker.UI_UserSettings
        
     }
 
-     class Zamowienia
+    public class Zamowienia : UI_Setting
     {
+        private readonly string _Path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Zenrilor\\eLinker\\nexo_shoper\\UI\\Zamowienia.xml";
+        public override string Path
+        {
+            get { return _Path; }
+        }
+
         public Zamowienia() { }
         
     }

@@ -338,25 +338,25 @@ namespace eLinker.Ustawienia
             if (czyZapisac == MessageBoxResult.Yes)
             {
 
-                // Product sync cannot run in both directions at once. Both intervals are set to 0,
-                // and saving goes on with product sync switched off.
-                if ((int.Parse(textBox_SyncTwNexoSklep.Text) > 0) && (int.Parse(textBox_SyncTwSklepNexo.Text) > 0))
-                {
-                    MessageBox.Show("Nie można ustawić jednocześnie synchronizacji towarów ze sklepu do nexo i z nexo do sklepu.", "Nie można zapisać ustawienia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    textBox_SyncTwSklepNexo.Text = "0";
-                    textBox_SyncTwNexoSklep.Text = "0";
-                }
-                if ((SynchroTowaryWindow.wybraneRadioButton.IsChecked.Value) && (int.Parse(textBox_SyncTwNexoSklep.Text) > 0) && (int.Parse(textBox_SyncTwSklepNexo.Text) > 0))
-                {
-                    MessageBox.Show("Nie można zapisać ustawień synchronizacji towarów, gdy jako rodzaj synchronizacji towarów ustawiony jest tryb \"Wybrane produkty ze sklepu\"", "Nie można zapisać ustawienia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    textBox_SyncTwSklepNexo.Text = "0";
-                    textBox_SyncTwNexoSklep.Text = "0";
-                }
-
-                // A field that does not parse stops the assignments at that point. Fields already
-                // assigned stay changed in memory without being saved.
+                // A field that does not parse stops the checks and assignments at that point.
+                // Fields already assigned stay changed in memory without being saved.
                 try
                 {
+                    // Product sync cannot run in both directions at once. Both intervals are set to
+                    // 0, and saving goes on with product sync switched off.
+                    if ((int.Parse(textBox_SyncTwNexoSklep.Text) > 0) && (int.Parse(textBox_SyncTwSklepNexo.Text) > 0))
+                    {
+                        MessageBox.Show("Nie można ustawić jednocześnie synchronizacji towarów ze sklepu do nexo i z nexo do sklepu.", "Nie można zapisać ustawienia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        textBox_SyncTwSklepNexo.Text = "0";
+                        textBox_SyncTwNexoSklep.Text = "0";
+                    }
+                    if ((SynchroTowaryWindow.wybraneRadioButton.IsChecked.Value) && ((int.Parse(textBox_SyncTwNexoSklep.Text) > 0) || (int.Parse(textBox_SyncTwSklepNexo.Text) > 0)))
+                    {
+                        MessageBox.Show("Nie można zapisać ustawień synchronizacji towarów, gdy jako rodzaj synchronizacji towarów ustawiony jest tryb \"Wybrane produkty ze sklepu\"", "Nie można zapisać ustawienia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        textBox_SyncTwSklepNexo.Text = "0";
+                        textBox_SyncTwNexoSklep.Text = "0";
+                    }
+
                     Properties.Settings.Default.auto_sync_tw_nexoSklep = int.Parse(textBox_SyncTwNexoSklep.Text);
                     Properties.Settings.Default.auto_sync_stany_nexoSklep = int.Parse(textBox_SyncStanyNexoSklep.Text);
                     Properties.Settings.Default.auto_sync_zam_sklepNexo = int.Parse(textBox_SyncZamSklepNexo.Text);

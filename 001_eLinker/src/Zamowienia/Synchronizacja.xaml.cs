@@ -269,10 +269,13 @@ namespace eLinker.Zamowienia
             try
             {
                 // The shop and nexo helpers report progress to this control and check this worker.
+                UstawieniaGlobalne.ShoperHelper.Orders.OnPostepPrac -= GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Orders.OnPostepPrac += GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Orders.Worker = shopToErpWorker;
+                UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac -= GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Executor.OnPostepPrac += GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Executor.Worker = shopToErpWorker;
+                QuabeLia.NexoHelper.Zamowienia.OnPostepPracZOpisem -= GUI_OnPostepPrac;
                 QuabeLia.NexoHelper.Zamowienia.OnPostepPracZOpisem += GUI_OnPostepPrac;
                 QuabeLia.NexoHelper.Zamowienia.Worker = shopToErpWorker;
 
@@ -421,6 +424,7 @@ namespace eLinker.Zamowienia
                                     //Jeżeli nie znaleziono towaru to:
                                     if (eLinker_ParametryZamowien.DodajBrakujaceTowary)
                                     {
+                                        idNexoTW = DodajTowar(wierszZamowienia);
                                         if (idNexoTW > 0)
                                         {
                                             if (shopToErpWorker.CancellationPending) break;
@@ -637,6 +641,14 @@ namespace eLinker.Zamowienia
         private int DodajTowar(LinkerObjects.LinkerOrderRow prePozycja)
         {
             int idNexo = -1;
+            // The missing product is taken from the shop by its code and added to nexo as in
+            // the product import. A code the shop does not know gives -1.
+            ShoperSharp.Entities.products produktSklepu = UstawieniaGlobalne.ShoperHelper.Products.ZnajdzPoKodzie(prePozycja.Product.Reference);
+            if (produktSklepu != null)
+            {
+                LinkerObjects.LinkerProduct produkt = UstawieniaGlobalne.ShoperHelper.Products.PobierzProdukt(produktSklepu, false);
+                idNexo = QuabeLia.NexoHelper.Towary.Dodaj(KonwerterTw_ErpShop.KonwertujDlaERP(produkt.ProductData));
+            }
             return idNexo;
         }
 
@@ -756,7 +768,15 @@ namespace eLinker.Zamowienia
                     {
                         if (UstawieniaGlobalne.eLinkerZainstalowany)
                         {
-                            this.PobierzUstawieniaImportuZamowien();
+                            try
+                            {
+                                this.PobierzUstawieniaImportuZamowien();
+                            }
+                            catch (Exception ex)
+                            {
+                                MessageBox.Show("Błąd podczas pobierania ustawień importu zamówień: " + ex.Message, "Wystąpił błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+                                return;
+                            }
                             this.UstawUI(false, this.buttonSyncStatusyZamowien.Name);
                             UstawieniaGlobalne.CzyWaznaLicencja();
 
@@ -802,8 +822,10 @@ namespace eLinker.Zamowienia
             UstawieniaGlobalne.ZablokujBaze = true;
             try
             {
+                UstawieniaGlobalne.ShoperHelper.Orders.OnPostepPrac -= GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Orders.OnPostepPrac += GUI_OnPostepPrac;
                 UstawieniaGlobalne.ShoperHelper.Orders.Worker = erpToShopWorker;
+                QuabeLia.NexoHelper.Zamowienia.OnPostepPracZOpisem -= GUI_OnPostepPrac;
                 QuabeLia.NexoHelper.Zamowienia.OnPostepPracZOpisem += GUI_OnPostepPrac;
                 QuabeLia.NexoHelper.Zamowienia.Worker = erpToShopWorker;
 
@@ -1046,7 +1068,7 @@ namespace eLinker.Zamowienia
                     daneZakladki.Wartosc = comboBoxStatus.SelectedItem.ToString();
                     UstawieniaGlobalne.db.Entry(daneZakladki).State = System.Data.Entity.EntityState.Modified;
                 }
-                else
+                else if (daneZakladki == null && comboBoxStatus.SelectedItem != null)
                 {
                     daneZakladki = new Ustawienie();
                     daneZakladki.Nazwa = "ZAM_STATUS";
