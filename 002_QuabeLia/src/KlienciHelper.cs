@@ -74,23 +74,29 @@ namespace QuabeLia
 
 
         /// <summary>
+        /// The customer's signature in nexo: "eL:" and the ShopID, else the ShopRef, else the e-mail.
+        /// </summary>
+        private static string Sygnatura(LinkerCustomer kh)
+        {
+            if (kh.ShopID > 0)
+                return "eL:" + kh.ShopID.ToString();
+            else
+                if (kh.ShopRef != "")
+                    return "eL:" + kh.ShopRef;
+                else
+                    return "eL:" + kh.Email;
+        }
+
+        /// <summary>
         /// Lookup order is tax number first, then e-mail, then the "eL:" signature, and the first
         /// present key decides alone. A customer with a tax number is never matched by e-mail, even
         /// if no record has that tax number. Returns the record Id, or -1 when nothing matches.
         /// </summary>
         public int CzyIstnieje(LinkerCustomer preKh)
         {
-            string sygnatura = "eL:";
+            string sygnatura = Sygnatura(preKh);
             string nip = null;
             string email = null;
-
-            if (preKh.ShopID > 0)
-                sygnatura += preKh.ShopID.ToString();
-            else
-                if (preKh.ShopRef != "")
-                    sygnatura += preKh.ShopRef;
-                else
-                    sygnatura += preKh.Email;
 
             if (preKh.VatID != null)
                 nip = preKh.VatID?.Replace("-", "").Replace(" ", "");
@@ -102,7 +108,6 @@ namespace QuabeLia
             if (email != null && email != "")
                 return CzyIstnieje(email, ERozpoznaj_KlientowWg.Email);
 
-            // The signature is built as in Dodaj: ShopID, else ShopRef, else Email.
             return CzyIstnieje(sygnatura, ERozpoznaj_KlientowWg.Symbol);
         }
 
@@ -209,14 +214,7 @@ namespace QuabeLia
 
             }
 
-            string sygnatura = "";
-            if (preKontrahent.ShopID > 0)
-                sygnatura ="eL:" + preKontrahent.ShopID.ToString();
-            else
-                if(preKontrahent.ShopRef != "")
-                    sygnatura ="eL:" + preKontrahent.ShopRef;
-                else
-                    sygnatura = "eL:" + preKontrahent.Email;
+            string sygnatura = Sygnatura(preKontrahent);
             khNew.Dane.Sygnatura.PelnaSygnatura = sygnatura;
             int retry = 2;
             // The loop asks for an active match only, so an inactive record with the same

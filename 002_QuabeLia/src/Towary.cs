@@ -279,11 +279,7 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell, precyzja, MidpointRounding.AwayFromZero);
-                        if (!cena.Zapisz())
-                        {
-                            cena.WypiszBledy();
-                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
-                        }
+                        ZapiszCene(cena);
                     }
                     if (NexoUstawienia.PoziomCenHurt1 != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenHurt1.Nazwa && 
@@ -291,11 +287,7 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell2, precyzja, MidpointRounding.AwayFromZero);
-                        if (!cena.Zapisz())
-                        {
-                            cena.WypiszBledy();
-                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
-                        }
+                        ZapiszCene(cena);
                     }
                     if (NexoUstawienia.PoziomCenHurt2 != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenHurt2.Nazwa && 
@@ -303,11 +295,7 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceSell3, precyzja, MidpointRounding.AwayFromZero);
-                        if (!cena.Zapisz())
-                        {
-                            cena.WypiszBledy();
-                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
-                        }
+                        ZapiszCene(cena);
                     }
                     if (NexoUstawienia.PoziomCenZakupu != null && 
                         cena.Dane.Cennik.Tytul == NexoUstawienia.PoziomCenZakupu.Nazwa && 
@@ -315,13 +303,21 @@ namespace QuabeLia
                     {
                         byte precyzja = cena.Dane.WalutaCenyBazowej.Precyzja;
                         cena.Dane.CenaNetto = decimal.Round((decimal)preTowar.PriceBuy, precyzja, MidpointRounding.AwayFromZero);
-                        if (!cena.Zapisz())
-                        {
-                            cena.WypiszBledy();
-                            warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
-                        }
+                        ZapiszCene(cena);
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Saves one price-list entry; a failed save is added to warningiOperacji.
+        /// </summary>
+        private void ZapiszCene(IPozycjaCennika cena)
+        {
+            if (!cena.Zapisz())
+            {
+                cena.WypiszBledy();
+                warningiOperacji += "Nie zapisano ceny w cenniku " + cena.Dane.Cennik.Tytul + ": " + Rozszerzenia.getBledy() + "\n";
             }
         }
 

@@ -25,13 +25,10 @@ namespace eLinker.Towary
         int pomyslnie = 0;
         int blednie = 0;
         /// <summary>
-        /// The worker stores the current message and work description in these fields. Each
-        /// message also travels with its own report, since the worker may overwrite the field
-        /// before ProgressChanged runs on the UI thread.
+        /// The worker stores the current work description here and ProgressChanged reads it on
+        /// the UI thread. Log messages travel with their own report instead.
         /// </summary>
         static string OpisPrac = "";
-
-        static WiadomoscLoga wiadomoscLog = null;
 
         public KonwerterModeliWindow(string separator)
         {
@@ -83,6 +80,7 @@ namespace eLinker.Towary
 
         private void bgWorkerKonwersjiTw_DoWork(object sender, DoWorkEventArgs e)
         {
+            WiadomoscLoga wiadomoscLog = null;
             try
             {
                 var towaryNaModele = NexoHelper.Towary.PrzygotujAsorNaModele();
