@@ -30,7 +30,7 @@ namespace QuabeLia
     /// <summary>
     /// Enumeratory dla towarów
     /// </summary>
-    public enum ERozpozaj_TowaryWg
+    public enum ERozpoznaj_TowaryWg
     {
         /// <summary>
         /// Towar powinien zostać Rozpoznany na podstawie SYMBOLU.

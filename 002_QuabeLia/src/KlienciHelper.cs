@@ -179,7 +179,7 @@ namespace QuabeLia
             {
                 // The country is translated before matching. Any result containing "Polish" is
                 // mapped to the local name "Polska" so it matches the stored country list.
-                preKontrahent.Address.Country = preKontrahent.Address.Country.PrzelumaczKraj();
+                preKontrahent.Address.Country = preKontrahent.Address.Country.PrzetlumaczKraj();
                 if (preKontrahent.Address.Country.Contains("Polish"))
                     preKontrahent.Address.Country = "Polska";
             }

@@ -106,7 +106,7 @@ namespace QuabeLia
 			}
 			else
 			{
-				throw Excpetions.BrakSfery;
+				throw Exceptions.BrakSfery;
 			}
 		}
 

@@ -585,7 +585,7 @@ namespace QuabeLia
                     return decimal.MinusOne;
                 }
                 //brak asortymentu
-                throw Excpetions.BrakTowaru;
+                throw Exceptions.BrakTowaru;
             }
             catch (Exception e)
             {
@@ -645,7 +645,7 @@ namespace QuabeLia
                     return decimal.MinusOne;
                 }
                 //brak asortymentu
-                throw Excpetions.BrakTowaru;
+                throw Exceptions.BrakTowaru;
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace QuabeLia
     public partial class TowaryHelper
     {
         /// <summary>metoda czy istnieje (zwraca id) lub -1 gdy nie istnieje</summary>
-        public int CzyIstnieje(string wartosc, ERozpozaj_TowaryWg rozpoznawajWnexoPo = ERozpozaj_TowaryWg.Symbol)
+        public int CzyIstnieje(string wartosc, ERozpoznaj_TowaryWg rozpoznawajWnexoPo = ERozpoznaj_TowaryWg.Symbol)
         {
             // Returns the Id of the first match, or -1 when nothing matches; the mode picks which
             // field is compared with the given value.
@@ -21,15 +21,15 @@ namespace QuabeLia
             Asortyment szukany = null;
             switch (rozpoznawajWnexoPo)
             {
-                case ERozpozaj_TowaryWg.Symbol:
+                case ERozpoznaj_TowaryWg.Symbol:
                     szukany = managerAsorow.Dane.WyszukajPoSymbolu(wartosc);
                     break;
-                case ERozpozaj_TowaryWg.Nazwa:
+                case ERozpoznaj_TowaryWg.Nazwa:
                     // Unlike the barcode mode, this name match is case-sensitive and does not skip
                     // items in the recycle bin.
                     szukany = managerAsorow.Dane.Wszystkie().Where(tw => tw.Nazwa == wartosc).FirstOrDefault();
                     break;
-                case ERozpozaj_TowaryWg.KodKreskowy:
+                case ERozpoznaj_TowaryWg.KodKreskowy:
                     // Only the primary barcode of the basic unit of measure is compared, so
                     // additional barcodes of the item never match.
                     szukany = managerAsorow.Dane.Wszystkie().Where(tw => tw.PodstawowaJednostkaMiaryAsortymentu.PodstawowyKodKreskowy.Kod == wartosc && tw.IsInRecycleBin == false).FirstOrDefault();
@@ -40,13 +40,13 @@ namespace QuabeLia
             return -1;
         }
 
-        public int CzyIstniejeAsor(LinkerProductBase preProduct, ERozpozaj_TowaryWg rozpoznawajWnexoPo = ERozpozaj_TowaryWg.Symbol)
+        public int CzyIstniejeAsor(LinkerProductBase preProduct, ERozpoznaj_TowaryWg rozpoznawajWnexoPo = ERozpoznaj_TowaryWg.Symbol)
         {
             var managerAsorow = this.Sfera.PodajObiektTypu<IAsortymenty>();
             Asortyment szukany = null;
             switch (rozpoznawajWnexoPo)
             {
-                case ERozpozaj_TowaryWg.Symbol:
+                case ERozpoznaj_TowaryWg.Symbol:
                     // Active items are searched case-insensitively first; only when none matches
                     // are inactive items tried, and that second lookup compares the symbol
                     // case-sensitively.
@@ -54,12 +54,12 @@ namespace QuabeLia
                     if (szukany == null)
                         szukany = managerAsorow.Dane.Nieaktywne().Where(a => a.Symbol == preProduct.Reference).FirstOrDefault();
                     break;
-                case ERozpozaj_TowaryWg.Nazwa:
+                case ERozpoznaj_TowaryWg.Nazwa:
                     szukany = managerAsorow.Dane.Wszystkie().Where(tw => tw.Nazwa.ToLower() == preProduct.Name.ToLower() && tw.IsInRecycleBin == false).FirstOrDefault();
                     if (szukany == null)
                         szukany = managerAsorow.Dane.Nieaktywne().Where(a => a.Nazwa.ToLower() == preProduct.Name.ToLower()).FirstOrDefault();
                     break;
-                case ERozpozaj_TowaryWg.KodKreskowy:
+                case ERozpoznaj_TowaryWg.KodKreskowy:
                     // Only the first barcode of the product is used; a product with no barcodes
                     // makes this mode throw instead of returning -1.
                     if (preProduct.BarCodes.Count > 0)
@@ -80,19 +80,19 @@ namespace QuabeLia
             return -1;
         }
 
-        public int CzyIstniejeModel(LinkerProductBase preProduct, ERozpozaj_TowaryWg rozpoznawajWnexoPo = ERozpozaj_TowaryWg.Symbol)
+        public int CzyIstniejeModel(LinkerProductBase preProduct, ERozpoznaj_TowaryWg rozpoznawajWnexoPo = ERozpoznaj_TowaryWg.Symbol)
         {
             Model znalezionyModel = null;
             switch (rozpoznawajWnexoPo)
             {
-                case ERozpozaj_TowaryWg.Symbol:
+                case ERozpoznaj_TowaryWg.Symbol:
                     // Models are matched by their full signature, case-insensitively among active
                     // models and case-sensitively among inactive ones.
                     znalezionyModel = managerModeli.Dane.Wszystkie().Where(a => a.Sygnatura.PelnaSygnatura.ToLower() == preProduct.Reference.ToLower()).FirstOrDefault();
                     if (znalezionyModel == null)
                         znalezionyModel = managerModeli.Dane.Nieaktywne().Where(a => a.Sygnatura.PelnaSygnatura == preProduct.Reference).FirstOrDefault();
                     break;
-                case ERozpozaj_TowaryWg.Nazwa:
+                case ERozpoznaj_TowaryWg.Nazwa:
                     // Name matching for models is case-sensitive in both passes.
                     znalezionyModel = managerModeli.Dane.Wszystkie().Where(tw => tw.Nazwa == preProduct.Name).FirstOrDefault();
                     if (znalezionyModel == null)

@@ -72,7 +72,7 @@ namespace QuabeLia
                 List<int> asorIds = new List<int>();
                 // The model's own symbol may also match a standalone item. If so, that item's
                 // photos are considered before the photos of the variants.
-                int idAsorKodKresk = CzyIstnieje(preModel.Symbol, ERozpozaj_TowaryWg.Symbol);
+                int idAsorKodKresk = CzyIstnieje(preModel.Symbol, ERozpoznaj_TowaryWg.Symbol);
                 if (idAsorKodKresk > 0)
                     asorIds.Add(idAsorKodKresk);
                 asorIds.AddRange(preModel.Warianty.Select(w => w.IdAsortymentu).ToList());

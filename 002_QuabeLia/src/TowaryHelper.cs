@@ -95,7 +95,7 @@ namespace QuabeLia
             return false;
         }
 
-        public List<int> PobierzIdWszyskichDoSklepu()
+        public List<int> PobierzIdWszystkichDoSklepu()
         {
             // Inactive products are not included in this list, unlike in PobierzLinkerProducts.
             var listaID = managerAsortymentow.Dane.Wszystkie().Where(a => a.SklepInternetowy == true).Select(a => a.Id).ToList();

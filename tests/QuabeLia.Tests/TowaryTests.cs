@@ -24,8 +24,8 @@ namespace QuabeLia.Tests
 
             Assert.True(id > 0);
             Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("KUB-1"));
-            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kubek", ERozpozaj_TowaryWg.Nazwa));
-            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("5901234123457", ERozpozaj_TowaryWg.KodKreskowy));
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kubek", ERozpoznaj_TowaryWg.Nazwa));
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("5901234123457", ERozpoznaj_TowaryWg.KodKreskowy));
             Assert.Equal(id, NexoHelper.Towary.CzyIstnieje(new LinkerProductOnOrder { Reference = "kub-1" }));
             Assert.Equal(-1, NexoHelper.Towary.CzyIstnieje("KUB-2"));
         }
@@ -61,7 +61,7 @@ namespace QuabeLia.Tests
 
             Assert.True(NexoHelper.Towary.Aktualizuj(id, zmiana));
 
-            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kubek duży", ERozpozaj_TowaryWg.Nazwa));
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kubek duży", ERozpoznaj_TowaryWg.Nazwa));
             LinkerProduct wNexo = NexoHelper.Towary.PobierzLinkerProducts().Single();
             Assert.Equal(15.5m, wNexo.ProductData.PriceSell);
         }
@@ -81,7 +81,7 @@ namespace QuabeLia.Tests
 
             int id = NexoHelper.Towary.DodajUsluge("eL:Kurier", "Kurier", 0);
 
-            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kurier", ERozpozaj_TowaryWg.Nazwa));
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("Kurier", ERozpoznaj_TowaryWg.Nazwa));
             Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("eL:Kurier"));
             string nazwa;
             Assert.Equal(-1m, NexoHelper.Towary.PobierzStanSumaryczny(id, new List<string> { "MAG" }, out nazwa));
@@ -134,7 +134,7 @@ namespace QuabeLia.Tests
             string nazwa;
 
             Exception e = Assert.ThrowsAny<Exception>(() => NexoHelper.Towary.PobierzStanSumaryczny(999, new List<string> { "MAG" }, out nazwa));
-            Assert.Same(Excpetions.BrakTowaru, e);
+            Assert.Same(Exceptions.BrakTowaru, e);
         }
 
         [Fact]
@@ -174,7 +174,7 @@ namespace QuabeLia.Tests
 
             Assert.True(NexoHelper.Towary.Aktualizuj(id, zmiana));
 
-            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("5901234123457", ERozpozaj_TowaryWg.KodKreskowy));
+            Assert.Equal(id, NexoHelper.Towary.CzyIstnieje("5901234123457", ERozpoznaj_TowaryWg.KodKreskowy));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace QuabeLia.Tests
                 NexoHelper.Zamowienia.Skasuj();
                 return 0;
             }
-            int idUslugi = NexoHelper.Towary.CzyIstnieje(z.Carrier, ERozpozaj_TowaryWg.Nazwa);
+            int idUslugi = NexoHelper.Towary.CzyIstnieje(z.Carrier, ERozpoznaj_TowaryWg.Nazwa);
             if (idUslugi < 0)
             {
                 idUslugi = NexoHelper.Towary.DodajUsluge("eL:" + z.Carrier, z.Carrier, 0);

@@ -662,7 +662,7 @@ namespace eLinker.Zamowienia
             if (kosztNetto > 0)
             {
                 QuabeLia.NexoHelper.Towary.Worker = shopToErpWorker;
-                int idTw = QuabeLia.NexoHelper.Towary.CzyIstnieje(nazwaUslugiTransportu, QuabeLia.ERozpozaj_TowaryWg.Nazwa);
+                int idTw = QuabeLia.NexoHelper.Towary.CzyIstnieje(nazwaUslugiTransportu, QuabeLia.ERozpoznaj_TowaryWg.Nazwa);
                 if (idTw < 0)
                 {
                     try

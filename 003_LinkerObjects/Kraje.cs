@@ -47,7 +47,7 @@ namespace ERPLinkerBL
         /// Kraj podany przez sklep (kod ISO albo nazwa) jako polska nazwa państwa w nexo;
         /// nieznany kraj zostaje bez zmian.
         /// </summary>
-        public static string PrzelumaczKraj(this string kraj)
+        public static string PrzetlumaczKraj(this string kraj)
         {
             if (string.IsNullOrWhiteSpace(kraj))
                 return kraj;

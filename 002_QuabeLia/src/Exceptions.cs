@@ -6,7 +6,7 @@ namespace QuabeLia
     /// Holds shared exception instances; each field is created once when the class initializes and
     /// reused by every throw.
     /// </summary>
-    public static class Excpetions
+    public static class Exceptions
     {
         /// <summary>
         /// Not readonly, so any caller can reassign it and every later throw gets the replacement.
