@@ -20,15 +20,14 @@ namespace QuabeLia
 {
     internal static class Funkcje
     {
-        //PobierzNazwePrzedSeparatorem
         public static string PobierzNazwePrzedSeparatorem(string str, string separator)
         {
             // Returns the text before the first separator; a separator at position 0 or absent
             // gives an empty string, so ":abc" yields "".
-            int posSeperatora = str.IndexOf(separator);
-            if (posSeperatora > 0)
+            int posSeparatora = str.IndexOf(separator);
+            if (posSeparatora > 0)
             {
-                return str.Substring(0, posSeperatora);
+                return str.Substring(0, posSeparatora);
             }
             else
             {
@@ -36,17 +35,16 @@ namespace QuabeLia
             }
         }
 
-        //PobierzNazwePoSeparatorze
         public static string PobierzNazwePoSeparatorze(string str, string separator)
         {
             // Returns everything after the first character of the separator, so it assumes a
             // one-character separator; "Kolor:Czerwony" with ":" gives "Czerwony".
-            int posSeperatora = str.IndexOf(separator);
+            int posSeparatora = str.IndexOf(separator);
             // A separator at position 0 or missing yields an empty string, the same as in
             // PobierzNazwePrzedSeparatorem.
-            if (posSeperatora > 0 && posSeperatora + 1 <= str.Length)
+            if (posSeparatora > 0 && posSeparatora + 1 <= str.Length)
             {
-                return str.Substring(posSeperatora+1);
+                return str.Substring(posSeparatora+1);
             }
             else
             {
@@ -78,8 +76,8 @@ namespace QuabeLia
                 JednostkaMiaryAsortymentu j = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary();
                 if(j != null)
                 {
-                    JednostkaMiary jje = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary().JednostkaMiary;
-                    if (jm.Dane.Id != jje.Id)
+                    JednostkaMiary twJM = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary().JednostkaMiary;
+                    if (jm.Dane.Id != twJM.Id)
                     {
                         tw.JednostkiMiary.UstawPodstawowaJednostkeMiary(jm.Dane);
                         j = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary();
@@ -101,15 +99,15 @@ namespace QuabeLia
             }
             else //tworzymy nową jednostkę miary
             {
-                using (IJednostkaMiary jm2 = managerJM.Utworz())
+                using (IJednostkaMiary jmNowa = managerJM.Utworz())
                 {
-                    jm2.Dane.Symbol = symbol;
-                    jm2.Dane.Nazwa = symbol;
+                    jmNowa.Dane.Symbol = symbol;
+                    jmNowa.Dane.Nazwa = symbol;
                     // New units get precision 0, so quantities in them are whole numbers.
-                    jm2.Dane.Precyzja = 0;
-                    if (jm2.Zapisz())
+                    jmNowa.Dane.Precyzja = 0;
+                    if (jmNowa.Zapisz())
                     {
-                        tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(jm2.Dane);
+                        tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(jmNowa.Dane);
                         JednostkaMiaryAsortymentu j = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary();
                         DodajWymiary(j, preTowar);
                     }
@@ -121,10 +119,10 @@ namespace QuabeLia
                         tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(managerJM.DaneDomyslne.Sztuka);
                         JednostkaMiaryAsortymentu j = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary();
                         DodajWymiary(j, preTowar);
-                        jm2.WypiszBledy();
+                        jmNowa.WypiszBledy();
                         Rozszerzenia.bledy = null;
                     }
-                    jm2.Dispose();
+                    jmNowa.Dispose();
                 }
             }
             jm?.Dispose();

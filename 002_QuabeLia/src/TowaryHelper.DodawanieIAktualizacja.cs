@@ -201,10 +201,10 @@ namespace QuabeLia
                         // for each extra digit. Example: i = 5 keeps 61 characters before "(5)"; i
                         // = 12 keeps 59 characters before "(12)". For i of 10000 or more nothing
                         // is cut.
-                        if (i < 10) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 62- Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 100) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 61 - Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 1000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 60 - Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 10000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 59 - Rozszerzenia.IleCyfr(i)).ToString();
+                        if (i < 10) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 62- Rozszerzenia.IleCyfr(i));
+                        else if (i < 100) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 61 - Rozszerzenia.IleCyfr(i));
+                        else if (i < 1000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 60 - Rozszerzenia.IleCyfr(i));
+                        else if (i < 10000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 59 - Rozszerzenia.IleCyfr(i));
 
 
 
@@ -299,10 +299,10 @@ namespace QuabeLia
                     }
                     else
                     {
-                        if (i < 10) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 62 - Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 100) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 61 - Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 1000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 60 - Rozszerzenia.IleCyfr(i)).ToString();
-                        else if (i < 10000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 59 - Rozszerzenia.IleCyfr(i)).ToString();
+                        if (i < 10) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 62 - Rozszerzenia.IleCyfr(i));
+                        else if (i < 100) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 61 - Rozszerzenia.IleCyfr(i));
+                        else if (i < 1000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 60 - Rozszerzenia.IleCyfr(i));
+                        else if (i < 10000) asor.Dane.Symbol = asor.Dane.Symbol.Substring(0, 59 - Rozszerzenia.IleCyfr(i));
 
 
 

@@ -226,17 +226,17 @@ namespace QuabeLia
                         {
                             var media = asor.MediaDokumenty.ElementAt(i);
 
-                            if ((media.MediaDokument as DokumentDane)?.DokumentZawartosc?.Dane != null)
+                            if (media.MediaDokument?.DokumentZawartosc?.Dane != null)
                             {
                                 // If several items are marked as main, the last one becomes
                                 // DefaultImage.
                                 if (media.ZdjecieGlowne)
                                 {
-                                    tw.DefaultImage = (media.MediaDokument as DokumentDane).DokumentZawartosc.Dane;
+                                    tw.DefaultImage = media.MediaDokument.DokumentZawartosc.Dane;
                                 }
                                 else
                                 {
-                                    tw.Images.Add((media.MediaDokument as DokumentDane).DokumentZawartosc.Dane);
+                                    tw.Images.Add(media.MediaDokument.DokumentZawartosc.Dane);
                                 }
                             }
 
@@ -256,19 +256,19 @@ namespace QuabeLia
                     foreach (var cecha in asor.Cechy)
                     {
                         string str = cecha.Nazwa;
-                        var boStr = Funkcje.PobierzNazwePrzedSeparatorem(str, NexoUstawienia.Towary_SeparatorCech);
-                        var poStr = Funkcje.PobierzNazwePoSeparatorze(str, NexoUstawienia.Towary_SeparatorCech);
-                        if (boStr != "" || poStr != "")
+                        var nazwaCechy = Funkcje.PobierzNazwePrzedSeparatorem(str, NexoUstawienia.Towary_SeparatorCech);
+                        var wartoscCechy = Funkcje.PobierzNazwePoSeparatorze(str, NexoUstawienia.Towary_SeparatorCech);
+                        if (nazwaCechy != "" || wartoscCechy != "")
                         {
-                            tw.FeaturesForDescription.Add(new ProductFeatureForDescription(boStr, poStr));
+                            tw.FeaturesForDescription.Add(new ProductFeatureForDescription(nazwaCechy, wartoscCechy));
                         }
 
-                        boStr = Funkcje.PobierzNazwePrzedSeparatorem(str, NexoUstawienia.Towary_SeparatorAtrybutow);
-                        poStr = Funkcje.PobierzNazwePoSeparatorze(str, NexoUstawienia.Towary_SeparatorAtrybutow);
+                        nazwaCechy = Funkcje.PobierzNazwePrzedSeparatorem(str, NexoUstawienia.Towary_SeparatorAtrybutow);
+                        wartoscCechy = Funkcje.PobierzNazwePoSeparatorze(str, NexoUstawienia.Towary_SeparatorAtrybutow);
 
-                        if (boStr != "" || poStr != "")
+                        if (nazwaCechy != "" || wartoscCechy != "")
                         {
-                            tw.FeaturesForOrder.Add(new ProductFeatureForOrder(boStr, poStr));
+                            tw.FeaturesForOrder.Add(new ProductFeatureForOrder(nazwaCechy, wartoscCechy));
                         }
 
                     }
@@ -463,7 +463,7 @@ namespace QuabeLia
         /// Reads the advanced custom field named "Czas dostawy". If that field is not defined,
         /// DeliveryTimeName is left as it was.
         /// </summary>
-        private void PobierzCzasDostawy(LinkerProductBase linktTw, Asortyment asor)
+        private void PobierzCzasDostawy(LinkerProductBase linkTw, Asortyment asor)
         {
             string fieldName = "Czas dostawy";
 
@@ -487,7 +487,7 @@ namespace QuabeLia
                             ElementSlownikowegoZrodlaDanych<int> value = ((IPolaWlasneAdv2Accessor)adv).PobierzWartoscTypuSlownikWlasny(fieldName);
                             if (value != null)
                             {
-                                linktTw.DeliveryTimeName = value.Wartosc;
+                                linkTw.DeliveryTimeName = value.Wartosc;
                             }
                         }
                     }
@@ -501,13 +501,11 @@ namespace QuabeLia
                     //w tym przypadku wartość jest typu skalarnego
                     if (zaawansowanePoleWlasne.Typ == TypSkalarnyZaawansowanegoPolaWlasnego.TEXT)
                     {
-                        string value = ((IPolaWlasneAdv2Accessor)adv).PobierzWartoscTypuTekst(fieldName);
-                        linktTw.DeliveryTimeName = value;
+                        linkTw.DeliveryTimeName = ((IPolaWlasneAdv2Accessor)adv).PobierzWartoscTypuTekst(fieldName);
                     }
                     else if (zaawansowanePoleWlasne.Typ == TypSkalarnyZaawansowanegoPolaWlasnego.LONG_TEXT)
                     {
-                        string value = ((IPolaWlasneAdv2Accessor)adv).PobierzWartoscTypuTekst(fieldName);
-                        linktTw.DeliveryTimeName = value;
+                        linkTw.DeliveryTimeName = ((IPolaWlasneAdv2Accessor)adv).PobierzWartoscTypuTekst(fieldName);
                     }
                 }
             }
@@ -543,8 +541,8 @@ namespace QuabeLia
                             for (int i = 0; i < symboleMagazynu.Count; i++)
                             {
                                 string symbolMag = symboleMagazynu[i];
-                                var query = (from m in asor.StanyMagazynowe where m.Magazyn.Symbol == symbolMag select m).FirstOrDefault();
-                                if (query != null)
+                                var stan = (from m in asor.StanyMagazynowe where m.Magazyn.Symbol == symbolMag select m).FirstOrDefault();
+                                if (stan != null)
                                 {
                                     if (NexoUstawienia.Stany_UwzgledniajRezerwacje)
                                     {
@@ -554,9 +552,9 @@ namespace QuabeLia
                                         // which is counted as 0. Warehouses are clamped
                                         // separately, so one warehouse's shortfall never reduces
                                         // another's stock.
-                                        if ((query.IloscDostepna - query.IloscZarezerwowanaIlosciowo - query.IloscZarezerwowanaDostawowo) >= 0)
+                                        if ((stan.IloscDostepna - stan.IloscZarezerwowanaIlosciowo - stan.IloscZarezerwowanaDostawowo) >= 0)
                                         {
-                                            ilo += (query.IloscDostepna - query.IloscZarezerwowanaIlosciowo - query.IloscZarezerwowanaDostawowo);
+                                            ilo += (stan.IloscDostepna - stan.IloscZarezerwowanaIlosciowo - stan.IloscZarezerwowanaDostawowo);
                                         }
                                         else
                                         { ilo += 0; }
@@ -564,7 +562,7 @@ namespace QuabeLia
                                     }
                                     else
                                     {
-                                        ilo += query.IloscDostepna;
+                                        ilo += stan.IloscDostepna;
                                     }
                                 }
 
@@ -612,16 +610,16 @@ namespace QuabeLia
                         nazwa = asor.Nazwa;
                         if (asor.StanyMagazynowe.Count > 0) //nie jest pusta
                         {
-                            StanMagazynowy ilosc = (from m in asor.StanyMagazynowe where m.Magazyn.Symbol == symbolMagazynu select m).FirstOrDefault();
-                            if (ilosc != null)
+                            StanMagazynowy stan = (from m in asor.StanyMagazynowe where m.Magazyn.Symbol == symbolMagazynu select m).FirstOrDefault();
+                            if (stan != null)
                             {
                                 if (NexoUstawienia.Stany_UwzgledniajRezerwacje)
                                 {
                                     // Quantity-based and delivery-based reservations are both
                                     // subtracted, and a negative remainder is reported as 0.
-                                    if ((ilosc.IloscDostepna - ilosc.IloscZarezerwowanaIlosciowo - ilosc.IloscZarezerwowanaDostawowo) >= 0)
+                                    if ((stan.IloscDostepna - stan.IloscZarezerwowanaIlosciowo - stan.IloscZarezerwowanaDostawowo) >= 0)
                                     {
-                                        return (ilosc.IloscDostepna - ilosc.IloscZarezerwowanaIlosciowo - ilosc.IloscZarezerwowanaDostawowo);
+                                        return (stan.IloscDostepna - stan.IloscZarezerwowanaIlosciowo - stan.IloscZarezerwowanaDostawowo);
                                     }
                                     else
                                     { return 0; }
@@ -629,7 +627,7 @@ namespace QuabeLia
                                 }
                                 else
                                 {
-                                    return ilosc.IloscDostepna;
+                                    return stan.IloscDostepna;
                                 }
                             }
                             else //if no match - there is no item at all in this warehouse
@@ -654,7 +652,7 @@ namespace QuabeLia
         }
 
         /// <summary>
-        /// Metoda do sprawdzania "na miękko" tylko czy służy do oszukania np. gdy istnieje, to dodajemy do koszyka wg ID; gdy nie, to wg numeru katalogowego
+        /// Metoda do sprawdzania "na miękko" tylko czy służy do odszukania np. gdy istnieje, to dodajemy do koszyka wg ID; gdy nie, to wg numeru katalogowego
         /// </summary>
         /// <param name="orderProduct"></param>
         /// <returns></returns>

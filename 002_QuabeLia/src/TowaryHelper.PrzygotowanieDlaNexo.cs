@@ -29,12 +29,12 @@ namespace QuabeLia
                 // A group named nazwaGrupy is created when none is found; if its save fails, the
                 // product keeps its current group and the text goes to warningiOperacji, not
                 // erroryOperacji.
-                using (IGrupaAsortymentu grupaDokumentowSzukana = managerGrup.Znajdz(nazwaGrupy))
+                using (IGrupaAsortymentu grupaSzukana = managerGrup.Znajdz(nazwaGrupy))
                 {
-                    if (grupaDokumentowSzukana != null)
+                    if (grupaSzukana != null)
                     {
-                        tw.Dane.Grupa = grupaDokumentowSzukana.Dane;
-                        GrupaId = grupaDokumentowSzukana.Dane.Id;
+                        tw.Dane.Grupa = grupaSzukana.Dane;
+                        GrupaId = grupaSzukana.Dane.Id;
                     }
                     else
                     {
@@ -164,9 +164,9 @@ namespace QuabeLia
                         // combination with 2, the counter shows 1..3 and then 1..2.
                         OnPostepPracZOpisem?.Invoke(i + 1, preModel.ProductData.Images.Count, "Analiza zdjęć");
                         bool isIn = false;
-                        foreach(byte[] pole in result)
+                        foreach(byte[] zdjecie in result)
                         {
-                            if (LinkFunctions.UnsafeCompare(pole, preModel.ProductData.Images[i]))
+                            if (LinkFunctions.UnsafeCompare(zdjecie, preModel.ProductData.Images[i]))
                             {
                                 isIn = true;
                                 break;
@@ -193,9 +193,9 @@ namespace QuabeLia
                         {
                             OnPostepPracZOpisem?.Invoke(j + 1, preModel.Combinations[i].ProductData.Images.Count, "Analiza zdjęć");
                             bool isIn = false;
-                            foreach (byte[] pole in result)
+                            foreach (byte[] zdjecie in result)
                             {
-                                if (LinkFunctions.UnsafeCompare(pole, preModel.Combinations[i].ProductData.Images[j]))
+                                if (LinkFunctions.UnsafeCompare(zdjecie, preModel.Combinations[i].ProductData.Images[j]))
                                 {
                                     isIn = true;
                                     break;
@@ -247,11 +247,11 @@ namespace QuabeLia
                 // Typ 0, 1 and 2 hold the manufacturer, the manufacturer reference and the first
                 // barcode. An existing entry is updated in place and then passed to Add again.
                 AtrybutPorownywarekInternetowych atrProd = asor.Dane.AtrybutyPorownywarekInternetowych.Where(
-                    a => a.Typ == (byte)0).FirstOrDefault();
+                    a => a.Typ == (byte)ETypAtrybutuPorownywarek.Producent).FirstOrDefault();
                 if (atrProd == null)
                 {
                     atrProd = new AtrybutPorownywarekInternetowych();
-                    atrProd.Typ = 0;
+                    atrProd.Typ = (byte)ETypAtrybutuPorownywarek.Producent;
                 }
                 atrProd.Wartosc = preTowar.ManufacturerName;
                 asor.Dane.AtrybutyPorownywarekInternetowych.Add(atrProd);
@@ -259,11 +259,11 @@ namespace QuabeLia
             if (preTowar.ManufacturerReference != null && preTowar.ManufacturerReference != "")
             {
                 AtrybutPorownywarekInternetowych atrNrKatalogowy = asor.Dane.AtrybutyPorownywarekInternetowych.Where(
-                    a => a.Typ == (byte)1).FirstOrDefault();
+                    a => a.Typ == (byte)ETypAtrybutuPorownywarek.NrKatalogowyProducenta).FirstOrDefault();
                 if (atrNrKatalogowy == null)
                 {
                     atrNrKatalogowy = new AtrybutPorownywarekInternetowych();
-                    atrNrKatalogowy.Typ = 1;
+                    atrNrKatalogowy.Typ = (byte)ETypAtrybutuPorownywarek.NrKatalogowyProducenta;
                 }
                 atrNrKatalogowy.Wartosc = preTowar.ManufacturerReference;
                 asor.Dane.AtrybutyPorownywarekInternetowych.Add(atrNrKatalogowy);
@@ -272,15 +272,15 @@ namespace QuabeLia
             // Only the first barcode is used, here and for the unit's barcode below.
             if (preTowar.BarCodes != null && preTowar.BarCodes.Count > 0 && preTowar.BarCodes[0] != "")
             {
-                AtrybutPorownywarekInternetowych atrJan = asor.Dane.AtrybutyPorownywarekInternetowych.Where(
-                    a => a.Typ == (byte)2).FirstOrDefault();
-                if (atrJan == null)
+                AtrybutPorownywarekInternetowych atrEan = asor.Dane.AtrybutyPorownywarekInternetowych.Where(
+                    a => a.Typ == (byte)ETypAtrybutuPorownywarek.Ean).FirstOrDefault();
+                if (atrEan == null)
                 {
-                    atrJan = new AtrybutPorownywarekInternetowych();
-                    atrJan.Typ = 2;
+                    atrEan = new AtrybutPorownywarekInternetowych();
+                    atrEan.Typ = (byte)ETypAtrybutuPorownywarek.Ean;
                 }
-                atrJan.Wartosc = preTowar.BarCodes[0];
-                asor.Dane.AtrybutyPorownywarekInternetowych.Add(atrJan);
+                atrEan.Wartosc = preTowar.BarCodes[0];
+                asor.Dane.AtrybutyPorownywarekInternetowych.Add(atrEan);
             }
 
             if (!string.IsNullOrEmpty(preTowar.DescriptionShort))
@@ -474,24 +474,24 @@ namespace QuabeLia
         {
             // An empty unit falls back to "szt"; a null unit is passed to Znajdz unchanged.
             if (jm == "") { jm = "szt"; }
-            IJednostkaMiary isJm = managerJM.Znajdz(jm);
-            if (isJm != null)
+            IJednostkaMiary jmZnaleziona = managerJM.Znajdz(jm);
+            if (jmZnaleziona != null)
             {
                 if (tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary() != null)
                 {
                     JednostkaMiary twJM = tw.JednostkiMiary.PobierzPodstawowaJednostkaMiary().JednostkaMiary;
                     // The base unit is replaced only when it differs by id, so a repeated run does
                     // not add the same unit again.
-                    if (isJm.Dane.Id != twJM.Id)
+                    if (jmZnaleziona.Dane.Id != twJM.Id)
                     {
-                        tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(isJm.Dane);
+                        tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(jmZnaleziona.Dane);
                     }
                 }
                 else
                 {
-                    tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(isJm.Dane);
+                    tw.JednostkiMiary.DodajPodstawowaJednostkeMiary(jmZnaleziona.Dane);
                 }
-                isJm.Dispose();
+                jmZnaleziona.Dispose();
             }
             else
             {

@@ -163,12 +163,12 @@ namespace QuabeLia
                         var sym = result[i].Uporzadkuj();
                         if (sym != null)
                         {
-                            using (var modelik = managerAsortymentow.Znajdz(sym))
+                            using (var towarGlowny = managerAsortymentow.Znajdz(sym))
                             {
                                 try
                                 {
-                                    modelik.Dane.SklepInternetowy = false;
-                                    modelik.Zapisz();
+                                    towarGlowny.Dane.SklepInternetowy = false;
+                                    towarGlowny.Zapisz();
                                 }
                                 catch (Exception)
                                 {
@@ -226,19 +226,15 @@ namespace QuabeLia
                         throw new Exception("Nie znaleziono asortymentu o id=" + idWariantu.ToString());
                     }
 
-                    var argWariantu = new EltarelWariantModelu(idWariantu);
-                    argWariantu.Symbol = wariantNexoApi.Symbol;
+                    var wariantModelu = new EltarelWariantModelu(idWariantu);
+                    wariantModelu.Symbol = wariantNexoApi.Symbol;
 
                     foreach (var featuresObj in linkTw.Combinations[i].ProductData.FeaturesForOrder)
                     {
-                        var cechaLinkera = featuresObj.Feature;
-                        var wartoscaCechylinkera = featuresObj.Value;
-                        var arg = new EltarelWlasciwosc(cechaLinkera, wartoscaCechylinkera);
-
-                        argWariantu.Wlasciwosci.Add(arg);
+                        wariantModelu.Wlasciwosci.Add(new EltarelWlasciwosc(featuresObj.Feature, featuresObj.Value));
                     }
 
-                    modelAsortymentu.Warianty.Add(argWariantu);
+                    modelAsortymentu.Warianty.Add(wariantModelu);
 
                 }
             }

@@ -72,14 +72,14 @@ namespace QuabeLia
                 List<int> asorIds = new List<int>();
                 // The model's own symbol may also match a standalone item. If so, that item's
                 // photos are considered before the photos of the variants.
-                int idAsorKodKresk = CzyIstnieje(preModel.Symbol, ERozpoznaj_TowaryWg.Symbol);
-                if (idAsorKodKresk > 0)
-                    asorIds.Add(idAsorKodKresk);
+                int idAsorPoSymbolu = CzyIstnieje(preModel.Symbol, ERozpoznaj_TowaryWg.Symbol);
+                if (idAsorPoSymbolu > 0)
+                    asorIds.Add(idAsorPoSymbolu);
                 asorIds.AddRange(preModel.Warianty.Select(w => w.IdAsortymentu).ToList());
 
                 for (int i = 0; i < asorIds.Count; i++)
                 {   // sprawdz czy skasować wątek
-                    IAsortyment asorMaXPod = null;
+                    IAsortyment asorZrodlowy = null;
                     try
                     {
                         if (Worker?.CancellationPending ?? false)
@@ -97,10 +97,10 @@ namespace QuabeLia
                             throw new Exception("Nie znaleziono asorytmentu o id=" + asorIds[i] + " mimo, że przed analizą istniał w nexo");
                         }
 
-                        asorMaXPod = managerAsortymentow.Znajdz(asorBaza);
-                        if (asorMaXPod.MediaDokumenty() != null)
+                        asorZrodlowy = managerAsortymentow.Znajdz(asorBaza);
+                        if (asorZrodlowy.MediaDokumenty() != null)
                         {
-                            int ileZdjec = asorMaXPod.MediaDokumenty().Count;
+                            int ileZdjec = asorZrodlowy.MediaDokumenty().Count;
                             bool powtarza;
 
                             for (int ii = 0; ii < ileZdjec; ii++)
@@ -109,11 +109,11 @@ namespace QuabeLia
                                 if ((Worker?.CancellationPending ?? false) || nowyModel.Dane.MediaDokumenty.Count >= NexoUstawienia.Towary_ZDJECIA_MAX)
                                     break;
                                 powtarza = false;
-                                if (asorMaXPod.MediaDokumenty().ElementAt(ii) != null && asorMaXPod.MediaDokumenty().ElementAt(ii).DokumentZawartosc != null && asorMaXPod.MediaDokumenty().ElementAt(ii).DokumentZawartosc.Dane != null)
+                                if (asorZrodlowy.MediaDokumenty().ElementAt(ii) != null && asorZrodlowy.MediaDokumenty().ElementAt(ii).DokumentZawartosc != null && asorZrodlowy.MediaDokumenty().ElementAt(ii).DokumentZawartosc.Dane != null)
                                 {
                                     try
                                     {
-                                        byte[] dana = asorMaXPod.MediaDokumenty().ElementAt(ii).DokumentZawartosc.Dane;
+                                        byte[] dana = asorZrodlowy.MediaDokumenty().ElementAt(ii).DokumentZawartosc.Dane;
                                         // Duplicates are found by comparing the photo bytes, not
                                         // names or ids. Each candidate is compared with every
                                         // photo already on the model, including photos copied
@@ -127,14 +127,14 @@ namespace QuabeLia
                                             }
                                         }
                                         if (!powtarza)
-                                            nowyModel.MediaDokumenty().Add(asorMaXPod.MediaDokumenty().ElementAt(ii));
+                                            nowyModel.MediaDokumenty().Add(asorZrodlowy.MediaDokumenty().ElementAt(ii));
                                     }
                                     catch (Exception exc)
                                     {
                                         Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęcia do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.ERROR));
                                     }
                                 }
-                                OnPostepPracZOpisem?.Invoke(ii + 1, ileZdjec, "Dodawanie zdjęć wariantu " + asorMaXPod.Dane.Symbol + " do modelu " + preModel.Nazwa);
+                                OnPostepPracZOpisem?.Invoke(ii + 1, ileZdjec, "Dodawanie zdjęć wariantu " + asorZrodlowy.Dane.Symbol + " do modelu " + preModel.Nazwa);
                             }
                         }
                     }
@@ -146,7 +146,7 @@ namespace QuabeLia
                     {
                         try
                         {
-                            asorMaXPod?.Dispose();
+                            asorZrodlowy?.Dispose();
                         }
                         catch (Exception)
                         {
@@ -341,16 +341,16 @@ namespace QuabeLia
                     // Model properties are matched by symbol without regard to case, so calling
                     // this again for the same property reuses the existing entry instead of adding
                     // a second one.
-                    InsERT.Moria.ModelDanych.WlasciwoscModelu weMo = modelKeszowany.Dane.WlasciwosciModelu.Where(w => w.Wlasciwosc.Symbol.ToLower() == wlasciwosc.Symbol.ToLower()).FirstOrDefault();
-                    if (weMo == null)
+                    InsERT.Moria.ModelDanych.WlasciwoscModelu wlasciwoscModelu = modelKeszowany.Dane.WlasciwosciModelu.Where(w => w.Wlasciwosc.Symbol.ToLower() == wlasciwosc.Symbol.ToLower()).FirstOrDefault();
+                    if (wlasciwoscModelu == null)
                     {
-                        weMo = new InsERT.Moria.ModelDanych.WlasciwoscModelu();
-                        modelKeszowany.Dane.WlasciwosciModelu.Add(weMo);
+                        wlasciwoscModelu = new InsERT.Moria.ModelDanych.WlasciwoscModelu();
+                        modelKeszowany.Dane.WlasciwosciModelu.Add(wlasciwoscModelu);
                         // A property added here is always neither required nor unique.
                         // DodajWariant copies these flags into the variant's property.
-                        weMo.Wymagana = false;
-                        weMo.Unikalna = false;
-                        weMo.Wlasciwosc = wlasciwosc;
+                        wlasciwoscModelu.Wymagana = false;
+                        wlasciwoscModelu.Unikalna = false;
+                        wlasciwoscModelu.Wlasciwosc = wlasciwosc;
                         // The new model property is saved at once and the model is read again by
                         // Id. This lets the caller receive the stored WlasciwoscModelu instead of
                         // the unsaved object created above.
@@ -364,16 +364,16 @@ namespace QuabeLia
                         modelKeszowany.Dispose();
 
                         modelZnaleziony = managerModeli.Dane.Wszystkie().Where(m => m.Id == idModelu).FirstOrDefault();
-                        weMo = modelZnaleziony.WlasciwosciModelu.Where(w => w.Wlasciwosc.Symbol.ToLower() == wlasciwosc.Symbol.ToLower()).FirstOrDefault();
+                        wlasciwoscModelu = modelZnaleziony.WlasciwosciModelu.Where(w => w.Wlasciwosc.Symbol.ToLower() == wlasciwosc.Symbol.ToLower()).FirstOrDefault();
                     }
-                    return weMo;
+                    return wlasciwoscModelu;
                 }
                 modelKeszowany.Dispose();
                 return null;
             }
-            catch (Exception exwmoo)
+            catch (Exception ex)
             {
-                throw new Exception("Nie dodano Właściwości do Modelu: " + exwmoo.Message);
+                throw new Exception("Nie dodano Właściwości do Modelu: " + ex.Message);
             }
         }
     }

@@ -25,10 +25,10 @@ namespace QuabeLia
             {
                 // The first property with a matching name wins, so names differing only in case
                 // share one property.
-                var naz = managerWlasciwosci.Dane.Wszystkie().Where( w => w.Nazwa.ToLower() == preWlasciwosc.NazwaWlasciwosci.ToLower() )?.FirstOrDefault();
-                if( naz != null )
+                var znalezionaWlasciwosc = managerWlasciwosci.Dane.Wszystkie().Where( w => w.Nazwa.ToLower() == preWlasciwosc.NazwaWlasciwosci.ToLower() )?.FirstOrDefault();
+                if( znalezionaWlasciwosc != null )
                 {
-                    targWlasc = managerWlasciwosci.Znajdz( naz );
+                    targWlasc = managerWlasciwosci.Znajdz( znalezionaWlasciwosc );
                 }
                 else
                 {
@@ -238,7 +238,6 @@ namespace QuabeLia
         /// </summary>
         public void PobierzWszystkieCechy( List<LinkerProduct> listaTw )
         {
-            ListaWszystkichCech = null;
             ListaWszystkichCech = new List<ProductFeatureForDescription>();
             for( int tw = 0; tw < listaTw.Count; tw++ )
             {
@@ -263,7 +262,7 @@ namespace QuabeLia
         /// </summary>
         public List<ProductFeatureForOrder> PobierzWszystkieAtrybuty( List<LinkerProduct> listaTw )
         {
-            List<ProductFeatureForOrder> listaWszystkichCech = new List<ProductFeatureForOrder>();
+            List<ProductFeatureForOrder> listaWszystkichAtrybutow = new List<ProductFeatureForOrder>();
             for( int tw = 0; tw < listaTw.Count; tw++ )
             {
                 if( Worker?.CancellationPending ?? false )
@@ -271,14 +270,14 @@ namespace QuabeLia
                     break;
                 }
 
-                listaWszystkichCech = listaWszystkichCech.Union( listaTw[tw].ProductData.FeaturesForOrder )?.ToList();
+                listaWszystkichAtrybutow = listaWszystkichAtrybutow.Union( listaTw[tw].ProductData.FeaturesForOrder )?.ToList();
                 for( int wariant = 0; wariant < listaTw[tw].Combinations.Count; wariant++ )
                 {
-                    listaWszystkichCech = listaWszystkichCech.Union( listaTw[tw].Combinations[wariant].ProductData.FeaturesForOrder )?.ToList();
+                    listaWszystkichAtrybutow = listaWszystkichAtrybutow.Union( listaTw[tw].Combinations[wariant].ProductData.FeaturesForOrder )?.ToList();
                 }
                 OnPostepPracZOpisem?.Invoke( tw + 1, listaTw.Count, "Pobieranie atrybutów" );
             }
-            return listaWszystkichCech;
+            return listaWszystkichAtrybutow;
         }
 
         /// <summary>
@@ -339,34 +338,32 @@ namespace QuabeLia
             return listaAsor;
         }
 
-        public DateTime NajstarszaDataModyfikacji( List<int> idiki )
+        public DateTime OstatniaDataModyfikacji( List<int> idiki )
         {
-            DateTime najstarsza = DateTime.Now;
-            using( DbConnection partnerConnection = Sfera.PodajObiektTypu<IDbConnectionFactory>().CreateConnection( DbConnectionFlags.Write | DbConnectionFlags.AutoOpenConnection ) )
+            DateTime ostatnia = DateTime.Now;
+            using( DbConnection polaczenie = Sfera.PodajObiektTypu<IDbConnectionFactory>().CreateConnection( DbConnectionFlags.Write | DbConnectionFlags.AutoOpenConnection ) )
             {
                 // The ids are joined straight into the IN list, so an empty list gives "IN ()" and
                 // the command fails; the catch below then leaves the result at the current time.
-                string searchWith1 = "SELECT Naglowek_Zmieniono FROM ModelDanychContainer.Asortymenty WHERE ID IN (" + String.Join( ",", idiki ) + ") ORDER BY Naglowek_Zmieniono DESC;";
+                string sql = "SELECT Naglowek_Zmieniono FROM ModelDanychContainer.Asortymenty WHERE ID IN (" + String.Join( ",", idiki ) + ") ORDER BY Naglowek_Zmieniono DESC;";
                 try
                 {
-                    using( DbCommand command = partnerConnection.CreateCommand() )
+                    using( DbCommand command = polaczenie.CreateCommand() )
                     {
-                        command.CommandText = searchWith1;
+                        command.CommandText = sql;
                         // The connection was requested with AutoOpenConnection, and Open is still
                         // called here before executing the command.
-                        partnerConnection.Open();
+                        polaczenie.Open();
                         using( DbDataReader reader = command.ExecuteReader() )
                         {
                             if( reader.HasRows )
                             {
                                 while( reader.Read() )
                                 {
-                                    // Rows are sorted newest first, so only the first row is read:
-                                    // for stored change times of one, three and five days ago this
-                                    // returns five... no, the most recent one, taken from the
-                                    // first row.
+                                    // Rows are sorted newest first, so only the first row (the
+                                    // most recent change) is read.
                                     // The change column holds an offset date, read as local time.
-                                    najstarsza = reader[ 0 ] is DateTimeOffset zmieniono ? zmieniono.LocalDateTime : ( ( DateTime ) reader[ 0 ] );
+                                    ostatnia = reader[ 0 ] is DateTimeOffset zmieniono ? zmieniono.LocalDateTime : ( ( DateTime ) reader[ 0 ] );
                                     break;
                                 }
                             }
@@ -374,7 +371,7 @@ namespace QuabeLia
                             {
                                 // With no matching row the result falls back to NajstarszaData
                                 // instead of the current time.
-                                najstarsza = NajstarszaData;
+                                ostatnia = NajstarszaData;
                             }
                         }
                     }
@@ -385,7 +382,7 @@ namespace QuabeLia
                 }
             }
 
-            return najstarsza;
+            return ostatnia;
         }
 
         public DateTime NajstarszaDataModyfikacji( int idAsor )
@@ -403,25 +400,24 @@ namespace QuabeLia
             return najstarszaDataModyfikacji;
         }
 
-        public DateTime NajstarszaDataModyfikacjiAsor( LinkerProductBase listaTw )
+        public DateTime NajstarszaDataModyfikacjiAsor( LinkerProductBase linkTw )
         {
-            DateTime zdrowaData = DateTime.MinValue;
+            DateTime dataModyfikacji = DateTime.MinValue;
             IAsortymenty managerAsortymentowForAllAsors = Sfera.PodajObiektTypu<IAsortymenty>();
-            Asortyment szukanyAsor = null;
             // Active products are compared case-insensitively; the fallback over inactive products
             // needs an exact symbol match.
-            szukanyAsor = managerAsortymentowForAllAsors.Dane.Wszystkie().Where( a => a.Symbol.ToLower() == listaTw.Reference.ToLower() ).FirstOrDefault();
+            Asortyment szukanyAsor = managerAsortymentowForAllAsors.Dane.Wszystkie().Where( a => a.Symbol.ToLower() == linkTw.Reference.ToLower() ).FirstOrDefault();
             if( szukanyAsor == null )
             {
-                szukanyAsor = managerAsortymentowForAllAsors.Dane.Nieaktywne().Where( a => a.Symbol == listaTw.Reference ).FirstOrDefault();
+                szukanyAsor = managerAsortymentowForAllAsors.Dane.Nieaktywne().Where( a => a.Symbol == linkTw.Reference ).FirstOrDefault();
             }
             if( szukanyAsor != null )
             {
                 // This overload returns local time, while the one taking an id uses the DateTime
                 // part of the stored offset value.
-                zdrowaData = szukanyAsor.Naglowek.Zmieniono.LocalDateTime;
+                dataModyfikacji = szukanyAsor.Naglowek.Zmieniono.LocalDateTime;
             }
-            return zdrowaData;
+            return dataModyfikacji;
         }
 
         public DateTime NajstarszaDataModyfikacjiWariantuModelu( LinkerProductBase linkTw )

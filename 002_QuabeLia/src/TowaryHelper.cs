@@ -115,10 +115,10 @@ namespace QuabeLia
             var lista = managerAsortymentow.Dane.Wszystkie().Where(a => a.SklepInternetowy == true).OrderBy(a => a.Nazwa).ToList();
             // Inactive shop products are appended after the active ones. Each group is sorted by
             // name on its own, so the list as a whole is not in one name order.
-            var listaAktywnych = managerAsortymentow.Dane.Nieaktywne().Where(a => a.SklepInternetowy == true).OrderBy(a => a.Nazwa).ToList();
-            if (listaAktywnych != null && listaAktywnych.Count > 0)
+            var listaNieaktywnych = managerAsortymentow.Dane.Nieaktywne().Where(a => a.SklepInternetowy == true).OrderBy(a => a.Nazwa).ToList();
+            if (listaNieaktywnych != null && listaNieaktywnych.Count > 0)
             {
-                lista.AddRange(listaAktywnych);
+                lista.AddRange(listaNieaktywnych);
             }
             for (int i = 0; i < lista.Count; i++)
             {

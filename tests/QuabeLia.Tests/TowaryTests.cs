@@ -138,13 +138,13 @@ namespace QuabeLia.Tests
         }
 
         [Fact]
-        public void NajstarszaDataModyfikacji_BezSerweraSqlDajeBiezacyCzas()
+        public void OstatniaDataModyfikacji_BezSerweraSqlDajeBiezacyCzas()
         {
             Nexo.Start();
             int id = NexoHelper.Towary.Dodaj(Nexo.Towar("KUB-1", "Kubek", 10m));
             DateTime przed = DateTime.Now;
 
-            DateTime data = NexoHelper.Towary.NajstarszaDataModyfikacji(new List<int> { id });
+            DateTime data = NexoHelper.Towary.OstatniaDataModyfikacji(new List<int> { id });
 
             Assert.InRange(data, przed, DateTime.Now);
         }

@@ -299,7 +299,7 @@ namespace eLinker.Klienci
                 var lista = new List<Powiazanie>(UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == p.product_id).ToList());
                 var idTwPowiazane = lista.Select(pow => pow.ID_TW_ERP).ToList();
 
-                var dataOstModTw = QuabeLia.NexoHelper.Towary.NajstarszaDataModyfikacji(idTwPowiazane);
+                var dataOstModTw = QuabeLia.NexoHelper.Towary.OstatniaDataModyfikacji(idTwPowiazane);
 
                 if (dataOstModTw < ostatnie.OstatnieSyncEdoS.Value) { return dataOstModTw; }
 

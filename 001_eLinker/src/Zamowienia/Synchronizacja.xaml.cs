@@ -1178,7 +1178,7 @@ namespace eLinker.Zamowienia
         /// Returns the reference time that an order's dates are compared against to decide on
         /// re-import. It returns 1900-01-01 when the order has no record or its last sync failed,
         /// so such orders are always imported again. Otherwise it returns the earlier of the last
-        /// sync time and the date NajstarszaDataModyfikacji gives. For example, sync at 10:00 and a
+        /// sync time and the date OstatniaDataModyfikacji gives. For example, sync at 10:00 and a
         /// product date of 09:00 give 09:00, so an order confirmed at 09:30 is imported again.
         /// </summary>
         private DateTime PobierzDateOstatniejAktualizacji(ShoperSharp.Entities.orders o)
@@ -1189,7 +1189,7 @@ namespace eLinker.Zamowienia
             if (w.SyncSdoE_Data != null)
             {
                 List<int> idTwERP = (from pow in new List<Powiazanie>(UstawieniaGlobalne.db.Powiazania.Where(pow => pow.ID_TW_Sklep == o.order_id).ToList()) select pow.ID_TW_ERP).ToList();
-                DateTime dataTw = QuabeLia.NexoHelper.Towary.NajstarszaDataModyfikacji(idTwERP);
+                DateTime dataTw = QuabeLia.NexoHelper.Towary.OstatniaDataModyfikacji(idTwERP);
                 if (dataTw < w.SyncSdoE_Data) return dataTw;
 
                 return (DateTime)w.SyncSdoE_Data;
