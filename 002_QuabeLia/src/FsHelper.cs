@@ -74,7 +74,7 @@ namespace QuabeLia
             kh = Sfera.PodajObiektTypu<IPodmioty>().Dane.Wszystkie().Where(p => p.Id == idKh).FirstOrDefault();
 
 
-            Zamowienie = (IZamowienieOdKlienta)Sfera.PodajObiektTypu<IZamowieniaOdKlientow>().Utworz(KonfiguracjeDokumentow.DaneDomyslne.ZamowienieOdKlienta);
+            Zamowienie = Sfera.PodajObiektTypu<IZamowieniaOdKlientow>().Utworz(KonfiguracjeDokumentow.DaneDomyslne.ZamowienieOdKlienta);
 
             Zamowienie.Dane.DataWprowadzenia = preZamowienie.Date;
             Zamowienie.Dane.DataSprzedazy = preZamowienie.Date;
@@ -306,15 +306,15 @@ namespace QuabeLia
                 else
                 {
                     //dodajmy taki
-                    IPanstwo nowyPanstwo = panstwa.Utworz();
-                    nowyPanstwo.Dane.Nazwa = preZamowienie.DeliveryAddress.Country;
-                    if (nowyPanstwo.Zapisz())
+                    IPanstwo nowePanstwo = panstwa.Utworz();
+                    nowePanstwo.Dane.Nazwa = preZamowienie.DeliveryAddress.Country;
+                    if (nowePanstwo.Zapisz())
                     {
-                        Zamowienie.Dane.MiejsceDostawy.Panstwo = nowyPanstwo.Dane;
+                        Zamowienie.Dane.MiejsceDostawy.Panstwo = nowePanstwo.Dane;
                     }
                     else
                     {
-                        nowyPanstwo.Dispose();
+                        nowePanstwo.Dispose();
                         Zamowienie.Dane.MiejsceDostawy.Panstwo = Sfera.PodajObiektTypu<IPanstwa>().DaneDomyslne.PL;
                     }
                 }
@@ -348,21 +348,21 @@ namespace QuabeLia
                     // The item is looked up by id; an unknown id throws.
                     Asortyment towar = asortymenty.Dane.Wszystkie().Where(a => a.Id.Equals(idTw)).FirstOrDefault();
                     if (towar == null) throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw.ToString());
-                    PozycjaDokumentu woz = Zamowienie.Pozycje.Dodaj(towar, pozycja.Quantity, towar.JednostkaSprzedazy);
+                    PozycjaDokumentu poz = Zamowienie.Pozycje.Dodaj(towar, pozycja.Quantity, towar.JednostkaSprzedazy);
 
                     // Equal net and gross unit prices mean no tax, so the item is given the 0%
                     // rate and still has a VAT rate set.
                     if (pozycja.UnitPriceNetto_WithDiscount == pozycja.UnitPriceBrutto_WithDiscount)
                     {
                         IStawkiVat Stawki = Sfera.PodajObiektTypu<IStawkiVat>();
-                        woz.StawkaVat = Stawki.DaneDomyslne.Stawka0;//0 % na pozycji żeby nbie było że nie ma kodu vat
+                        poz.StawkaVat = Stawki.DaneDomyslne.Stawka0;//0 % na pozycji żeby nbie było że nie ma kodu vat
                     }
                     // Prices are rounded to the price precision of the item's price-list currency,
                     // midpoints away from zero.
-                    byte p = woz.WalutaZCennika.PrecyzjaCeny;
-                    woz.Cena.NettoPrzedRabatem = decimal.Round(pozycja.UnitPriceNetto_NoDiscount, p, MidpointRounding.AwayFromZero);
-                    woz.Cena.NettoPoRabacie = decimal.Round(pozycja.UnitPriceNetto_WithDiscount, p, MidpointRounding.AwayFromZero);
-                    woz.Cena.BruttoPoRabacie = decimal.Round(pozycja.UnitPriceBrutto_WithDiscount, p, MidpointRounding.AwayFromZero);
+                    byte p = poz.WalutaZCennika.PrecyzjaCeny;
+                    poz.Cena.NettoPrzedRabatem = decimal.Round(pozycja.UnitPriceNetto_NoDiscount, p, MidpointRounding.AwayFromZero);
+                    poz.Cena.NettoPoRabacie = decimal.Round(pozycja.UnitPriceNetto_WithDiscount, p, MidpointRounding.AwayFromZero);
+                    poz.Cena.BruttoPoRabacie = decimal.Round(pozycja.UnitPriceBrutto_WithDiscount, p, MidpointRounding.AwayFromZero);
                 }
                 else
                 {
@@ -386,16 +386,16 @@ namespace QuabeLia
                     IAsortymenty asortymenty = Sfera.PodajObiektTypu<IAsortymenty>();
                     Asortyment towar = asortymenty.Dane.Wszystkie().Where(a => a.Id.Equals(idTw)).FirstOrDefault();
                     if (towar == null) throw new Exception("Nie znaleziono w nexo towaru o ID=" + idTw.ToString());
-                    PozycjaDokumentu woz = Zamowienie.Pozycje.Dodaj(towar, ilosc, towar.JednostkaSprzedazy);
+                    PozycjaDokumentu poz = Zamowienie.Pozycje.Dodaj(towar, ilosc, towar.JednostkaSprzedazy);
                     // Same 0% rule as in the other overload; here prices are set unrounded and
                     // only after discount.
                     if (cenaBruttoJm == cenaNettoJm)
                     {
                         IStawkiVat Stawki = Sfera.PodajObiektTypu<IStawkiVat>();
-                        woz.StawkaVat = Stawki.DaneDomyslne.Stawka0;//0 % na pozycji żeby nbie było że nie ma kodu vat
+                        poz.StawkaVat = Stawki.DaneDomyslne.Stawka0;//0 % na pozycji żeby nbie było że nie ma kodu vat
                     }
-                    woz.Cena.NettoPoRabacie = cenaNettoJm;
-                    woz.Cena.BruttoPoRabacie = cenaBruttoJm;
+                    poz.Cena.NettoPoRabacie = cenaNettoJm;
+                    poz.Cena.BruttoPoRabacie = cenaBruttoJm;
                 }
             }
             else
@@ -433,10 +433,9 @@ namespace QuabeLia
                 // The gap between the calculated total and the shop total is turned into a gross
                 // discount and spread over the items, then the order is recalculated so the new
                 // total takes effect.
-                decimal rr = algorytmRozdzialu.WyliczRabatBrutto(Zamowienie.Dane, kwotaDoZaplaty);
-                algorytmRozdzialu.RozdzielRabatNaPozycje(Zamowienie, rr);
+                decimal rabatBrutto = algorytmRozdzialu.WyliczRabatBrutto(Zamowienie.Dane, kwotaDoZaplaty);
+                algorytmRozdzialu.RozdzielRabatNaPozycje(Zamowienie, rabatBrutto);
                 Zamowienie.Przelicz();
-                decimal kdz = Zamowienie.Dane.KwotaDoZaplaty;
             }
         }
 
@@ -500,12 +499,11 @@ namespace QuabeLia
                 if (Worker.CancellationPending)
                     break;
                 OnPostepPracZOpisem(i + 1, zks.Count, "Sprawdzanie zamówień w nexo");
-                int iddd = -1;
+                int idSklep = -1;
                 // Orders whose subtitle is not a number are skipped.
-                if (int.TryParse(zks[i].Podtytul, out iddd))
+                if (int.TryParse(zks[i].Podtytul, out idSklep))
                 {
-                    LinkerOrder psp = new LinkerOrder(iddd, zks[i].Id);
-                    ret.Add(psp);
+                    ret.Add(new LinkerOrder(idSklep, zks[i].Id));
                     
                 }
             }
@@ -619,15 +617,15 @@ namespace QuabeLia
             var zk = Sfera.PodajObiektTypu<IZamowieniaOdKlientow>().Dane.Wszystkie().Where(z => z.Id == idZK).FirstOrDefault();
             if (zk != null)
             {
-                var x = NexoHelper.Sfera.PodajObiektTypu<IPolaWlasne>().PobierzZaawansowanePolaWlasne<DokumentZK>().Where(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv).FirstOrDefault();
-                if (x != null)
+                var pwAdv = NexoHelper.Sfera.PodajObiektTypu<IPolaWlasne>().PobierzZaawansowanePolaWlasne<DokumentZK>().Where(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv).FirstOrDefault();
+                if (pwAdv != null)
                 {
                     // Null is returned when the field is not defined, and an empty string when it
                     // is defined but has no value.
-                    var va = zk.PobierzEncjeZaawansowanychPolWlasnych().PobierzWartoscPola(x.NazwaWlasnosciWBazie);
-                    if (va != null)
+                    var wpisSlownika = zk.PobierzEncjeZaawansowanychPolWlasnych().PobierzWartoscPola(pwAdv.NazwaWlasnosciWBazie);
+                    if (wpisSlownika != null)
                     {
-                        return NexoPwAdvManager.PobierzWartoscSlownika(x.TypWartosci.NazwaTypu, va);
+                        return NexoPwAdvManager.PobierzWartoscSlownika(pwAdv.TypWartosci.NazwaTypu, wpisSlownika);
                     }
                     else
                     {
@@ -672,16 +670,15 @@ namespace QuabeLia
         {
             if (Zamowienie != null)
             {
-                var x = NexoHelper.Sfera.PodajObiektTypu<IPolaWlasne>().PobierzZaawansowanePolaWlasne<DokumentZK>().Where(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv).FirstOrDefault();
-                if (x != null)
+                var pwAdv = NexoHelper.Sfera.PodajObiektTypu<IPolaWlasne>().PobierzZaawansowanePolaWlasne<DokumentZK>().Where(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv).FirstOrDefault();
+                if (pwAdv != null)
                 {
-                    var wz = Zamowienie.Dane.PobierzEncjeZaawansowanychPolWlasnych();
-                    var slownik = Sfera.PodajObiektTypu<InsERT.Mox.SlownikiWlasne.ISlownikiWlasne>()[x.TypWartosci.NazwaTypu];
+                    var encjaPolWlasnych = Zamowienie.Dane.PobierzEncjeZaawansowanychPolWlasnych();
+                    var slownik = Sfera.PodajObiektTypu<InsERT.Mox.SlownikiWlasne.ISlownikiWlasne>()[pwAdv.TypWartosci.NazwaTypu];
                     // The dictionary entry is found by its value text and written into the custom
                     // field of the order being built.
                     var wpisSlownika = slownik.Znajdz(wartoscSlownika);
-                    var obiektSlownika = wpisSlownika.Dane;
-                    wz.UstawWartoscPola(x.NazwaWlasnosciWBazie, obiektSlownika);
+                    encjaPolWlasnych.UstawWartoscPola(pwAdv.NazwaWlasnosciWBazie, wpisSlownika.Dane);
                 }
             }
         }
@@ -732,8 +729,8 @@ namespace QuabeLia
                             var nowa = flagi.Utworz();
                             nowa.Dane.Nazwa = statusName;
                             nowa.Dane.Domena = 62;
-                            nowa.Dane.Ksztalt = (byte)1;
-                            nowa.Dane.SzybkaFlaga = (true);
+                            nowa.Dane.Ksztalt = 1;
+                            nowa.Dane.SzybkaFlaga = true;
                             if (StatusySklep[i].ColorCode != null && StatusySklep[i].ColorCode != "")
                             {
                                 // The check runs on the code with every '#' removed, so "#12ab34"
@@ -802,7 +799,7 @@ namespace QuabeLia
                         {
                             fl.Zapisz();
                         }
-                        catch (Exception exxx)
+                        catch (Exception)
                         {
 
                         }

@@ -205,12 +205,12 @@ namespace QuabeLia
             {
                 // An unknown country name is created as a new country. If that save fails, the
                 // address keeps no country and the customer save still goes ahead.
-                var pan1 = managerPanstw.Utworz();
-                pan1.Dane.Nazwa = preKontrahent.Address.Country;
-                if (pan1.Zapisz())
-                    adres.Panstwo = pan1.Dane;
+                var nowePanstwo = managerPanstw.Utworz();
+                nowePanstwo.Dane.Nazwa = preKontrahent.Address.Country;
+                if (nowePanstwo.Zapisz())
+                    adres.Panstwo = nowePanstwo.Dane;
                 else
-                    pan1.Dispose();
+                    nowePanstwo.Dispose();
 
             }
 
@@ -259,17 +259,17 @@ namespace QuabeLia
             {
                 if (!string.IsNullOrWhiteSpace(preKontrahent.Address.PhoneMobile))
                 {
-                    var mobilePhontact = new Kontakt();
-                    khNew.Dane.Kontakty.Add(mobilePhontact);
-                    mobilePhontact.Rodzaj = rodzajeKontaktuManager.Telefon;
-                    mobilePhontact.Wartosc = preKontrahent.Address.PhoneMobile;
+                    var telefonKomorkowyKontakt = new Kontakt();
+                    khNew.Dane.Kontakty.Add(telefonKomorkowyKontakt);
+                    telefonKomorkowyKontakt.Rodzaj = rodzajeKontaktuManager.Telefon;
+                    telefonKomorkowyKontakt.Wartosc = preKontrahent.Address.PhoneMobile;
                     // This check uses the kind name "telefon". When both phone numbers are
                     // present, the mobile one is added first and becomes primary, and the landline
                     // stays secondary.
                     if (khNew.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == "telefon" && k.Podstawowy == true).FirstOrDefault() == null)
-                        mobilePhontact.Podstawowy = true;
+                        telefonKomorkowyKontakt.Podstawowy = true;
                     else
-                        mobilePhontact.Podstawowy = false;
+                        telefonKomorkowyKontakt.Podstawowy = false;
                 }
             }
             catch (Exception)
@@ -281,14 +281,14 @@ namespace QuabeLia
             {
                 if (!string.IsNullOrWhiteSpace(preKontrahent.Address.Phone))
                 {
-                    var phoneNumber = new Kontakt();
-                    khNew.Dane.Kontakty.Add(phoneNumber);
-                    phoneNumber.Rodzaj = rodzajeKontaktuManager.Telefon;
-                    phoneNumber.Wartosc = preKontrahent.Address.Phone;
+                    var telefonKontakt = new Kontakt();
+                    khNew.Dane.Kontakty.Add(telefonKontakt);
+                    telefonKontakt.Rodzaj = rodzajeKontaktuManager.Telefon;
+                    telefonKontakt.Wartosc = preKontrahent.Address.Phone;
                     if (khNew.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == "telefon" && k.Podstawowy == true).FirstOrDefault() == null)
-                        phoneNumber.Podstawowy = true;
+                        telefonKontakt.Podstawowy = true;
                     else
-                        phoneNumber.Podstawowy = false;
+                        telefonKontakt.Podstawowy = false;
                 }
             }
             catch (Exception)
@@ -361,12 +361,12 @@ namespace QuabeLia
                     }
                     else
                     {
-                        var pan1 = managerPanstw.Utworz();
-                        pan1.Dane.Nazwa = preKontrahent.Address.Country;
-                        if (pan1.Zapisz())
-                            adr.Panstwo = pan1.Dane;
+                        var nowePanstwo = managerPanstw.Utworz();
+                        nowePanstwo.Dane.Nazwa = preKontrahent.Address.Country;
+                        if (nowePanstwo.Zapisz())
+                            adr.Panstwo = nowePanstwo.Dane;
                         else
-                            pan1.Dispose();
+                            nowePanstwo.Dispose();
                     }
 
                     
@@ -402,14 +402,14 @@ namespace QuabeLia
                         if ((frm.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == rodzajeKontaktuManager.Telefon.Nazwa && k.Wartosc.ToLower() == preKontrahent.Address.PhoneMobile.ToLower()).FirstOrDefault() == null) && 
                             !string.IsNullOrWhiteSpace(preKontrahent.Address.PhoneMobile))
                         {
-                            var mobilePhontact = new Kontakt();
-                            frm.Dane.Kontakty.Add(mobilePhontact);
-                            mobilePhontact.Rodzaj = rodzajeKontaktuManager.Telefon;
-                            mobilePhontact.Wartosc = preKontrahent.Address.PhoneMobile;
+                            var telefonKomorkowyKontakt = new Kontakt();
+                            frm.Dane.Kontakty.Add(telefonKomorkowyKontakt);
+                            telefonKomorkowyKontakt.Rodzaj = rodzajeKontaktuManager.Telefon;
+                            telefonKomorkowyKontakt.Wartosc = preKontrahent.Address.PhoneMobile;
                             if (frm.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == "telefon" && k.Podstawowy == true).FirstOrDefault() == null)
-                                mobilePhontact.Podstawowy = true;
+                                telefonKomorkowyKontakt.Podstawowy = true;
                             else
-                                mobilePhontact.Podstawowy = false;
+                                telefonKomorkowyKontakt.Podstawowy = false;
                         }
                     }
                     catch (Exception)
@@ -423,14 +423,14 @@ namespace QuabeLia
                         if ((frm.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == rodzajeKontaktuManager.Telefon.Nazwa && k.Wartosc.ToLower() == preKontrahent.Address.Phone.ToLower()).FirstOrDefault() == null) && 
                             !string.IsNullOrWhiteSpace(preKontrahent.Address.Phone))
                         {
-                            var phoneNumber = new Kontakt();
-                            frm.Dane.Kontakty.Add(phoneNumber);
-                            phoneNumber.Rodzaj = rodzajeKontaktuManager.Telefon;
-                            phoneNumber.Wartosc = preKontrahent.Address.Phone;
+                            var telefonKontakt = new Kontakt();
+                            frm.Dane.Kontakty.Add(telefonKontakt);
+                            telefonKontakt.Rodzaj = rodzajeKontaktuManager.Telefon;
+                            telefonKontakt.Wartosc = preKontrahent.Address.Phone;
                             if (frm.Dane.Kontakty.Where(k => k.Rodzaj.Nazwa == "telefon" && k.Podstawowy == true).FirstOrDefault() == null)
-                                phoneNumber.Podstawowy = true;
+                                telefonKontakt.Podstawowy = true;
                             else
-                                phoneNumber.Podstawowy = false;
+                                telefonKontakt.Podstawowy = false;
                         }
                     }
                     catch (Exception)

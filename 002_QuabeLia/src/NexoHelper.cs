@@ -231,8 +231,7 @@ namespace QuabeLia
 			List<LinkerWarehouse> lw = new List<LinkerWarehouse>();
 			foreach(var wh in l)
 			{
-				LinkerWarehouse new_lw = new LinkerWarehouse(wh.Symbol, wh.Nazwa, false);
-				lw.Add(new_lw);
+				lw.Add(new LinkerWarehouse(wh.Symbol, wh.Nazwa, false));
 			}
 
 			return lw;

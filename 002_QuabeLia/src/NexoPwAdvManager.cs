@@ -86,18 +86,18 @@ namespace QuabeLia
 					{
 						if (slownik.Dane.Wszystkie().ToList().Where(w => w.Nazwa.ToLower() == statusySklep[i].ToLower()).FirstOrDefault() == null)
 						{
-							var song = slownik.Utworz();
-							song.Dane.Nazwa = statusySklep[i];
+							var nowyWpis = slownik.Utworz();
+							nowyWpis.Dane.Nazwa = statusySklep[i];
 							try
 							{
-								song.Zapisz();
-								song.Dispose();
+								nowyWpis.Zapisz();
+								nowyWpis.Dispose();
 							}
 							catch (Exception e)
 							{
 								// Entries saved before a failure stay in the dictionary; the
 								// message names the status that failed.
-								song.Dispose();
+								nowyWpis.Dispose();
 								throw new Exception("Błąd podczas dodawania wpisu " + statusySklep[i] + " do słownika własnego nexo:\n\n" + e.Message);
 							}
 								

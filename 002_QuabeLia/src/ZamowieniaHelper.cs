@@ -91,9 +91,9 @@ namespace QuabeLia
                 // Our own company is only needed for the issue place. If this lookup fails,
                 // MojPodmiot stays null and Przygotuj's null-conditional chain leaves the place
                 // empty.
-                var firmaManager = sfera.PodajObiektTypu<InsERT.Moria.Klienci.IPodmioty>().ZnajdzMojaFirme();
-                MojPodmiot = firmaManager.Dane;
-                firmaManager.Dispose();
+                var mojaFirma = sfera.PodajObiektTypu<InsERT.Moria.Klienci.IPodmioty>().ZnajdzMojaFirme();
+                MojPodmiot = mojaFirma.Dane;
+                mojaFirma.Dispose();
             }
             catch (Exception e)
             {
@@ -144,10 +144,10 @@ namespace QuabeLia
             Zamowienie.Dane.Podtytul = preZamowienie.ShopID.ToString();
             // When the configured symbol matches no warehouse, the document keeps the default
             // warehouse from the ZK configuration.
-            Magazyn obojetnieJakiMagazyn = magManager.Dane.Wszystkie().Where(m => m.Symbol == NexoUstawienia.Zamowienia_Magazyn).FirstOrDefault();
-            if (obojetnieJakiMagazyn != null)
+            Magazyn magazyn = magManager.Dane.Wszystkie().Where(m => m.Symbol == NexoUstawienia.Zamowienia_Magazyn).FirstOrDefault();
+            if (magazyn != null)
             {
-                Zamowienie.Dane.Magazyn = obojetnieJakiMagazyn;
+                Zamowienie.Dane.Magazyn = magazyn;
             }
 
             // An empty setting or "brak" (in any letter case) clears the category. A name that
@@ -259,9 +259,9 @@ namespace QuabeLia
                 {
                     if (wartoscWplacona > 0)
                     {
-                        var p1 = Zamowienie.Platnosci.DodajPlatnoscOdroczona(fp, wartoscWplacona, false);
+                        Zamowienie.Platnosci.DodajPlatnoscOdroczona(fp, wartoscWplacona, false);
                     }
-                    var p2 = Zamowienie.Platnosci.DodajPlatnoscOdroczona(fp, Zamowienie.Dane.KwotaDoZaplaty - wartoscWplacona, false);
+                    Zamowienie.Platnosci.DodajPlatnoscOdroczona(fp, Zamowienie.Dane.KwotaDoZaplaty - wartoscWplacona, false);
                 }
                 else
                 {
@@ -269,11 +269,11 @@ namespace QuabeLia
                     // full amount due.
                     if (wartoscWplacona > 0)
                     {
-                        var p1 = Zamowienie.Platnosci.DodajPlatnoscNatychmiastowa(fp, wartoscWplacona);
+                        Zamowienie.Platnosci.DodajPlatnoscNatychmiastowa(fp, wartoscWplacona);
                     }
                     else
                     {
-                        var p1 = Zamowienie.Platnosci.DodajPlatnoscNatychmiastowa(fp, Zamowienie.Dane.KwotaDoZaplaty);
+                        Zamowienie.Platnosci.DodajPlatnoscNatychmiastowa(fp, Zamowienie.Dane.KwotaDoZaplaty);
                     }
                 }
 
@@ -312,13 +312,13 @@ namespace QuabeLia
             
             if(sposobDostawy == null)
             {
-                var sposobDostawyDane = sposobyDostawyManager.Utworz();
-                sposobDostawyDane.Dane.Nazwa = preZamowienie.Carrier;
+                var nowySposobDostawy = sposobyDostawyManager.Utworz();
+                nowySposobDostawy.Dane.Nazwa = preZamowienie.Carrier;
                 try
                 {
-                    sposobDostawyDane.Zapisz();
-                    sposobDostawy = sposobDostawyDane.Dane;
-                    sposobDostawyDane.Dispose();
+                    nowySposobDostawy.Zapisz();
+                    sposobDostawy = nowySposobDostawy.Dane;
+                    nowySposobDostawy.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -339,10 +339,10 @@ namespace QuabeLia
 
                 // The country is matched by name, case-insensitively. An unknown name is created
                 // in nexo.
-                var panstwoManager = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == preZamowienie.DeliveryAddress.Country.ToLower()).FirstOrDefault();
-                if (panstwoManager != null)
+                var panstwo = managerPanstw.Dane.Wszystkie().Where(p => p.Nazwa.ToLower() == preZamowienie.DeliveryAddress.Country.ToLower()).FirstOrDefault();
+                if (panstwo != null)
                 {
-                    Zamowienie.Dane.MiejsceDostawy.Panstwo = panstwoManager;
+                    Zamowienie.Dane.MiejsceDostawy.Panstwo = panstwo;
                 }
                 else
                 {
@@ -399,7 +399,7 @@ namespace QuabeLia
 
                     poz.Cena.NettoPrzedRabatem = Decimal.Round(pozycja.UnitPriceNetto_NoDiscount, precisionNetto, MidpointRounding.AwayFromZero);
                     poz.Cena.NettoPoRabacie = Decimal.Round(pozycja.UnitPriceNetto_WithDiscount, precisionNetto, MidpointRounding.AwayFromZero);
-                    poz.Cena.BruttoPoRabacie = Decimal.Round(pozycja.UnitPriceBrutto_WithDiscount, precisionNetto, MidpointRounding.AwayFromZero); ;
+                    poz.Cena.BruttoPoRabacie = Decimal.Round(pozycja.UnitPriceBrutto_WithDiscount, precisionNetto, MidpointRounding.AwayFromZero);
                 }
                 else
                 {
@@ -468,9 +468,9 @@ namespace QuabeLia
             if (Zamowienie.Dane.KwotaDoZaplaty != kwotaDoZaplaty)
             {
                 var funkcja = Sfera.PodajObiektTypu<IFabrykaFunkcjiRozdzielajacychRabatNaPozycje>().Znajdz(Guid.Parse("EA786A35-1868-4F9B-8B6E-D132D992B02B"));
-                var noweBrutto = funkcja.WyliczRabatBrutto(Zamowienie.Dane, kwotaDoZaplaty);
+                var rabatBrutto = funkcja.WyliczRabatBrutto(Zamowienie.Dane, kwotaDoZaplaty);
 
-                funkcja.RozdzielRabatNaPozycje(Zamowienie, noweBrutto);
+                funkcja.RozdzielRabatNaPozycje(Zamowienie, rabatBrutto);
                 Zamowienie.Przelicz();
             }
         }
@@ -544,7 +544,7 @@ namespace QuabeLia
         /// </summary>
         public List<LinkerOrder> ZamowieniaModyfikowanePo(DateTime dataModyfikacji)
         {
-            List<LinkerOrder> out1 = new List<LinkerOrder>();
+            List<LinkerOrder> zwrot = new List<LinkerOrder>();
 
             // The list is materialised so that the count used for progress stays fixed.
             var zamowieniaZmienione = managerZK.Dane.Wszystkie().Where(z => z.Podtytul != "" && z.Podtytul!=null).ToList();
@@ -558,11 +558,10 @@ namespace QuabeLia
 
                 if (int.TryParse(zamowieniaZmienione[i].Podtytul, out idSklep))
                 {
-                    LinkerOrder lo = new LinkerOrder(idSklep, zamowieniaZmienione[i].Id);
-                    out1.Add(lo);
+                    zwrot.Add(new LinkerOrder(idSklep, zamowieniaZmienione[i].Id));
                 }
             }
-            return out1;
+            return zwrot;
         }
         /// <summary>
         /// Returns the newest header change time among the given documents. Because the sort is
@@ -573,7 +572,7 @@ namespace QuabeLia
         {
             if (idiki.Count == 0)
                 return NajstarszaData;
-            DateTime out1 = DateTime.Now;
+            DateTime zwrot = DateTime.Now;
 
             using (DbConnection connection = Sfera.PodajObiektTypu<InsERT.Mox.DatabaseAccess.IDbConnectionFactory>().CreateConnection(InsERT.Moria.Sfera.Sesja.Polaczenia.PrimaryFlags))
             {
@@ -591,12 +590,12 @@ namespace QuabeLia
                             {
                                 while (reader.Read())
                                 {
-                                    out1 = DateTime.Parse(reader[0].ToString());
+                                    zwrot = DateTime.Parse(reader[0].ToString());
                                     break;
                                 }
                             }else
                             {
-                                out1 = NajstarszaData;
+                                zwrot = NajstarszaData;
                             }
                         }
                     }
@@ -607,7 +606,7 @@ namespace QuabeLia
                 }
             }
 
-            return out1;
+            return zwrot;
         }
 
         /// <summary>
@@ -616,7 +615,7 @@ namespace QuabeLia
         /// </summary>
         public DateTime OstatniaDataModyfikacji(int idZK)
         {
-            DateTime out1 = DateTime.Now;
+            DateTime zwrot = DateTime.Now;
 
             using (DbConnection connection = Sfera.PodajObiektTypu<InsERT.Mox.DatabaseAccess.IDbConnectionFactory>().CreateConnection(InsERT.Moria.Sfera.Sesja.Polaczenia.PrimaryFlags))
             {
@@ -637,13 +636,13 @@ namespace QuabeLia
                             {
                                 while (reader.Read())
                                 {
-                                    out1 = DateTime.Parse(reader[0].ToString());
+                                    zwrot = DateTime.Parse(reader[0].ToString());
                                     break;
                                 }
                             }
                             else
                             {
-                                out1 = NajstarszaData;
+                                zwrot = NajstarszaData;
                             }
                         }
                     }
@@ -654,7 +653,7 @@ namespace QuabeLia
                 }
             }
 
-            return out1;
+            return zwrot;
         }
 
         /// <summary>
@@ -668,10 +667,10 @@ namespace QuabeLia
             if (zk != null) { 
                 var pwAdv = NexoHelper.Sfera.PodajObiektTypu<InsERT.Moria.PolaWlasne.IPolaWlasne>().PobierzZaawansowanePolaWlasne<InsERT.Moria.ModelDanych.DokumentZK>().FirstOrDefault(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv);
                 if (pwAdv != null) {
-                        object nId = zk.PobierzEncjeZaawansowanychPolWlasnych().PobierzWartoscPola(pwAdv.NazwaWlasnosciWBazie);
-                    if (nId != null)
+                        object wpisSlownika = zk.PobierzEncjeZaawansowanychPolWlasnych().PobierzWartoscPola(pwAdv.NazwaWlasnosciWBazie);
+                    if (wpisSlownika != null)
                     {
-                        return NexoPwAdvManager.PobierzWartoscSlownika(pwAdv.TypWartosci.NazwaTypu, nId);
+                        return NexoPwAdvManager.PobierzWartoscSlownika(pwAdv.TypWartosci.NazwaTypu, wpisSlownika);
                     }else
                         return "";
                 }else
@@ -696,8 +695,7 @@ namespace QuabeLia
                 
                 if (zk.FlagaWlasna != null)
                 {
-                    var nazwa = zk.FlagaWlasna.Nazwa;
-                    return nazwa;
+                    return zk.FlagaWlasna.Nazwa;
                 }
                 else
                     return null;
@@ -719,10 +717,10 @@ namespace QuabeLia
             if (Zamowienie != null) { 
                 var pwAdv = NexoHelper.Sfera.PodajObiektTypu<InsERT.Moria.PolaWlasne.IPolaWlasne>().PobierzZaawansowanePolaWlasne<InsERT.Moria.ModelDanych.DokumentZK>().FirstOrDefault(p => p.TypWartosci.TypBazowy != null && p.TypWartosci.TypBazowy.NazwaTypu == "Słownik własny" && p.NazwaPola == nazwaPwAdv);
                 if(pwAdv!=null){
-                    var e = Zamowienie.Dane.PobierzEncjeZaawansowanychPolWlasnych();
+                    var encjaPolWlasnych = Zamowienie.Dane.PobierzEncjeZaawansowanychPolWlasnych();
                     var wpis = Sfera.PodajObiektTypu<InsERT.Mox.SlownikiWlasne.ISlownikiWlasne>()[pwAdv.TypWartosci.NazwaTypu].Znajdz(wartoscSlownika).Dane;
 
-                    e.UstawWartoscPola(pwAdv.NazwaWlasnosciWBazie, wpis);
+                    encjaPolWlasnych.UstawWartoscPola(pwAdv.NazwaWlasnosciWBazie, wpis);
                 }
             }
         }
