@@ -23,7 +23,7 @@ namespace eLinker
     public static class eLinker_ParametryZamowien
     {
 
-        public static ERodzajZynchronizacjiZamowien RodzajSynchronizacji = ERodzajZynchronizacjiZamowien.Smart;
+        public static ERodzajSynchronizacjiZamowien RodzajSynchronizacji = ERodzajSynchronizacjiZamowien.Smart;
         public static int ZacznijOd = 1;
         public static bool DodajBrakujaceTowary = true;
         public static bool PominBledneWczesniej = true;

@@ -569,7 +569,7 @@ namespace eLinker.Zamowienia
             opisPrac = "Pobieranie danych o zamówieniach w sklepie...";
             shopToErpWorker.ReportProgress(1);
             List<ShoperSharp.Entities.orders> zamowienia = new List<ShoperSharp.Entities.orders>();
-            if (eLinker_ParametryZamowien.RodzajSynchronizacji == ERodzajZynchronizacjiZamowien.OdNowa)
+            if (eLinker_ParametryZamowien.RodzajSynchronizacji == ERodzajSynchronizacjiZamowien.OdNowa)
             {
                 BazaHelper.Zamowienia_Czysc();
                 zamowienia = UstawieniaGlobalne.ShoperHelper.Orders.PobierzZamowienia(eLinker_ParametryZamowien.ZacznijOd);
@@ -953,11 +953,11 @@ namespace eLinker.Zamowienia
 
             if (this.smartRadioButton.IsChecked.Value)
             {
-                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajZynchronizacjiZamowien.Smart;
+                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajSynchronizacjiZamowien.Smart;
             }
             else
             {
-                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajZynchronizacjiZamowien.OdNowa;
+                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajSynchronizacjiZamowien.OdNowa;
             }
 
             eLinker_ParametryZamowien.DodajBrakujaceTowary = this.checkBoxDodajBrakujaceTw.IsChecked.Value;

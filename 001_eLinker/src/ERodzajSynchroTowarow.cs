@@ -1,14 +1,6 @@
 namespace eLinker
 {
     /// <summary>
-    /// Smart is 0 and is the default of an unset value.
-    /// </summary>
-    public enum ERodzajZynchronizacjiZamowien {
-        Smart,
-        OdNowa
-    }
-
-    /// <summary>
     /// AktualizujImportuj_Smart is 0 and is the default of an unset value.
     /// </summary>
     public enum ERodzajSynchroTowarow
