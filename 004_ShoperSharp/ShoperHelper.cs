@@ -31,7 +31,7 @@ namespace ShoperSharp
             Customers = new Customers(this);
         }
 
-        public List<languages> GetLangages()
+        public List<languages> GetLanguages()
         {
             jezyki = Klient.PobierzWszystkie<languages>("languages");
             return jezyki;
@@ -43,7 +43,7 @@ namespace ShoperSharp
         internal string Jezyk()
         {
             if (jezyki == null)
-                GetLangages();
+                GetLanguages();
             languages jezyk = jezyki.FirstOrDefault(l => l.lang_id == GlobalSettings.LangID)
                 ?? jezyki.FirstOrDefault(l => l.locale.ToLower().Contains("pl")) ?? jezyki.FirstOrDefault();
             return jezyk?.locale ?? "pl_PL";

@@ -588,7 +588,7 @@ namespace eLinker
 
                     // Deletion is all-or-nothing. On failure the rows stay, the exception is
                     // rethrown, and no reseed happens.
-                    using (var transacion = UstawieniaGlobalne.db.Database.BeginTransaction())
+                    using (var transakcja = UstawieniaGlobalne.db.Database.BeginTransaction())
                     {
                         try
                         {
@@ -600,11 +600,11 @@ namespace eLinker
 
                             UstawieniaGlobalne.db.SaveChanges();
 
-                            transacion.Commit();
+                            transakcja.Commit();
                         }
                         catch (Exception e)
                         {
-                            transacion.Rollback();
+                            transakcja.Rollback();
                             throw (e);
                         }
                     }
@@ -1064,7 +1064,7 @@ namespace eLinker
             // still at -1; if neither exists, it adds a new link. A product matched by rules for
             // two different categories therefore ends up with two links. Links no rule claims keep
             // -1.
-            var transacion = UstawieniaGlobalne.db.Database.BeginTransaction();
+            var transakcja = UstawieniaGlobalne.db.Database.BeginTransaction();
             Exception blad = null;
 
             try
@@ -1159,18 +1159,18 @@ namespace eLinker
                     }
                 }
 
-                transacion.Commit();
+                transakcja.Commit();
             }
             catch (Exception Exc)
             {
                 // Any exception rolls back every link change made in this call. The refresh below
                 // still runs, then the exception is rethrown to the caller.
-                transacion.Rollback();
+                transakcja.Rollback();
                 blad = Exc;
             }
             finally
             {
-                transacion.Dispose();
+                transakcja.Dispose();
             }
 
             // ZablokujBaze is cleared only for this refresh, then left as it was before the call.

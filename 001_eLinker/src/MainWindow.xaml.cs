@@ -437,7 +437,7 @@ namespace eLinker
 
                 try
                 {
-                    List<languages> list_jezyki = UstawieniaGlobalne.ShoperHelper.GetLangages();
+                    List<languages> list_jezyki = UstawieniaGlobalne.ShoperHelper.GetLanguages();
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.ItemsSource = list_jezyki;
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.DisplayMemberPath = "locale";
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedValuePath = "lang_id";
@@ -493,7 +493,7 @@ namespace eLinker
                 // already running. Otherwise the engine launch does them.
                 if (UstawieniaGlobalne.NexoUruchomione)
                 {
-                    SprawdzInstalcjeBazyElinkera();
+                    SprawdzInstalacjeBazyElinkera();
                     // The ERP status is read from the label text; any text containing "Błąd" stops
                     // the data load.
                     if (!this.labelStatusExNexo.Content.ToString().Contains("Błąd") && UstawieniaGlobalne.eLinkerZainstalowany)
@@ -757,7 +757,7 @@ namespace eLinker
                                 ZmienExpanderNaZielono(expanderPolaczenieNexo);
                                 expanderPolaczenieELinker.IsExpanded = true;
 
-                                SprawdzInstalcjeBazyElinkera();
+                                SprawdzInstalacjeBazyElinkera();
                                 if (!this.labelStatusExNexo.Content.ToString().Contains("Błąd") && UstawieniaGlobalne.eLinkerZainstalowany)
                                 {
                                     try
@@ -844,7 +844,7 @@ namespace eLinker
                 try
                 {
                     BazaHelper.UstawDaneSQL(serverConnBuilder);
-                    // This installs under the shared name "eLinker". SprawdzInstalcjeBazyElinkera
+                    // This installs under the shared name "eLinker". SprawdzInstalacjeBazyElinkera
                     // later converts that database to the per-shop name.
                     if (!BazaHelper.CzyIstniejeJuzBaza("eLinker"))
                     {
@@ -899,7 +899,7 @@ namespace eLinker
         private void buttonOdswiezBazeElinkera_Click(object sender, RoutedEventArgs e)
         {
             ZreinstalowanoBaze = false;
-            SprawdzInstalcjeBazyElinkera(true);
+            SprawdzInstalacjeBazyElinkera(true);
             if (ZreinstalowanoBaze && UstawieniaGlobalne.eLinkerZainstalowany && labelWczytanaBazaElinkera.Content.ToString() != "---")
             {
                 // The engine is stopped without an error state and started again, so the modules
@@ -910,7 +910,7 @@ namespace eLinker
             }
         }
 
-        private void SprawdzInstalcjeBazyElinkera(bool czyReinstalowac = false)
+        private void SprawdzInstalacjeBazyElinkera(bool czyReinstalowac = false)
         {
             string nazwaBazy = "";
             labelWczytanaBazaElinkera.Content = "---";
@@ -1862,8 +1862,8 @@ namespace eLinker
                                 {
                                     try
                                     {
-                                        // In DEBUG_MOGDE the automatic launch is skipped.
-                                        if (!UstawieniaGlobalne.DEBUG_MOGDE)
+                                        // In DEBUG_MODE the automatic launch is skipped.
+                                        if (!UstawieniaGlobalne.DEBUG_MODE)
                                         {
                                             buttonUruchomSfere_Click(null, null);
                                         }

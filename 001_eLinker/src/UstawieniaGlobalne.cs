@@ -107,7 +107,7 @@ public static class UstawieniaGlobalne
     }
 
 
-    public static bool DEBUG_MOGDE = false;
+    public static bool DEBUG_MODE = false;
 
 
     /// <summary>

@@ -56,8 +56,8 @@ namespace eLinker.Controllers
         /// <summary>
         /// Importuje towary: dodaje/aktualizuje towary w NEXO (SDN)
         /// </summary>
-        /// <param name="ListaWybranychProduktów"></param>
-        public void Import(List<LinkerProductBase> ListaWybranychProduktów = null, bool GetDictionaries = true)
+        /// <param name="listaWybranychProduktow"></param>
+        public void Import(List<LinkerProductBase> listaWybranychProduktow = null, bool GetDictionaries = true)
         {
             // The database lock flag stays set for the whole import. The outer catch clears it
             // before rethrowing.
@@ -77,7 +77,7 @@ namespace eLinker.Controllers
                 {
                     // In the selected-products mode the caller must pass a list. A null list
                     // leaves the ID list null.
-                    ShopIDProductsIDList = ListaWybranychProduktów != null ? ListaWybranychProduktów.Select(p => p.ShopID).ToList() : null;
+                    ShopIDProductsIDList = listaWybranychProduktow != null ? listaWybranychProduktow.Select(p => p.ShopID).ToList() : null;
                     worker.ReportProgress(1, new WiadomoscLoga("Wybrano " + ShopIDProductsIDList.Count + " produktów ze sklepu", ERodzajInfo.Serwis));
                 }
                 else

@@ -713,17 +713,17 @@ namespace eLinker.Stany
         {
             listBoxLogi.Items.Clear();
         }
-        private void UstawUI(bool statusObjektow)
+        private void UstawUI(bool statusObiektow)
         {
-            dgvMagazyny.IsEnabled = statusObjektow;
-            pomniejszStanTextBox.IsEnabled = statusObjektow;
-            zapiszButton.IsEnabled = statusObjektow;
+            dgvMagazyny.IsEnabled = statusObiektow;
+            pomniejszStanTextBox.IsEnabled = statusObiektow;
+            zapiszButton.IsEnabled = statusObiektow;
             // This resets the stopping text left by a cancel, so the next run shows ZATRZYMAJ
             // again.
             synchronizujButtonPo.Text = "ZATRZYMAJ";
-            checkBoxUwzgledniajRezerwacje.IsEnabled = statusObjektow;
+            checkBoxUwzgledniajRezerwacje.IsEnabled = statusObiektow;
 
-            if (!statusObjektow)
+            if (!statusObiektow)
             {
                 synchronizujButtonPrzed.Visibility = Visibility.Hidden;
                 synchronizujButtonPo.Visibility = Visibility.Visible;

@@ -364,7 +364,7 @@ namespace eLinker.Towary
                 {
                     // Get the dragged ListBoxItem
                     System.Windows.Controls.ListBox listBox = sender as System.Windows.Controls.ListBox;
-                    var listBoxItem = FindAnchestor<System.Windows.Controls.ListBoxItem>((System.Windows.DependencyObject)e.OriginalSource);
+                    var listBoxItem = FindAncestor<System.Windows.Controls.ListBoxItem>((System.Windows.DependencyObject)e.OriginalSource);
                     if (listBoxItem != null && listBox != null)
                     {
                         if (listBox.ItemContainerGenerator.ItemFromContainer(listBoxItem) is CechaSubiekta)
@@ -397,7 +397,7 @@ namespace eLinker.Towary
         /// item, up to the nearest T. Returns null when there is none, for example over the
         /// scrollbar.
         /// </summary>
-        private static T FindAnchestor<T>(System.Windows.DependencyObject current) where T : System.Windows.DependencyObject
+        private static T FindAncestor<T>(System.Windows.DependencyObject current) where T : System.Windows.DependencyObject
         {
             do
             {

@@ -799,15 +799,15 @@ namespace eLinker.Towary
             }
         }
 
-        private void UstawUI(bool statusObjektow, StackPanel przed, TextBlock po)
+        private void UstawUI(bool statusObiektow, StackPanel przed, TextBlock po)
         {
-            groupBoxRodzaj.IsEnabled = statusObjektow;
-            subiektShoperButton.IsEnabled = statusObjektow || przed == subiektShoperButtonPrzed;
-            shoperSubiektButton.IsEnabled = statusObjektow || przed == shoperSubiektButtonPrzed;
+            groupBoxRodzaj.IsEnabled = statusObiektow;
+            subiektShoperButton.IsEnabled = statusObiektow || przed == subiektShoperButtonPrzed;
+            shoperSubiektButton.IsEnabled = statusObiektow || przed == shoperSubiektButtonPrzed;
             // Przywraca tekst po zatrzymaniu, by kolejny start znów pokazał ZATRZYMAJ.
             po.Text = "ZATRZYMAJ";
-            przed.Visibility = statusObjektow ? Visibility.Visible : Visibility.Hidden;
-            po.Visibility = statusObjektow ? Visibility.Hidden : Visibility.Visible;
+            przed.Visibility = statusObiektow ? Visibility.Visible : Visibility.Hidden;
+            po.Visibility = statusObiektow ? Visibility.Hidden : Visibility.Visible;
         }
 
         private void ZakonczUI(StackPanel przed, TextBlock po)

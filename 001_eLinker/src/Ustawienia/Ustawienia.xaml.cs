@@ -67,7 +67,7 @@ namespace eLinker.Ustawienia
         /// </summary>
         private void ZaladujTimery()
         {
-            #region Auto z Sklepu do inspektjaNEXO (zamówienia)
+            #region Auto z Sklepu do nexo (zamówienia)
             timerSyncZamowieniaSklepNexo.Enabled = false;
             timerSyncZamowieniaSklepNexo_Sekund = 0;
             timerSyncZamowieniaSklepNexo.AutoReset = true;
@@ -77,7 +77,7 @@ namespace eLinker.Ustawienia
             }
             #endregion
 
-            #region Auto z inspektjaNEXO do sklepu (paczka i status zamówienia)
+            #region Auto z nexo do sklepu (paczka i status zamówienia)
             timerSyncZamowieniaNexoSklep.Enabled = false;
             timerSyncZamowieniaNexoSklep_Sekund = 0;
             timerSyncZamowieniaNexoSklep.AutoReset = true;
@@ -87,7 +87,7 @@ namespace eLinker.Ustawienia
             }
             #endregion
 
-            #region Auto z inspektjaNEXO do sklepu (stany)
+            #region Auto z nexo do sklepu (stany)
             timerSyncStanyNexoSklep.Enabled = false;
             timerSyncStanyNexoSklep_Sekund = 0;
             timerSyncStanyNexoSklep.AutoReset = true;
@@ -97,7 +97,7 @@ namespace eLinker.Ustawienia
             }
             #endregion
 
-            #region Auto z inspektjaNEXO do sklepu (wszystkie towary)
+            #region Auto z nexo do sklepu (wszystkie towary)
             timerSyncTowaryNexoSklep.Enabled = false;
             timerSyncTowaryNexoSklep_Sekund = 0;
             timerSyncTowaryNexoSklep.AutoReset = true;
@@ -107,7 +107,7 @@ namespace eLinker.Ustawienia
             }
             #endregion
 
-            #region Auto ze sklepu do inspektjaNEXO (towary)
+            #region Auto ze sklepu do nexo (towary)
             timerSyncTowarySklepNexo.Enabled = false;
             timerSyncTowarySklepNexo_Sekund = 0;
             timerSyncTowarySklepNexo.AutoReset = true;

@@ -332,12 +332,12 @@ namespace eLinker.Zamowienia
                         }
 
                         //Sprawdzenie czy nie istnieje już takie zamówienie w nexo w wybranym magazynie i typie dokumentu
-                        string istnejetEID = QuabeLia.NexoHelper.Zamowienia.CzyIstnieje(preZamShop.order_id.ToString());
+                        string sygnaturaIstniejacego = QuabeLia.NexoHelper.Zamowienia.CzyIstnieje(preZamShop.order_id.ToString());
                         // A nexo document that already carries this shop order ID makes the order
                         // fail, so it is never imported twice.
-                        if (!string.IsNullOrWhiteSpace(istnejetEID))
+                        if (!string.IsNullOrWhiteSpace(sygnaturaIstniejacego))
                         {
-                            throw new Exception("Istnieje już zamówienie z tym ID na tym magazynie: " + istnejetEID);
+                            throw new Exception("Istnieje już zamówienie z tym ID na tym magazynie: " + sygnaturaIstniejacego);
                         }
 
                         // A break here or inside the order's try blocks leaves the whole order
@@ -711,10 +711,10 @@ namespace eLinker.Zamowienia
             opisLabel.Content = opisPrac;
             if (e.UserState != null)
             {
-                object customeState = e.UserState;
-                if (customeState is WiadomoscLoga)
+                object stan = e.UserState;
+                if (stan is WiadomoscLoga)
                 {
-                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, (WiadomoscLoga)customeState, ETypyLogow.ZAM_ShopToErp);
+                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, (WiadomoscLoga)stan, ETypyLogow.ZAM_ShopToErp);
                 }
             }
             if (wiadomoscLog != null)
@@ -914,10 +914,10 @@ namespace eLinker.Zamowienia
             labelStatusy.Content = opisPracStatusy;
             if (e.UserState != null)
             {
-                object customeState = e.UserState;
-                if (customeState is WiadomoscLoga)
+                object stan = e.UserState;
+                if (stan is WiadomoscLoga)
                 {
-                    FunkcjeUI.DodajLogListBox(this.listBoxLogiNexoSklep, (WiadomoscLoga)customeState, ETypyLogow.ZAM_ErpToShop);
+                    FunkcjeUI.DodajLogListBox(this.listBoxLogiNexoSklep, (WiadomoscLoga)stan, ETypyLogow.ZAM_ErpToShop);
                 }
             }
             if (wiadomoscLogStatusy != null)
@@ -1209,11 +1209,11 @@ namespace eLinker.Zamowienia
         /// Enables or disables lewaStrona. It swaps the start/stop caption only on the button named
         /// by wywolujacy, so the other button keeps its caption.
         /// </summary>
-        private void UstawUI(bool statusObjektow, string wywolujacy)
+        private void UstawUI(bool statusObiektow, string wywolujacy)
         {
-            this.lewaStrona.IsEnabled = statusObjektow;
+            this.lewaStrona.IsEnabled = statusObiektow;
 
-            if (statusObjektow)
+            if (statusObiektow)
             {
                 if (this.buttonPobierzZamowienia.Name == wywolujacy)
                 {
