@@ -80,26 +80,26 @@ public static class ApiZenrilor
         String[] result = new string[2];
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?w=1&e=" +erp+"&s="+sklep);
         request.Method = "POST";
-        String test;
+        String odpowiedz;
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         {
             System.IO.Stream dataStream = response.GetResponseStream();
             System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
-            test = reader.ReadToEnd();
+            odpowiedz = reader.ReadToEnd();
             reader.Close();
             dataStream.Close();
-            var pg = from x in XDocument.Parse(test).Descendants("Dane")
+            var dane = from x in XDocument.Parse(odpowiedz).Descendants("Dane")
                      select new
                      {
                          Wersja = x.Element("Wersja"),
                          Wiadomosc = x.Element("Wiadomosc"),
                      };
-            if (pg.Count() > 0 && pg.ElementAt(0)?.Wersja.Value != null && pg.ElementAt(0)?.Wersja.Value != "")
+            if (dane.Count() > 0 && dane.ElementAt(0)?.Wersja.Value != null && dane.ElementAt(0)?.Wersja.Value != "")
             {
-                result[0] = pg.ElementAt(0)?.Wersja.Value;
-                if (pg.ElementAt(0)?.Wiadomosc.Value != null && pg.ElementAt(0)?.Wiadomosc.Value != "")
+                result[0] = dane.ElementAt(0)?.Wersja.Value;
+                if (dane.ElementAt(0)?.Wiadomosc.Value != null && dane.ElementAt(0)?.Wiadomosc.Value != "")
                 {
-                    result[1] = pg.ElementAt(0)?.Wiadomosc.Value;
+                    result[1] = dane.ElementAt(0)?.Wiadomosc.Value;
                     result[1] = result[1].Replace("|n", Environment.NewLine);
                 }
 
@@ -117,14 +117,14 @@ public static class ApiZenrilor
     {
 
 
-        String API = "z=1&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + wersja + "&r=" + rodzaj + "&s=" + sklep + "&e=" + erp + "&n=" + WebUtility.UrlEncode(FormatujNip(nip)) + "&d=" + WebUtility.UrlEncode(FormatujWWW(www)) + "&em=" + WebUtility.UrlEncode(email) + "&tel=" + WebUtility.UrlEncode(telefon) + "&kat=" + WebUtility.UrlEncode(kategoria);
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + API);
+        String parametry = "z=1&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + wersja + "&r=" + rodzaj + "&s=" + sklep + "&e=" + erp + "&n=" + WebUtility.UrlEncode(FormatujNip(nip)) + "&d=" + WebUtility.UrlEncode(FormatujWWW(www)) + "&em=" + WebUtility.UrlEncode(email) + "&tel=" + WebUtility.UrlEncode(telefon) + "&kat=" + WebUtility.UrlEncode(kategoria);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + parametry);
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         {
             System.IO.Stream dataStream = response.GetResponseStream();
             System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
-            String CallBack = reader.ReadToEnd();
-            if (CallBack == "OK")
+            String odpowiedz = reader.ReadToEnd();
+            if (odpowiedz == "OK")
             {
                 return true;
             }
@@ -141,21 +141,21 @@ public static class ApiZenrilor
     public static bool WyslijAnkiete(Ankieta ankieta)
     {
 
-        String API = ankieta.Pobierz_DaneDlaAPI();
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?ank=kna&" + API);
+        String parametry = ankieta.Pobierz_DaneDlaAPI();
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?ank=kna&" + parametry);
 
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         {
             System.IO.Stream dataStream = response.GetResponseStream();
             System.IO.StreamReader reader = new System.IO.StreamReader(dataStream);
-            String CallBack = reader.ReadToEnd();
-            if (CallBack.Contains("OK"))
+            String odpowiedz = reader.ReadToEnd();
+            if (odpowiedz.Contains("OK"))
             {
                 return true;
             }
-            else if (CallBack != null && CallBack != "")
+            else if (odpowiedz != null && odpowiedz != "")
             {
-                throw new Exception(CallBack);
+                throw new Exception(odpowiedz);
             }
             else
             {
@@ -171,8 +171,8 @@ public static class ApiZenrilor
     {
         try
         {
-            String API = "l=1&d=" + www + "&n=" + nip + "&d=" + www + "&op=" + WebUtility.UrlEncode(operacja) + "&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + UstawieniaGlobalne.Wersja + "&r=STD&s=shoper&e=nexo";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + API);
+            String parametry = "l=1&d=" + www + "&n=" + nip + "&d=" + www + "&op=" + WebUtility.UrlEncode(operacja) + "&msg=" + WebUtility.UrlEncode(tresc) + "&v=" + UstawieniaGlobalne.Wersja + "&r=STD&s=shoper&e=nexo";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://api.zenrilor.example/wsEL.php?" + parametry);
             using (await request.GetResponseAsync()) { }
         }
         catch (Exception)

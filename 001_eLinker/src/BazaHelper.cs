@@ -1122,21 +1122,19 @@ namespace eLinker
                             break;
                     }
 
-                    int ileTw = listaTw.Count;
-
-                    for (int idTw = 0; idTw < listaTw.Count; idTw++)
+                    for (int i = 0; i < listaTw.Count; i++)
                     {
-                        int idt = listaTw[idTw];
-                        int idk = powUst.ID_KatSklep;
+                        int idTw = listaTw[i];
+                        int idKat = powUst.ID_KatSklep;
                         // Any link for this product that already targets this category, or is
                         // still at -1, is reused.
-                        Powiazanie powiazanie = UstawieniaGlobalne.db.Powiazania.Where(p => p.ID_TW_ERP == idt && (p.ID_Kat_Powinno == idk || p.ID_Kat_Powinno == -1)).FirstOrDefault();
+                        Powiazanie powiazanie = UstawieniaGlobalne.db.Powiazania.Where(p => p.ID_TW_ERP == idTw && (p.ID_Kat_Powinno == idKat || p.ID_Kat_Powinno == -1)).FirstOrDefault();
 
                         if (powiazanie == null)
                         {
                             // A new link knows only the ERP product and the target category. Its
                             // shop-side fields start at -1.
-                            powiazanie = PrzygotujPowiazanieNowe(powUst.ID_KatSklep, listaTw[idTw]);
+                            powiazanie = PrzygotujPowiazanieNowe(powUst.ID_KatSklep, listaTw[i]);
                             dodaneEnumeratorem.Add(powiazanie);
                             UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
                             // Saved after each new link because the lookup above queries the
@@ -1146,7 +1144,7 @@ namespace eLinker
                         }
                         else
                         {
-                            powiazanie = PrzygotujPowiazanieIstniejace(powiazanie, powUst.ID_KatSklep, listaTw[idTw]);
+                            powiazanie = PrzygotujPowiazanieIstniejace(powiazanie, powUst.ID_KatSklep, listaTw[i]);
                             UstawieniaGlobalne.db.Powiazania.Attach(powiazanie);
                             UstawieniaGlobalne.db.Entry(powiazanie).State = EntityState.Modified;
                             UstawieniaGlobalne.db.SaveChanges();
@@ -1155,7 +1153,7 @@ namespace eLinker
                         }
                         // Progress restarts for each rule, running from 0 to Count - 1 of that
                         // rule's products.
-                        OnPostepPrac?.Invoke(idTw, listaTw.Count);
+                        OnPostepPrac?.Invoke(i, listaTw.Count);
                     }
                 }
 

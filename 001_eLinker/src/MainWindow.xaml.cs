@@ -271,13 +271,13 @@ namespace eLinker
                     try
                     {
                         // Versions are compared part by part: "2.4.10" is newer than "2.4.5".
-                        Version wncz = new Version("2.4.5");
-                        Version wnwep = new Version(wersjeNoweInfo[0]);
-                        if (wnwep == wncz)
+                        Version wersjaZainstalowana = new Version("2.4.5");
+                        Version wersjaNajnowsza = new Version(wersjeNoweInfo[0]);
+                        if (wersjaNajnowsza == wersjaZainstalowana)
                         {
                             textBoxWersjaNajnowszaWartosc.Foreground = UstawieniaGlobalne.KolorSukces;
                         }
-                        else if (wncz < wnwep)
+                        else if (wersjaZainstalowana < wersjaNajnowsza)
                         {
                             JestNowszaWersja = true;
                             labelWersjaZainstalowana.Foreground = UstawieniaGlobalne.KolorBledu;
@@ -448,23 +448,23 @@ namespace eLinker
                     }
                     catch (Exception) { }
 
-                    languages zbudujDrzewkoWgJezyka = null;
+                    languages wybranyJezyk = null;
                     // A Shop_IdJezyka of -1 means no language was set by hand. The first locale
                     // whose lowercase text contains "pl" is then used.
                     if (ustawioneRecznieIdJezyka == -1)
                     {
-                        zbudujDrzewkoWgJezyka = list_jezyki.Where(l => l.locale.ToLower().Contains("pl") ||
+                        wybranyJezyk = list_jezyki.Where(l => l.locale.ToLower().Contains("pl") ||
                                                             l.locale.ToLower().Contains("polski") ||
                                                             l.locale.ToLower().Contains("polska")).FirstOrDefault();
                     }else
                     {
-                        zbudujDrzewkoWgJezyka = list_jezyki.Where(l => l.lang_id == ustawioneRecznieIdJezyka).FirstOrDefault();
+                        wybranyJezyk = list_jezyki.Where(l => l.lang_id == ustawioneRecznieIdJezyka).FirstOrDefault();
                     }
                     // When no language matches, GlobalSettings.LangID keeps its previous value.
-                    if (zbudujDrzewkoWgJezyka != null)
+                    if (wybranyJezyk != null)
                     {                        
-                        GlobalSettings.LangID = zbudujDrzewkoWgJezyka.lang_id;
-                        Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedItem = zbudujDrzewkoWgJezyka;                        
+                        GlobalSettings.LangID = wybranyJezyk.lang_id;
+                        Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedItem = wybranyJezyk;                        
                     }
                 }
                 catch (Exception ex)
@@ -1260,10 +1260,10 @@ namespace eLinker
                         comboBoxOperatorErp.SelectedIndex = 0;
                     }
                     // ustaw ustawiony wcześniej nick
-                    NexoUzytkownik idx = userzy.Where(u => u.Login == UI_Start.ERP_Operator).FirstOrDefault();
-                    if (idx != null)
+                    NexoUzytkownik zapisanyOperator = userzy.Where(u => u.Login == UI_Start.ERP_Operator).FirstOrDefault();
+                    if (zapisanyOperator != null)
                     {
-                        comboBoxOperatorErp.SelectedItem = idx;
+                        comboBoxOperatorErp.SelectedItem = zapisanyOperator;
                     }
 
                     da.Dispose();
@@ -1364,14 +1364,14 @@ namespace eLinker
 
         private void comboBoxPodmiotErp_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string bazaZe = "";
+            string wybranyPodmiot = "";
             if (e.AddedItems.Count > 0)
             {
-                bazaZe = e.AddedItems[0] as string;
+                wybranyPodmiot = e.AddedItems[0] as string;
                 string bazaZbe = comboBoxPodmiotErp.SelectedValue.ToString();
                 try
                 {
-                    labelWersjaWybranegoPodmiotu.Content = WersjaPodmiotu(bazaZe);
+                    labelWersjaWybranegoPodmiotu.Content = WersjaPodmiotu(wybranyPodmiot);
                 }
                 catch (Exception ex)
                 {
@@ -1475,8 +1475,8 @@ namespace eLinker
             }
             else
             {
-                ZglosBladWindow zglosSugestie = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "");
-                zglosSugestie.ShowDialog();
+                ZglosBladWindow zglosBlad = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "");
+                zglosBlad.ShowDialog();
             }
         }
 
@@ -1576,7 +1576,7 @@ namespace eLinker
                 {
                     // The target tab is remembered before the message box so the move can be
                     // completed after the unsaved category links are dropped.
-                    int Container = TabControlTowary.SelectedIndex;
+                    int docelowaZakladka = TabControlTowary.SelectedIndex;
                     MessageBoxResult mr = MessageBox.Show("Nie zapisano zmienionych powiązań.\n\nCzy chcesz wrócić i zapisać powiązania?", "Nie zapisano zmian", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (mr == MessageBoxResult.Yes)
                     {
@@ -1587,7 +1587,7 @@ namespace eLinker
                         pytaloZapisParametrow = true;
                         Towary_Kategorie.edytowany = false;
                         Towary_Kategorie.buttonOdswiezKat_Click(null, null);
-                        TabControlTowary.SelectedIndex = Container;
+                        TabControlTowary.SelectedIndex = docelowaZakladka;
                     }
                 }
             }
@@ -1602,7 +1602,7 @@ namespace eLinker
             {
                 if (UstawieniaGlobalne.NexoUruchomione)
                 {
-                    int Container = TabControlTowary.SelectedIndex;
+                    int docelowaZakladka = TabControlTowary.SelectedIndex;
                     MessageBoxResult mr = MessageBox.Show("Nie zapisano zmienionych parametrów.\n\nCzy chcesz wrócić i zapisać parametry?", "Nie zapisano zmian", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (mr == MessageBoxResult.Yes)
                     {
@@ -1612,7 +1612,7 @@ namespace eLinker
                     {
                         pytaloZapisParametrow = true;
                         Towary_Parametry.edytowany = false;
-                        TabControlTowary.SelectedIndex = Container;
+                        TabControlTowary.SelectedIndex = docelowaZakladka;
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace eLinker.Klienci
         /// Its progress and completion handlers run on the UI thread, so they may update the labels
         /// and the button directly.
         /// </summary>
-        private BackgroundWorker prestaToErpWorker = new BackgroundWorker();
+        private BackgroundWorker shoperToErpWorker = new BackgroundWorker();
         List<products> produktyPresta;
 
         //Event handlery
@@ -32,16 +32,14 @@ namespace eLinker.Klienci
             InitializeComponent();
 
             //Eventhandlery
-            prestaToErpWorker.DoWork += prestaToErpWorker_DoWork;
-            // The handler names say Shoper while the field says presta; both refer to this single
-            // worker.
-            prestaToErpWorker.ProgressChanged += shoperToErpWorker_ProgressChanged;
-            prestaToErpWorker.RunWorkerCompleted += ShoperToErpWorker_RunWorkerCompleted;
+            shoperToErpWorker.DoWork += prestaToErpWorker_DoWork;
+            shoperToErpWorker.ProgressChanged += shoperToErpWorker_ProgressChanged;
+            shoperToErpWorker.RunWorkerCompleted += ShoperToErpWorker_RunWorkerCompleted;
 
             // ReportProgress throws unless WorkerReportsProgress is true, so both flags must be
             // set before RunWorkerAsync.
-            prestaToErpWorker.WorkerSupportsCancellation = true;
-            prestaToErpWorker.WorkerReportsProgress = true;
+            shoperToErpWorker.WorkerSupportsCancellation = true;
+            shoperToErpWorker.WorkerReportsProgress = true;
         }
 
         public void UstawProduktyPresty(List<products> listaProduktow)
@@ -67,7 +65,7 @@ namespace eLinker.Klienci
                 shoperSubiektButton.IsEnabled = false;
 
                 // RunWorkerAsync throws if the worker is already running, hence the IsBusy guard.
-                if (!prestaToErpWorker.IsBusy) { prestaToErpWorker.RunWorkerAsync(); }
+                if (!shoperToErpWorker.IsBusy) { shoperToErpWorker.RunWorkerAsync(); }
 
             }
             else
@@ -83,7 +81,7 @@ namespace eLinker.Klienci
             customerIdx = 0;
             customersSum = 0;
             opisPrac = "Pobieranie klientów ze sklepu...";
-            prestaToErpWorker.ReportProgress(0);
+            shoperToErpWorker.ReportProgress(0);
             List<LinkerCustomer> klienci;
             try
             {
@@ -92,7 +90,7 @@ namespace eLinker.Klienci
             catch (Exception ex)
             {
                 opisPrac = "Błąd pobierania klientów ze sklepu: " + ex.Message;
-                prestaToErpWorker.ReportProgress(0);
+                shoperToErpWorker.ReportProgress(0);
                 return;
             }
             customersSum = klienci.Count;
@@ -100,7 +98,7 @@ namespace eLinker.Klienci
             string demo = "";
             foreach (LinkerCustomer klient in klienci)
             {
-                if (prestaToErpWorker.CancellationPending) break;
+                if (shoperToErpWorker.CancellationPending) break;
                 // Jak import produktów: wersja DEMO kończy po 10 klientach.
                 if (UstawieniaGlobalne.Demo && customerIdx >= 10)
                 {
@@ -128,10 +126,10 @@ namespace eLinker.Klienci
                     bledy++;
                     opisPrac = klient.Email + ": " + ex.Message;
                 }
-                prestaToErpWorker.ReportProgress(0);
+                shoperToErpWorker.ReportProgress(0);
             }
             opisPrac = demo + "Zakończono. Dodano: " + dodano + ", zaktualizowano: " + zaktualizowano + ", błędy: " + bledy;
-            prestaToErpWorker.ReportProgress(0);
+            shoperToErpWorker.ReportProgress(0);
         }
 
         /// <summary>

@@ -50,14 +50,14 @@ namespace eLinker.Stany
         private static int stockSum = 0;
 
         /// <summary>
-        /// Idx ostatnio dodanego produktu zamówienia
+        /// Idx ostatnio przetworzonej kombinacji bieżącego produktu
         /// </summary>
-        private static int rowOrderIdx = 0;
+        private static int subProductIdx = 0;
 
         /// <summary>
-        /// Suma w formacie int produktow w zamowieniu
+        /// Suma w formacie int kombinacji bieżącego produktu
         /// </summary>
-        private static int rowsOrderSum = 0;
+        private static int subProductSum = 0;
 
         /// <summary>
         /// Opis prac wyswietlan w labelu głównego opisu
@@ -480,21 +480,20 @@ namespace eLinker.Stany
                 productsProgressBar.Value = stockIdx * 100 / stockSum;
             }
 
-            // podprodukty = id kombinacji, lub pozycje zamowien
-            if (rowsOrderSum > 0)
+            // podprodukty = kombinacje
+            if (subProductSum > 0)
             {
-                subProductsProgressBar.Value = rowOrderIdx * 100 / rowsOrderSum;
+                subProductsProgressBar.Value = subProductIdx * 100 / subProductSum;
             }
             opisLabel.Content = opisPrac;
 
             // wyswietl w labelu
             if (e.UserState != null)
             {
-                object param = e.UserState;
-                WiadomoscLoga master = param as WiadomoscLoga;
-                if (master != null)
+                WiadomoscLoga wiadomosc = e.UserState as WiadomoscLoga;
+                if (wiadomosc != null)
                 {
-                    FunkcjeUI.DodajLogListBox(listBoxLogi, master, ETypyLogow.STANY_ErpToShop);
+                    FunkcjeUI.DodajLogListBox(listBoxLogi, wiadomosc, ETypyLogow.STANY_ErpToShop);
                 }
             }
             if (wiadomoscLog != null)
@@ -598,7 +597,7 @@ namespace eLinker.Stany
                         {
                             try
                             {
-                                Ustawienie us1 = UstawieniaGlobalne.db.Ustawienia
+                                Ustawienie ustMagazyn = UstawieniaGlobalne.db.Ustawienia
                                     .Where(u => u.Nazwa.Equals("STANY_MAGAZYN")).FirstOrDefault();
 
                                 // The ';' separator must match the Split in LadujUstawienia. An
@@ -608,40 +607,40 @@ namespace eLinker.Stany
 
                                 if (wybraneMagazyny == null || wybraneMagazyny == "")
                                     throw new Exception("Musisz wybrać przynajmniej jeden magazyn");
-                                if (us1 != null && wybraneMagazyny != null)
-                                    us1.Wartosc = wybraneMagazyny;
+                                if (ustMagazyn != null && wybraneMagazyny != null)
+                                    ustMagazyn.Wartosc = wybraneMagazyny;
 
                                 // If the STANY_MAGAZYN row is missing, Entry throws on null and
                                 // the whole transaction rolls back.
-                                UstawieniaGlobalne.db.Entry(us1).State = EntityState.Modified;
+                                UstawieniaGlobalne.db.Entry(ustMagazyn).State = EntityState.Modified;
 
-                                Ustawienie us2 = UstawieniaGlobalne.db.Ustawienia
+                                Ustawienie ustPomniejsz = UstawieniaGlobalne.db.Ustawienia
                                     .Where(u => u.Nazwa.Equals("STANY_POMNIEJSZ")).FirstOrDefault();
 
-                                Int32 num = -1;
+                                Int32 pomniejszenie = -1;
                                 // Text that does not parse, such as an empty box, leaves the
                                 // stored value unchanged.
-                                if (Int32.TryParse(pomniejszStanTextBox.Text, out num))
+                                if (Int32.TryParse(pomniejszStanTextBox.Text, out pomniejszenie))
                                 {
-                                    us2.Wartosc = num.ToString();
-                                    UstawieniaGlobalne.db.Entry(us2).State = EntityState.Modified;
+                                    ustPomniejsz.Wartosc = pomniejszenie.ToString();
+                                    UstawieniaGlobalne.db.Entry(ustPomniejsz).State = EntityState.Modified;
                                 }
 
-                                Ustawienie us3 = UstawieniaGlobalne.db.Ustawienia
+                                Ustawienie ustRezerwacje = UstawieniaGlobalne.db.Ustawienia
                                     .Where(u => u.Nazwa.Equals("STANY_UWZGLEDNIAJ_REZERWACJE")).FirstOrDefault();
-                                if (us3 != null)
+                                if (ustRezerwacje != null)
                                 {
-                                    us3.Wartosc = checkBoxUwzgledniajRezerwacje.IsChecked.Value ? "1" : "0";
-                                    UstawieniaGlobalne.db.Entry(us3).State = EntityState.Modified;
+                                    ustRezerwacje.Wartosc = checkBoxUwzgledniajRezerwacje.IsChecked.Value ? "1" : "0";
+                                    UstawieniaGlobalne.db.Entry(ustRezerwacje).State = EntityState.Modified;
                                 }
                                 else
                                 {
                                     // Unlike the other two keys, this row is created when it is
                                     // missing, which lets a later load find it with First().
-                                    us3 = new Ustawienie();
-                                    us3.Nazwa = "STANY_UWZGLEDNIAJ_REZERWACJE";
-                                    us3.Wartosc = checkBoxUwzgledniajRezerwacje.IsChecked.Value ? "1" : "0";
-                                    UstawieniaGlobalne.db.Ustawienia.Add(us3);
+                                    ustRezerwacje = new Ustawienie();
+                                    ustRezerwacje.Nazwa = "STANY_UWZGLEDNIAJ_REZERWACJE";
+                                    ustRezerwacje.Wartosc = checkBoxUwzgledniajRezerwacje.IsChecked.Value ? "1" : "0";
+                                    UstawieniaGlobalne.db.Ustawienia.Add(ustRezerwacje);
                                 }
                                 UstawieniaGlobalne.db.SaveChanges();
                                 transaction.Commit();
@@ -649,10 +648,10 @@ namespace eLinker.Stany
 
                                 MessageBox.Show("Zapisano ustawienia", "Zapisano", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                             }
-                            catch (Exception ed)
+                            catch (Exception ex)
                             {
                                 transaction.Rollback();
-                                MessageBox.Show("Błąd zapisu:\n\n" + ed.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+                                MessageBox.Show("Błąd zapisu:\n\n" + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                             finally
                             {
@@ -752,8 +751,8 @@ namespace eLinker.Stany
             try
             {
                 // kopiuj do schowka
-                string[] l = listBoxLogi.Items.Cast<ListBoxItem>().Select(i => i.Content.ToString()).ToArray();
-                Clipboard.SetText(String.Join(Environment.NewLine, l));
+                string[] tekstyLogow = listBoxLogi.Items.Cast<ListBoxItem>().Select(i => i.Content.ToString()).ToArray();
+                Clipboard.SetText(String.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception)
             { }

@@ -754,10 +754,10 @@ namespace eLinker.Towary
             }
             opisLabel.Content = opisPrac;
 
-            WiadomoscLoga master = e.UserState as WiadomoscLoga;
-            if (master != null)
+            WiadomoscLoga wiadomosc = e.UserState as WiadomoscLoga;
+            if (wiadomosc != null)
             {
-                FunkcjeUI.DodajLogListBox(listBoxLogi, master, typLogow);
+                FunkcjeUI.DodajLogListBox(listBoxLogi, wiadomosc, typLogow);
             }
             if (wiadomoscLog != null)
             {
@@ -846,8 +846,8 @@ namespace eLinker.Towary
             try
             {
                 // kopiuj do schowka
-                string[] l = listBoxLogi.Items.Cast<ListBoxItem>().Select(i => i.Content.ToString()).ToArray();
-                Clipboard.SetText(String.Join(Environment.NewLine, l));
+                string[] tekstyLogow = listBoxLogi.Items.Cast<ListBoxItem>().Select(i => i.Content.ToString()).ToArray();
+                Clipboard.SetText(String.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception)
             { }

@@ -354,13 +354,12 @@ namespace eLinker.Towary
         {
             if (sender != null)
 			{
-                TextBlock text = sender as TextBlock;
-                if (text != null)
+                TextBlock textBlock = sender as TextBlock;
+                if (textBlock != null)
 				{
-                    var nazwa = text.Text;
                     int id = -1;
                     // On a parse failure TryParse sets id to 0, not -1.
-                    int.TryParse(text.ToolTip.ToString(), out id);
+                    int.TryParse(textBlock.ToolTip.ToString(), out id);
 
                     try
                     {

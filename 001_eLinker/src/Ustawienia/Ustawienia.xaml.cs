@@ -128,11 +128,11 @@ namespace eLinker.Ustawienia
         {
             // The setting is in minutes and a tick is one second, so 5 minutes gives 300 ticks.
             // The setting is read on every tick.
-            int czasIntMin = Properties.Settings.Default.auto_sync_zam_sklepNexo * 60;
+            int czasSekund = Properties.Settings.Default.auto_sync_zam_sklepNexo * 60;
 
             // Zero means this direction is off. No run is started while the previous one is still
             // busy or before a synchronisation window has been assigned.
-            if ((SynchroZamowieniaWindow != null) && (czasIntMin <= timerSyncZamowieniaSklepNexo_Sekund) && (czasIntMin != 0) && (!SynchroZamowieniaWindow.shopToErpWorker.IsBusy))
+            if ((SynchroZamowieniaWindow != null) && (czasSekund <= timerSyncZamowieniaSklepNexo_Sekund) && (czasSekund != 0) && (!SynchroZamowieniaWindow.shopToErpWorker.IsBusy))
             {
                 // The counter is reset before the click is queued, so a second run is not started
                 // on the next tick.
@@ -154,7 +154,7 @@ namespace eLinker.Ustawienia
                 timerSyncZamowieniaSklepNexo_Sekund++;
                 // Example: with a 5-minute interval and the counter at 1 after the increment, 300
                 // - 1 = 299 s, shown as 0d 00g 04m 59s.
-                TimeSpan wynik = TimeSpan.FromSeconds(czasIntMin - timerSyncZamowieniaSklepNexo_Sekund);
+                TimeSpan wynik = TimeSpan.FromSeconds(czasSekund - timerSyncZamowieniaSklepNexo_Sekund);
                 string czas = string.Format("{0:D1}d {1:D2}g {2:D2}m {3:D2}s", wynik.Days, wynik.Hours, wynik.Minutes, wynik.Seconds);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -165,9 +165,9 @@ namespace eLinker.Ustawienia
 
         void timerSyncZamowieniaNexoSklep_Elapsed(object sender, ElapsedEventArgs e)
         {
-            int czasIntMin = Properties.Settings.Default.auto_sync_zam_nexoSklep * 60;
+            int czasSekund = Properties.Settings.Default.auto_sync_zam_nexoSklep * 60;
 
-            if ((SynchroZamowieniaWindow != null) && (czasIntMin <= timerSyncZamowieniaNexoSklep_Sekund) && (czasIntMin != 0) && (!SynchroZamowieniaWindow.erpToShopWorker.IsBusy))
+            if ((SynchroZamowieniaWindow != null) && (czasSekund <= timerSyncZamowieniaNexoSklep_Sekund) && (czasSekund != 0) && (!SynchroZamowieniaWindow.erpToShopWorker.IsBusy))
             {
                 timerSyncZamowieniaNexoSklep_Sekund = 0;
                 this.Dispatcher.BeginInvoke(new Action(() => {
@@ -184,7 +184,7 @@ namespace eLinker.Ustawienia
             else
             {
                 timerSyncZamowieniaNexoSklep_Sekund++;
-                TimeSpan wynik = TimeSpan.FromSeconds(czasIntMin - timerSyncZamowieniaNexoSklep_Sekund);
+                TimeSpan wynik = TimeSpan.FromSeconds(czasSekund - timerSyncZamowieniaNexoSklep_Sekund);
                 string czas = string.Format("{0:D1}d {1:D2}g {2:D2}m {3:D2}s", wynik.Days, wynik.Hours, wynik.Minutes, wynik.Seconds);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -195,9 +195,9 @@ namespace eLinker.Ustawienia
 
         void timerSyncStanyNexoSklep_Elapsed(object sender, ElapsedEventArgs e)
         {
-            int czasIntMin = Properties.Settings.Default.auto_sync_stany_nexoSklep * 60;
+            int czasSekund = Properties.Settings.Default.auto_sync_stany_nexoSklep * 60;
 
-            if ((SynchroStanyWindow != null) && (czasIntMin <= timerSyncStanyNexoSklep_Sekund) && (czasIntMin != 0) && (!SynchroStanyWindow.erpToShoperWorker.IsBusy))
+            if ((SynchroStanyWindow != null) && (czasSekund <= timerSyncStanyNexoSklep_Sekund) && (czasSekund != 0) && (!SynchroStanyWindow.erpToShoperWorker.IsBusy))
             {
                 timerSyncStanyNexoSklep_Sekund = 0;
                 this.Dispatcher.BeginInvoke(new Action(() => {
@@ -214,7 +214,7 @@ namespace eLinker.Ustawienia
             else
             {
                 timerSyncStanyNexoSklep_Sekund++;
-                TimeSpan wynik = TimeSpan.FromSeconds(czasIntMin - timerSyncStanyNexoSklep_Sekund);
+                TimeSpan wynik = TimeSpan.FromSeconds(czasSekund - timerSyncStanyNexoSklep_Sekund);
                 string czas = string.Format("{0:D1}d {1:D2}g {2:D2}m {3:D2}s", wynik.Days, wynik.Hours, wynik.Minutes, wynik.Seconds);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -225,9 +225,9 @@ namespace eLinker.Ustawienia
 
         void timerSyncTowaryNexoSklep_Elapsed(object sender, ElapsedEventArgs e)
         {
-            int czasIntMin = Properties.Settings.Default.auto_sync_tw_nexoSklep * 60;
+            int czasSekund = Properties.Settings.Default.auto_sync_tw_nexoSklep * 60;
 
-            if ((SynchroTowaryWindow != null) && (czasIntMin <= timerSyncTowaryNexoSklep_Sekund) && (czasIntMin != 0) && (!SynchroTowaryWindow.erpToShoperWorker.IsBusy))
+            if ((SynchroTowaryWindow != null) && (czasSekund <= timerSyncTowaryNexoSklep_Sekund) && (czasSekund != 0) && (!SynchroTowaryWindow.erpToShoperWorker.IsBusy))
             {
                 timerSyncTowaryNexoSklep_Sekund = 0;
                 this.Dispatcher.BeginInvoke(new Action(() => {
@@ -244,7 +244,7 @@ namespace eLinker.Ustawienia
             else
             {
                 timerSyncTowaryNexoSklep_Sekund++;
-                TimeSpan wynik = TimeSpan.FromSeconds(czasIntMin - timerSyncTowaryNexoSklep_Sekund);
+                TimeSpan wynik = TimeSpan.FromSeconds(czasSekund - timerSyncTowaryNexoSklep_Sekund);
                 string czas = string.Format("{0:D1}d {1:D2}g {2:D2}m {3:D2}s", wynik.Days, wynik.Hours, wynik.Minutes, wynik.Seconds);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -255,9 +255,9 @@ namespace eLinker.Ustawienia
 
         void timerSyncTowarySklepNexo_Elapsed(object sender, ElapsedEventArgs e)
         {
-            int czasIntMin = Properties.Settings.Default.auto_sync_tw_sklepNexo * 60;
+            int czasSekund = Properties.Settings.Default.auto_sync_tw_sklepNexo * 60;
 
-            if ((SynchroTowaryWindow != null) && (czasIntMin <= timerSyncTowarySklepNexo_Sekund) && (czasIntMin != 0) && (!SynchroTowaryWindow.shoperToErpWorker.IsBusy))
+            if ((SynchroTowaryWindow != null) && (czasSekund <= timerSyncTowarySklepNexo_Sekund) && (czasSekund != 0) && (!SynchroTowaryWindow.shoperToErpWorker.IsBusy))
             {
                 timerSyncTowarySklepNexo_Sekund = 0;
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -275,7 +275,7 @@ namespace eLinker.Ustawienia
             else
             {
                 timerSyncTowarySklepNexo_Sekund++;
-                TimeSpan wynik = TimeSpan.FromSeconds(czasIntMin - timerSyncTowarySklepNexo_Sekund);
+                TimeSpan wynik = TimeSpan.FromSeconds(czasSekund - timerSyncTowarySklepNexo_Sekund);
                 string czas = string.Format("{0:D1}d {1:D2}g {2:D2}m {3:D2}s", wynik.Days, wynik.Hours, wynik.Minutes, wynik.Seconds);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -296,14 +296,14 @@ namespace eLinker.Ustawienia
 
         private void labelWyslijSugestie_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            var ZglosSugestieWindowObj = new ZglosSugestieWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "Ustawienia");
-            ZglosSugestieWindowObj.ShowDialog();
+            var okno = new ZglosSugestieWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "Ustawienia");
+            okno.ShowDialog();
         }
 
         private void labelZglosBlad_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            var ZglosBladObj = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "Ustawienia");
-            ZglosBladObj.ShowDialog();
+            var okno = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "Ustawienia");
+            okno.ShowDialog();
         }
 
         /// <summary>
@@ -314,19 +314,19 @@ namespace eLinker.Ustawienia
         private void zapiszButton_Click(object sender, RoutedEventArgs e)
         {
             MessageBoxResult czyZapisac = MessageBoxResult.Yes;
-            bool import_all = false;
-            bool export_all = false;
+            bool towaryWszystkieOdNowa = false;
+            bool zamowieniaWszystkieOdId = false;
 
-            import_all = SynchroTowaryWindow.updImpAllRadioButton.IsChecked.Value;
-            export_all = SynchroZamowieniaWindow.wszystkieOdRadioButton.IsChecked.Value;
+            towaryWszystkieOdNowa = SynchroTowaryWindow.updImpAllRadioButton.IsChecked.Value;
+            zamowieniaWszystkieOdId = SynchroZamowieniaWindow.wszystkieOdRadioButton.IsChecked.Value;
 
             // Either mode re-synchronises everything on every automatic run, so the user must
             // confirm before the countdowns restart.
-            if (import_all || export_all)
+            if (towaryWszystkieOdNowa || zamowieniaWszystkieOdId)
             {
                 string syncOdNowa = "";
-                if (import_all) { syncOdNowa = syncOdNowa + "Synchronizacja Towarów - wszystkie od nowa.\n"; }
-                if (export_all) { syncOdNowa = syncOdNowa + "Synchronizacja Zamówień - wszystkie od zadanego ID.\n"; }
+                if (towaryWszystkieOdNowa) { syncOdNowa = syncOdNowa + "Synchronizacja Towarów - wszystkie od nowa.\n"; }
+                if (zamowieniaWszystkieOdId) { syncOdNowa = syncOdNowa + "Synchronizacja Zamówień - wszystkie od zadanego ID.\n"; }
 
 
                 czyZapisac = MessageBox.Show("Poniższe ustawienia sprawią, że za każdym razem będzie synchronizowane wszystko od nowa:\n\n"

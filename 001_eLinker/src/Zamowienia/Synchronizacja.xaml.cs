@@ -350,12 +350,12 @@ namespace eLinker.Zamowienia
                         // An empty or unparsable confirm_date leaves MinValue, so only the order
                         // date can trigger re-import.
                         DateTime.TryParse(preZamShop.confirm_date, out dateConfirm);
-                        DateTime t = PobierzDateOstatniejAktualizacji(preZamShop);
+                        DateTime dataOstatniejAktualizacji = PobierzDateOstatniejAktualizacji(preZamShop);
                         // The order is imported when it was created or confirmed after the
-                        // reference time t, or when products are synced in
+                        // reference time dataOstatniejAktualizacji, or when products are synced in
                         // AktualizujImportuj_Wszystkie mode. Otherwise nothing is written to nexo
                         // for it.
-                        if ((preZamShop.date > t || dateConfirm > t ||
+                        if ((preZamShop.date > dataOstatniejAktualizacji || dateConfirm > dataOstatniejAktualizacji ||
                             eLinker_ParametryTowarow.RodzajSynchronizacjiTw == ERodzajSynchroTowarow.AktualizujImportuj_Wszystkie))
                         {
                             rowOrderIdx = 0;
@@ -632,7 +632,7 @@ namespace eLinker.Zamowienia
                     }
                     // Keeps every ID above ostatnieOk and every bad ID at or below it. Orders
                     // already imported correctly in that range are not fetched again.
-                    zamowienia.RemoveAll((id) => { return (!zlePobrane.Contains(id.order_id) && id.order_id <= ostatnieOk); });   //usunięcie ze zleconych zakresu, który jest już zsynchronizowany
+                    zamowienia.RemoveAll((zam) => { return (!zlePobrane.Contains(zam.order_id) && zam.order_id <= ostatnieOk); });   //usunięcie ze zleconych zakresu, który jest już zsynchronizowany
                 }
             }
             return zamowienia;
@@ -1343,8 +1343,8 @@ namespace eLinker.Zamowienia
             {
                 // Items must be ListBoxItem. Any failure here, including a busy clipboard, is
                 // ignored.
-                List<string> licznik = (from ListBoxItem i in listBoxLogi.Items select i.Content.ToString()).ToArray().ToList();
-                Clipboard.SetText(string.Join(Environment.NewLine, licznik));
+                List<string> tekstyLogow = (from ListBoxItem i in listBoxLogi.Items select i.Content.ToString()).ToArray().ToList();
+                Clipboard.SetText(string.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception) { }
         }
@@ -1358,8 +1358,8 @@ namespace eLinker.Zamowienia
         {
             try
             {
-                List<string> licznik = (from ListBoxItem i in listBoxLogiNexoSklep.Items select i.Content.ToString()).ToArray().ToList();
-                Clipboard.SetText(string.Join(Environment.NewLine, licznik));
+                List<string> tekstyLogow = (from ListBoxItem i in listBoxLogiNexoSklep.Items select i.Content.ToString()).ToArray().ToList();
+                Clipboard.SetText(string.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception) { }
         }
