@@ -70,8 +70,7 @@ namespace eLinker
 
                 foreach (var row in databases.Rows)
                 {
-                    string name = ((DataRow)row).Field<string>("database_name");
-                    list.Add(name);
+                    list.Add(((DataRow)row).Field<string>("database_name"));
                 }
 
                 if (connection.State == ConnectionState.Open) { connection.Close(); }
@@ -1182,15 +1181,13 @@ namespace eLinker
 
         private static Powiazanie PrzygotujPowiazanieNowe(int noweIdKat, int idTw)
         {
-            Powiazanie powiazanieNowe = new Powiazanie()
+            return new Powiazanie()
             {
                 ID_Kat_Jest = -1,
                 ID_Kat_Powinno = noweIdKat,
                 ID_TW_Sklep = -1,
                 ID_TW_ERP = idTw
             };
-
-            return powiazanieNowe;
         }
 
         private static Powiazanie PrzygotujPowiazanieIstniejace(Powiazanie powiazanie, int noweIdKat, int idTw)
@@ -1209,7 +1206,7 @@ namespace eLinker
             // SqlCommand. Ustawienia.ID is smallint IDENTITY, which caps it at 32767 inserted
             // rows, and deleting rows does not give identity values back. One full seed of 58
             // defaults uses 58 values, so roughly 564 reseeds of the table exhaust the key.
-            string sql = @"
+            return @"
 -- --------------------------------------------------
 -- Entity Designer DDL Script for SQL Server 2005, 2008, 2012 and Azure
 -- --------------------------------------------------
@@ -1351,7 +1348,6 @@ ADD CONSTRAINT [PK_Zamowienia]
 -- Script has ended
 -- --------------------------------------------------
     ";
-            return sql;
         }
     }
 }

@@ -257,7 +257,7 @@ namespace eLinker
         /// </summary>
         private async void PobierzInfoONowejWersji()
         {
-            labelWersjaZainstalowana.Content = "2.4.5";
+            labelWersjaZainstalowana.Content = UstawieniaGlobalne.Wersja;
 
             JestNowszaWersja = false;
             try
@@ -271,7 +271,7 @@ namespace eLinker
                     try
                     {
                         // Versions are compared part by part: "2.4.10" is newer than "2.4.5".
-                        Version wersjaZainstalowana = new Version("2.4.5");
+                        Version wersjaZainstalowana = new Version(UstawieniaGlobalne.Wersja);
                         Version wersjaNajnowsza = new Version(wersjeNoweInfo[0]);
                         if (wersjaNajnowsza == wersjaZainstalowana)
                         {

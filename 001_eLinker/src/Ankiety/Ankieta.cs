@@ -77,7 +77,7 @@ namespace eLinker.Ankiety
             d += "&nip=" + WebUtility.UrlEncode(UstawieniaGlobalne.LicencjaNIP);
             d += "&www=" + WebUtility.UrlEncode(UstawieniaGlobalne.LicencjaAdresWWW);
             // Constant tags for the client build, the shop platform and the ERP.
-            d += "&v=2.4.5";
+            d += "&v=" + UstawieniaGlobalne.Wersja;
             d += "&s=shoper";
             d += "&e=nexo";
             return d;

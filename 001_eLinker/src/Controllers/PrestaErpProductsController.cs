@@ -264,13 +264,11 @@ namespace eLinker.Controllers
         /// </summary>
         private int WyslijTowarDoNexo(LinkerProductBase preProduct, PrestaAPI.Entities.product p)
         {
-            int assortID = -1;
-            assortID = NexoHelper.Towary.CzyIstniejeAsor(preProduct);
+            int assortID = NexoHelper.Towary.CzyIstniejeAsor(preProduct);
 
             if (assortID > 0)
             {
-                var axy = AktualizujTowarNexo(assortID, preProduct);
-                if (!axy)
+                if (!AktualizujTowarNexo(assortID, preProduct))
                 {
                     assortID = -1;
                 }

@@ -294,7 +294,6 @@ namespace eLinker.Towary
         {
             if (shopCategoryTree.SelectedItem != null)
             {
-                var selectedProduct = shopCategoryTree.SelectedItem;
                 RefreshViews();
 
             }

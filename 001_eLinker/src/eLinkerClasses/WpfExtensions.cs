@@ -33,8 +33,7 @@ namespace eLinker.eLinkerClasses
         public static System.Windows.Forms.IWin32Window GetIWin32Window(this Visual visual)
         {
             var source = PresentationSource.FromVisual(visual) as HwndSource;
-            System.Windows.Forms.IWin32Window win = new OldWindow(source.Handle);
-            return win;
+            return new OldWindow(source.Handle);
         }
     }
 }
