@@ -70,8 +70,7 @@ namespace eLinker
 
                 foreach (var row in databases.Rows)
                 {
-                    string name = ((DataRow)row).Field<string>("database_name");
-                    list.Add(name);
+                    list.Add(((DataRow)row).Field<string>("database_name"));
                 }
 
                 if (connection.State == ConnectionState.Open) { connection.Close(); }
@@ -588,7 +587,7 @@ namespace eLinker
 
                     // Deletion is all-or-nothing. On failure the rows stay, the exception is
                     // rethrown, and no reseed happens.
-                    using (var transacion = UstawieniaGlobalne.db.Database.BeginTransaction())
+                    using (var transakcja = UstawieniaGlobalne.db.Database.BeginTransaction())
                     {
                         try
                         {
@@ -600,11 +599,11 @@ namespace eLinker
 
                             UstawieniaGlobalne.db.SaveChanges();
 
-                            transacion.Commit();
+                            transakcja.Commit();
                         }
                         catch (Exception e)
                         {
-                            transacion.Rollback();
+                            transakcja.Rollback();
                             throw (e);
                         }
                     }
@@ -1064,7 +1063,7 @@ namespace eLinker
             // still at -1; if neither exists, it adds a new link. A product matched by rules for
             // two different categories therefore ends up with two links. Links no rule claims keep
             // -1.
-            var transacion = UstawieniaGlobalne.db.Database.BeginTransaction();
+            var transakcja = UstawieniaGlobalne.db.Database.BeginTransaction();
             Exception blad = null;
 
             try
@@ -1122,21 +1121,19 @@ namespace eLinker
                             break;
                     }
 
-                    int ileTw = listaTw.Count;
-
-                    for (int idTw = 0; idTw < listaTw.Count; idTw++)
+                    for (int i = 0; i < listaTw.Count; i++)
                     {
-                        int idt = listaTw[idTw];
-                        int idk = powUst.ID_KatSklep;
+                        int idTw = listaTw[i];
+                        int idKat = powUst.ID_KatSklep;
                         // Any link for this product that already targets this category, or is
                         // still at -1, is reused.
-                        Powiazanie powiazanie = UstawieniaGlobalne.db.Powiazania.Where(p => p.ID_TW_ERP == idt && (p.ID_Kat_Powinno == idk || p.ID_Kat_Powinno == -1)).FirstOrDefault();
+                        Powiazanie powiazanie = UstawieniaGlobalne.db.Powiazania.Where(p => p.ID_TW_ERP == idTw && (p.ID_Kat_Powinno == idKat || p.ID_Kat_Powinno == -1)).FirstOrDefault();
 
                         if (powiazanie == null)
                         {
                             // A new link knows only the ERP product and the target category. Its
                             // shop-side fields start at -1.
-                            powiazanie = PrzygotujPowiazanieNowe(powUst.ID_KatSklep, listaTw[idTw]);
+                            powiazanie = PrzygotujPowiazanieNowe(powUst.ID_KatSklep, listaTw[i]);
                             dodaneEnumeratorem.Add(powiazanie);
                             UstawieniaGlobalne.db.Powiazania.Add(powiazanie);
                             // Saved after each new link because the lookup above queries the
@@ -1146,7 +1143,7 @@ namespace eLinker
                         }
                         else
                         {
-                            powiazanie = PrzygotujPowiazanieIstniejace(powiazanie, powUst.ID_KatSklep, listaTw[idTw]);
+                            powiazanie = PrzygotujPowiazanieIstniejace(powiazanie, powUst.ID_KatSklep, listaTw[i]);
                             UstawieniaGlobalne.db.Powiazania.Attach(powiazanie);
                             UstawieniaGlobalne.db.Entry(powiazanie).State = EntityState.Modified;
                             UstawieniaGlobalne.db.SaveChanges();
@@ -1155,22 +1152,22 @@ namespace eLinker
                         }
                         // Progress restarts for each rule, running from 0 to Count - 1 of that
                         // rule's products.
-                        OnPostepPrac?.Invoke(idTw, listaTw.Count);
+                        OnPostepPrac?.Invoke(i, listaTw.Count);
                     }
                 }
 
-                transacion.Commit();
+                transakcja.Commit();
             }
             catch (Exception Exc)
             {
                 // Any exception rolls back every link change made in this call. The refresh below
                 // still runs, then the exception is rethrown to the caller.
-                transacion.Rollback();
+                transakcja.Rollback();
                 blad = Exc;
             }
             finally
             {
-                transacion.Dispose();
+                transakcja.Dispose();
             }
 
             // ZablokujBaze is cleared only for this refresh, then left as it was before the call.
@@ -1184,15 +1181,13 @@ namespace eLinker
 
         private static Powiazanie PrzygotujPowiazanieNowe(int noweIdKat, int idTw)
         {
-            Powiazanie powiazanieNowe = new Powiazanie()
+            return new Powiazanie()
             {
                 ID_Kat_Jest = -1,
                 ID_Kat_Powinno = noweIdKat,
                 ID_TW_Sklep = -1,
                 ID_TW_ERP = idTw
             };
-
-            return powiazanieNowe;
         }
 
         private static Powiazanie PrzygotujPowiazanieIstniejace(Powiazanie powiazanie, int noweIdKat, int idTw)
@@ -1211,7 +1206,7 @@ namespace eLinker
             // SqlCommand. Ustawienia.ID is smallint IDENTITY, which caps it at 32767 inserted
             // rows, and deleting rows does not give identity values back. One full seed of 58
             // defaults uses 58 values, so roughly 564 reseeds of the table exhaust the key.
-            string sql = @"
+            return @"
 -- --------------------------------------------------
 -- Entity Designer DDL Script for SQL Server 2005, 2008, 2012 and Azure
 -- --------------------------------------------------
@@ -1353,7 +1348,6 @@ ADD CONSTRAINT [PK_Zamowienia]
 -- Script has ended
 -- --------------------------------------------------
     ";
-            return sql;
         }
     }
 }

@@ -257,7 +257,7 @@ namespace eLinker
         /// </summary>
         private async void PobierzInfoONowejWersji()
         {
-            labelWersjaZainstalowana.Content = "2.4.5";
+            labelWersjaZainstalowana.Content = UstawieniaGlobalne.Wersja;
 
             JestNowszaWersja = false;
             try
@@ -271,13 +271,13 @@ namespace eLinker
                     try
                     {
                         // Versions are compared part by part: "2.4.10" is newer than "2.4.5".
-                        Version wncz = new Version("2.4.5");
-                        Version wnwep = new Version(wersjeNoweInfo[0]);
-                        if (wnwep == wncz)
+                        Version wersjaZainstalowana = new Version(UstawieniaGlobalne.Wersja);
+                        Version wersjaNajnowsza = new Version(wersjeNoweInfo[0]);
+                        if (wersjaNajnowsza == wersjaZainstalowana)
                         {
                             textBoxWersjaNajnowszaWartosc.Foreground = UstawieniaGlobalne.KolorSukces;
                         }
-                        else if (wncz < wnwep)
+                        else if (wersjaZainstalowana < wersjaNajnowsza)
                         {
                             JestNowszaWersja = true;
                             labelWersjaZainstalowana.Foreground = UstawieniaGlobalne.KolorBledu;
@@ -437,7 +437,7 @@ namespace eLinker
 
                 try
                 {
-                    List<languages> list_jezyki = UstawieniaGlobalne.ShoperHelper.GetLangages();
+                    List<languages> list_jezyki = UstawieniaGlobalne.ShoperHelper.GetLanguages();
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.ItemsSource = list_jezyki;
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.DisplayMemberPath = "locale";
                     Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedValuePath = "lang_id";
@@ -448,23 +448,23 @@ namespace eLinker
                     }
                     catch (Exception) { }
 
-                    languages zbudujDrzewkoWgJezyka = null;
+                    languages wybranyJezyk = null;
                     // A Shop_IdJezyka of -1 means no language was set by hand. The first locale
                     // whose lowercase text contains "pl" is then used.
                     if (ustawioneRecznieIdJezyka == -1)
                     {
-                        zbudujDrzewkoWgJezyka = list_jezyki.Where(l => l.locale.ToLower().Contains("pl") ||
+                        wybranyJezyk = list_jezyki.Where(l => l.locale.ToLower().Contains("pl") ||
                                                             l.locale.ToLower().Contains("polski") ||
                                                             l.locale.ToLower().Contains("polska")).FirstOrDefault();
                     }else
                     {
-                        zbudujDrzewkoWgJezyka = list_jezyki.Where(l => l.lang_id == ustawioneRecznieIdJezyka).FirstOrDefault();
+                        wybranyJezyk = list_jezyki.Where(l => l.lang_id == ustawioneRecznieIdJezyka).FirstOrDefault();
                     }
                     // When no language matches, GlobalSettings.LangID keeps its previous value.
-                    if (zbudujDrzewkoWgJezyka != null)
+                    if (wybranyJezyk != null)
                     {                        
-                        GlobalSettings.LangID = zbudujDrzewkoWgJezyka.lang_id;
-                        Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedItem = zbudujDrzewkoWgJezyka;                        
+                        GlobalSettings.LangID = wybranyJezyk.lang_id;
+                        Ustawienia_Ustawienia.comboBoxJezykSklepu.SelectedItem = wybranyJezyk;                        
                     }
                 }
                 catch (Exception ex)
@@ -493,7 +493,7 @@ namespace eLinker
                 // already running. Otherwise the engine launch does them.
                 if (UstawieniaGlobalne.NexoUruchomione)
                 {
-                    SprawdzInstalcjeBazyElinkera();
+                    SprawdzInstalacjeBazyElinkera();
                     // The ERP status is read from the label text; any text containing "Błąd" stops
                     // the data load.
                     if (!this.labelStatusExNexo.Content.ToString().Contains("Błąd") && UstawieniaGlobalne.eLinkerZainstalowany)
@@ -757,7 +757,7 @@ namespace eLinker
                                 ZmienExpanderNaZielono(expanderPolaczenieNexo);
                                 expanderPolaczenieELinker.IsExpanded = true;
 
-                                SprawdzInstalcjeBazyElinkera();
+                                SprawdzInstalacjeBazyElinkera();
                                 if (!this.labelStatusExNexo.Content.ToString().Contains("Błąd") && UstawieniaGlobalne.eLinkerZainstalowany)
                                 {
                                     try
@@ -844,7 +844,7 @@ namespace eLinker
                 try
                 {
                     BazaHelper.UstawDaneSQL(serverConnBuilder);
-                    // This installs under the shared name "eLinker". SprawdzInstalcjeBazyElinkera
+                    // This installs under the shared name "eLinker". SprawdzInstalacjeBazyElinkera
                     // later converts that database to the per-shop name.
                     if (!BazaHelper.CzyIstniejeJuzBaza("eLinker"))
                     {
@@ -899,7 +899,7 @@ namespace eLinker
         private void buttonOdswiezBazeElinkera_Click(object sender, RoutedEventArgs e)
         {
             ZreinstalowanoBaze = false;
-            SprawdzInstalcjeBazyElinkera(true);
+            SprawdzInstalacjeBazyElinkera(true);
             if (ZreinstalowanoBaze && UstawieniaGlobalne.eLinkerZainstalowany && labelWczytanaBazaElinkera.Content.ToString() != "---")
             {
                 // The engine is stopped without an error state and started again, so the modules
@@ -910,7 +910,7 @@ namespace eLinker
             }
         }
 
-        private void SprawdzInstalcjeBazyElinkera(bool czyReinstalowac = false)
+        private void SprawdzInstalacjeBazyElinkera(bool czyReinstalowac = false)
         {
             string nazwaBazy = "";
             labelWczytanaBazaElinkera.Content = "---";
@@ -1260,10 +1260,10 @@ namespace eLinker
                         comboBoxOperatorErp.SelectedIndex = 0;
                     }
                     // ustaw ustawiony wcześniej nick
-                    NexoUzytkownik idx = userzy.Where(u => u.Login == UI_Start.ERP_Operator).FirstOrDefault();
-                    if (idx != null)
+                    NexoUzytkownik zapisanyOperator = userzy.Where(u => u.Login == UI_Start.ERP_Operator).FirstOrDefault();
+                    if (zapisanyOperator != null)
                     {
-                        comboBoxOperatorErp.SelectedItem = idx;
+                        comboBoxOperatorErp.SelectedItem = zapisanyOperator;
                     }
 
                     da.Dispose();
@@ -1364,14 +1364,14 @@ namespace eLinker
 
         private void comboBoxPodmiotErp_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string bazaZe = "";
+            string wybranyPodmiot = "";
             if (e.AddedItems.Count > 0)
             {
-                bazaZe = e.AddedItems[0] as string;
+                wybranyPodmiot = e.AddedItems[0] as string;
                 string bazaZbe = comboBoxPodmiotErp.SelectedValue.ToString();
                 try
                 {
-                    labelWersjaWybranegoPodmiotu.Content = WersjaPodmiotu(bazaZe);
+                    labelWersjaWybranegoPodmiotu.Content = WersjaPodmiotu(wybranyPodmiot);
                 }
                 catch (Exception ex)
                 {
@@ -1475,8 +1475,8 @@ namespace eLinker
             }
             else
             {
-                ZglosBladWindow zglosSugestie = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "");
-                zglosSugestie.ShowDialog();
+                ZglosBladWindow zglosBlad = new ZglosBladWindow(UstawieniaGlobalne.LicencjaNIP, UstawieniaGlobalne.ShopBaseUrl, "");
+                zglosBlad.ShowDialog();
             }
         }
 
@@ -1576,7 +1576,7 @@ namespace eLinker
                 {
                     // The target tab is remembered before the message box so the move can be
                     // completed after the unsaved category links are dropped.
-                    int Container = TabControlTowary.SelectedIndex;
+                    int docelowaZakladka = TabControlTowary.SelectedIndex;
                     MessageBoxResult mr = MessageBox.Show("Nie zapisano zmienionych powiązań.\n\nCzy chcesz wrócić i zapisać powiązania?", "Nie zapisano zmian", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (mr == MessageBoxResult.Yes)
                     {
@@ -1587,7 +1587,7 @@ namespace eLinker
                         pytaloZapisParametrow = true;
                         Towary_Kategorie.edytowany = false;
                         Towary_Kategorie.buttonOdswiezKat_Click(null, null);
-                        TabControlTowary.SelectedIndex = Container;
+                        TabControlTowary.SelectedIndex = docelowaZakladka;
                     }
                 }
             }
@@ -1602,7 +1602,7 @@ namespace eLinker
             {
                 if (UstawieniaGlobalne.NexoUruchomione)
                 {
-                    int Container = TabControlTowary.SelectedIndex;
+                    int docelowaZakladka = TabControlTowary.SelectedIndex;
                     MessageBoxResult mr = MessageBox.Show("Nie zapisano zmienionych parametrów.\n\nCzy chcesz wrócić i zapisać parametry?", "Nie zapisano zmian", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (mr == MessageBoxResult.Yes)
                     {
@@ -1612,7 +1612,7 @@ namespace eLinker
                     {
                         pytaloZapisParametrow = true;
                         Towary_Parametry.edytowany = false;
-                        TabControlTowary.SelectedIndex = Container;
+                        TabControlTowary.SelectedIndex = docelowaZakladka;
                     }
                 }
             }
@@ -1862,8 +1862,8 @@ namespace eLinker
                                 {
                                     try
                                     {
-                                        // In DEBUG_MOGDE the automatic launch is skipped.
-                                        if (!UstawieniaGlobalne.DEBUG_MOGDE)
+                                        // In DEBUG_MODE the automatic launch is skipped.
+                                        if (!UstawieniaGlobalne.DEBUG_MODE)
                                         {
                                             buttonUruchomSfere_Click(null, null);
                                         }

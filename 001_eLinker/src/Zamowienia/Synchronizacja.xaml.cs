@@ -332,12 +332,12 @@ namespace eLinker.Zamowienia
                         }
 
                         //Sprawdzenie czy nie istnieje już takie zamówienie w nexo w wybranym magazynie i typie dokumentu
-                        string istnejetEID = QuabeLia.NexoHelper.Zamowienia.CzyIstnieje(preZamShop.order_id.ToString());
+                        string sygnaturaIstniejacego = QuabeLia.NexoHelper.Zamowienia.CzyIstnieje(preZamShop.order_id.ToString());
                         // A nexo document that already carries this shop order ID makes the order
                         // fail, so it is never imported twice.
-                        if (!string.IsNullOrWhiteSpace(istnejetEID))
+                        if (!string.IsNullOrWhiteSpace(sygnaturaIstniejacego))
                         {
-                            throw new Exception("Istnieje już zamówienie z tym ID na tym magazynie: " + istnejetEID);
+                            throw new Exception("Istnieje już zamówienie z tym ID na tym magazynie: " + sygnaturaIstniejacego);
                         }
 
                         // A break here or inside the order's try blocks leaves the whole order
@@ -350,12 +350,12 @@ namespace eLinker.Zamowienia
                         // An empty or unparsable confirm_date leaves MinValue, so only the order
                         // date can trigger re-import.
                         DateTime.TryParse(preZamShop.confirm_date, out dateConfirm);
-                        DateTime t = PobierzDateOstatniejAktualizacji(preZamShop);
+                        DateTime dataOstatniejAktualizacji = PobierzDateOstatniejAktualizacji(preZamShop);
                         // The order is imported when it was created or confirmed after the
-                        // reference time t, or when products are synced in
+                        // reference time dataOstatniejAktualizacji, or when products are synced in
                         // AktualizujImportuj_Wszystkie mode. Otherwise nothing is written to nexo
                         // for it.
-                        if ((preZamShop.date > t || dateConfirm > t ||
+                        if ((preZamShop.date > dataOstatniejAktualizacji || dateConfirm > dataOstatniejAktualizacji ||
                             eLinker_ParametryTowarow.RodzajSynchronizacjiTw == ERodzajSynchroTowarow.AktualizujImportuj_Wszystkie))
                         {
                             rowOrderIdx = 0;
@@ -569,7 +569,7 @@ namespace eLinker.Zamowienia
             opisPrac = "Pobieranie danych o zamówieniach w sklepie...";
             shopToErpWorker.ReportProgress(1);
             List<ShoperSharp.Entities.orders> zamowienia = new List<ShoperSharp.Entities.orders>();
-            if (eLinker_ParametryZamowien.RodzajSynchronizacji == ERodzajZynchronizacjiZamowien.OdNowa)
+            if (eLinker_ParametryZamowien.RodzajSynchronizacji == ERodzajSynchronizacjiZamowien.OdNowa)
             {
                 BazaHelper.Zamowienia_Czysc();
                 zamowienia = UstawieniaGlobalne.ShoperHelper.Orders.PobierzZamowienia(eLinker_ParametryZamowien.ZacznijOd);
@@ -632,7 +632,7 @@ namespace eLinker.Zamowienia
                     }
                     // Keeps every ID above ostatnieOk and every bad ID at or below it. Orders
                     // already imported correctly in that range are not fetched again.
-                    zamowienia.RemoveAll((id) => { return (!zlePobrane.Contains(id.order_id) && id.order_id <= ostatnieOk); });   //usunięcie ze zleconych zakresu, który jest już zsynchronizowany
+                    zamowienia.RemoveAll((zam) => { return (!zlePobrane.Contains(zam.order_id) && zam.order_id <= ostatnieOk); });   //usunięcie ze zleconych zakresu, który jest już zsynchronizowany
                 }
             }
             return zamowienia;
@@ -711,10 +711,10 @@ namespace eLinker.Zamowienia
             opisLabel.Content = opisPrac;
             if (e.UserState != null)
             {
-                object customeState = e.UserState;
-                if (customeState is WiadomoscLoga)
+                object stan = e.UserState;
+                if (stan is WiadomoscLoga)
                 {
-                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, (WiadomoscLoga)customeState, ETypyLogow.ZAM_ShopToErp);
+                    FunkcjeUI.DodajLogListBox(this.listBoxLogi, (WiadomoscLoga)stan, ETypyLogow.ZAM_ShopToErp);
                 }
             }
             if (wiadomoscLog != null)
@@ -914,10 +914,10 @@ namespace eLinker.Zamowienia
             labelStatusy.Content = opisPracStatusy;
             if (e.UserState != null)
             {
-                object customeState = e.UserState;
-                if (customeState is WiadomoscLoga)
+                object stan = e.UserState;
+                if (stan is WiadomoscLoga)
                 {
-                    FunkcjeUI.DodajLogListBox(this.listBoxLogiNexoSklep, (WiadomoscLoga)customeState, ETypyLogow.ZAM_ErpToShop);
+                    FunkcjeUI.DodajLogListBox(this.listBoxLogiNexoSklep, (WiadomoscLoga)stan, ETypyLogow.ZAM_ErpToShop);
                 }
             }
             if (wiadomoscLogStatusy != null)
@@ -953,11 +953,11 @@ namespace eLinker.Zamowienia
 
             if (this.smartRadioButton.IsChecked.Value)
             {
-                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajZynchronizacjiZamowien.Smart;
+                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajSynchronizacjiZamowien.Smart;
             }
             else
             {
-                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajZynchronizacjiZamowien.OdNowa;
+                eLinker_ParametryZamowien.RodzajSynchronizacji = ERodzajSynchronizacjiZamowien.OdNowa;
             }
 
             eLinker_ParametryZamowien.DodajBrakujaceTowary = this.checkBoxDodajBrakujaceTw.IsChecked.Value;
@@ -1209,11 +1209,11 @@ namespace eLinker.Zamowienia
         /// Enables or disables lewaStrona. It swaps the start/stop caption only on the button named
         /// by wywolujacy, so the other button keeps its caption.
         /// </summary>
-        private void UstawUI(bool statusObjektow, string wywolujacy)
+        private void UstawUI(bool statusObiektow, string wywolujacy)
         {
-            this.lewaStrona.IsEnabled = statusObjektow;
+            this.lewaStrona.IsEnabled = statusObiektow;
 
-            if (statusObjektow)
+            if (statusObiektow)
             {
                 if (this.buttonPobierzZamowienia.Name == wywolujacy)
                 {
@@ -1343,8 +1343,8 @@ namespace eLinker.Zamowienia
             {
                 // Items must be ListBoxItem. Any failure here, including a busy clipboard, is
                 // ignored.
-                List<string> licznik = (from ListBoxItem i in listBoxLogi.Items select i.Content.ToString()).ToArray().ToList();
-                Clipboard.SetText(string.Join(Environment.NewLine, licznik));
+                List<string> tekstyLogow = (from ListBoxItem i in listBoxLogi.Items select i.Content.ToString()).ToArray().ToList();
+                Clipboard.SetText(string.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception) { }
         }
@@ -1358,8 +1358,8 @@ namespace eLinker.Zamowienia
         {
             try
             {
-                List<string> licznik = (from ListBoxItem i in listBoxLogiNexoSklep.Items select i.Content.ToString()).ToArray().ToList();
-                Clipboard.SetText(string.Join(Environment.NewLine, licznik));
+                List<string> tekstyLogow = (from ListBoxItem i in listBoxLogiNexoSklep.Items select i.Content.ToString()).ToArray().ToList();
+                Clipboard.SetText(string.Join(Environment.NewLine, tekstyLogow));
             }
             catch (Exception) { }
         }
