@@ -11,22 +11,14 @@ public enum ERodzajInfo
     BrakAkcji = 4,
 
     Info = Informacja,
-    INFO = Informacja,
-    info = Informacja,
     Debug = Informacja,
     Serwis = Informacja,
     HEADER = BrakAkcji,
-    SUCCESS = Sukces,
     Success = Sukces,
-    sukces = Sukces,
     OK = Sukces,
     OK_INFO = Sukces,
     Warning = Ostrzezenie,
     ObslugaBleduIPropozycji = Ostrzezenie,
-    BLAD = Blad,
-    BlAD = Blad,
-    blad = Blad,
-    ERROR = Blad,
     Error = Blad,
     Bladkrytyczny = Blad
 }

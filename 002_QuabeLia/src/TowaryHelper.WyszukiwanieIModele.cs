@@ -267,16 +267,16 @@ namespace QuabeLia
                         // still attempted.
                         if (this.DodajWariant(modelAsortymentu.Symbol, modelAsortymentu.Warianty[i]))
                         {
-                            this.Worker?.ReportProgress(prc, new WiadomoscLoga("Dodano wariant [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]", ERodzajInfo.INFO));
+                            this.Worker?.ReportProgress(prc, new WiadomoscLoga("Dodano wariant [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]", ERodzajInfo.Info));
                         }
                         else
                         {
-                            this.Worker?.ReportProgress(prc, new WiadomoscLoga("Nie udało się dodać wariantu  [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]: " + erroryOperacji, ERodzajInfo.BlAD));
+                            this.Worker?.ReportProgress(prc, new WiadomoscLoga("Nie udało się dodać wariantu  [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]: " + erroryOperacji, ERodzajInfo.Blad));
                         }
                     }
                     catch (Exception ex)
                     {
-                        this.Worker?.ReportProgress(prc, new WiadomoscLoga("Błąd podczas dodawania wariantu [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]: " + ex.Message, ERodzajInfo.BlAD));
+                        this.Worker?.ReportProgress(prc, new WiadomoscLoga("Błąd podczas dodawania wariantu [" + modelAsortymentu.Warianty[i].Symbol + "] do modelu [" + modelAsortymentu.Symbol + "]: " + ex.Message, ERodzajInfo.Blad));
                     }
 
                     // Errors and warnings are cleared after each variant so one variant's messages
@@ -286,7 +286,7 @@ namespace QuabeLia
             }
             else
             {
-                this.Worker?.ReportProgress(1, new WiadomoscLoga("Nie udało się dodać Modelu [" + modelAsortymentu.Symbol + "]: " + this.erroryOperacji, ERodzajInfo.BlAD));
+                this.Worker?.ReportProgress(1, new WiadomoscLoga("Nie udało się dodać Modelu [" + modelAsortymentu.Symbol + "]: " + this.erroryOperacji, ERodzajInfo.Blad));
             }
 
 

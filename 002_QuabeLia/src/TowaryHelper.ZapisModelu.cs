@@ -53,7 +53,7 @@ namespace QuabeLia
                     if (!zmieniany.Zapisz())
                     {
                         zmieniany.WypiszBledy();
-                        Worker?.ReportProgress(procent, new WiadomoscLoga("Błąd usuwania wariantu [" + asor.Symbol + "] z modelu [" + preModel.Symbol + "]: " + Rozszerzenia.getBledy(), ERodzajInfo.ERROR));
+                        Worker?.ReportProgress(procent, new WiadomoscLoga("Błąd usuwania wariantu [" + asor.Symbol + "] z modelu [" + preModel.Symbol + "]: " + Rozszerzenia.getBledy(), ERodzajInfo.Error));
                         zmieniany.Dispose();
                         continue;
                     }
@@ -131,7 +131,7 @@ namespace QuabeLia
                                     }
                                     catch (Exception exc)
                                     {
-                                        Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęcia do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.ERROR));
+                                        Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęcia do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.Error));
                                     }
                                 }
                                 OnPostepPracZOpisem?.Invoke(ii + 1, ileZdjec, "Dodawanie zdjęć wariantu " + asorZrodlowy.Dane.Symbol + " do modelu " + preModel.Nazwa);
@@ -140,7 +140,7 @@ namespace QuabeLia
                     }
                     catch (Exception exc)
                     {
-                        Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęć do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.ERROR));
+                        Worker?.ReportProgress(1, new WiadomoscLoga("Bład podczas dodawania zdjęć do modelu " + preModel.Symbol + ": " + exc.Message, ERodzajInfo.Error));
                     }
                     finally
                     {
@@ -183,7 +183,7 @@ namespace QuabeLia
             }
             catch (Exception exc)
             {
-                Worker?.ReportProgress(1, new WiadomoscLoga("Błąd podczas uzupełniania danych modelu [" + preModel.Symbol + "]: " + exc.Message, ERodzajInfo.ERROR));
+                Worker?.ReportProgress(1, new WiadomoscLoga("Błąd podczas uzupełniania danych modelu [" + preModel.Symbol + "]: " + exc.Message, ERodzajInfo.Error));
             }
             finally
             {

@@ -175,7 +175,7 @@ namespace QuabeLia
                 }else
                 {
                     if(Worker != null)
-                        Worker.ReportProgress(1, new WiadomoscLoga("Nie znaleziono w nexo waluty o symbolu " + preZamowienie.Currency + ". Zamówienie będzie dodane w walucie domyślnej.", ERodzajInfo.blad));
+                        Worker.ReportProgress(1, new WiadomoscLoga("Nie znaleziono w nexo waluty o symbolu " + preZamowienie.Currency + ". Zamówienie będzie dodane w walucie domyślnej.", ERodzajInfo.Blad));
                 }
             }
 
@@ -486,7 +486,7 @@ namespace QuabeLia
             var zk = managerZK.Dane.Wszystkie().Where(z => z.NumerZewnetrzny == Zamowienie.Dane.NumerZewnetrzny && z.MagazynId == Zamowienie.Dane.MagazynId).FirstOrDefault();
             if (zk != null)
             {
-                Worker.ReportProgress(1, new WiadomoscLoga("Zamówienie o nr oryginalnym " + Zamowienie.Dane.NumerZewnetrzny + " i na magazynie " + Zamowienie.Dane.Magazyn.Nazwa +" już istnieje w Subiekcie pod numerem: "+zk.NumerWewnetrzny.PelnaSygnatura, ERodzajInfo.info));
+                Worker.ReportProgress(1, new WiadomoscLoga("Zamówienie o nr oryginalnym " + Zamowienie.Dane.NumerZewnetrzny + " i na magazynie " + Zamowienie.Dane.Magazyn.Nazwa +" już istnieje w Subiekcie pod numerem: "+zk.NumerWewnetrzny.PelnaSygnatura, ERodzajInfo.Info));
                 Skasuj();
                 return 0;
             }
@@ -515,7 +515,7 @@ namespace QuabeLia
             var fs = managerFS.Dane.Wszystkie().Where(z => z.NumerWewnetrzny.Numer == preZam.ErpInvoiceNumber && z.MagazynId == Zamowienie.Dane.MagazynId).FirstOrDefault();
             if (fs != null)
             {
-                Worker.ReportProgress(1, new WiadomoscLoga("Zamówienie o nr oryginalnym " + Zamowienie.Dane.NumerZewnetrzny + " i na magazynie " + Zamowienie.Dane.Magazyn.Nazwa + " już istnieje w Subiekcie pod numerem: " + fs.NumerWewnetrzny.PelnaSygnatura, ERodzajInfo.info));
+                Worker.ReportProgress(1, new WiadomoscLoga("Zamówienie o nr oryginalnym " + Zamowienie.Dane.NumerZewnetrzny + " i na magazynie " + Zamowienie.Dane.Magazyn.Nazwa + " już istnieje w Subiekcie pod numerem: " + fs.NumerWewnetrzny.PelnaSygnatura, ERodzajInfo.Info));
                 Skasuj();
                 return 0;
             }
@@ -796,14 +796,14 @@ namespace QuabeLia
                             {
                                 nowaFlaga.Dispose();
                                 if (Worker != null)
-                                    Worker.ReportProgress(LinkFunctions.CalcPercent(i, StatusySklep.Count), new WiadomoscLoga("Dodano flagę " + StatusySklep[i].StateName + " do nexo", ERodzajInfo.sukces));
+                                    Worker.ReportProgress(LinkFunctions.CalcPercent(i, StatusySklep.Count), new WiadomoscLoga("Dodano flagę " + StatusySklep[i].StateName + " do nexo", ERodzajInfo.Sukces));
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         if (Worker != null)
-                            Worker.ReportProgress(LinkFunctions.CalcPercent(i, StatusySklep.Count), new WiadomoscLoga("Błąd podczas dodawania flagi " + StatusySklep[i].StateName + " do nexo: " + ex.Message, ERodzajInfo.blad));
+                            Worker.ReportProgress(LinkFunctions.CalcPercent(i, StatusySklep.Count), new WiadomoscLoga("Błąd podczas dodawania flagi " + StatusySklep[i].StateName + " do nexo: " + ex.Message, ERodzajInfo.Blad));
                     }
                 }
 

@@ -266,10 +266,10 @@ namespace eLinker.Stany
 
             // The percentage passed to ReportProgress is ignored; ProgressChanged reads the static
             // counters instead.
-            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto wysyłanie stanów Subiekt nexo => Shoper", ERodzajInfo.SUCCESS));
+            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto wysyłanie stanów Subiekt nexo => Shoper", ERodzajInfo.Success));
 
             opisPrac = "Pobieranie danych ze sklepu";
-            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Pobieranie danych ze sklepu", ERodzajInfo.SUCCESS));
+            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Pobieranie danych ze sklepu", ERodzajInfo.Success));
 
                 // These calls sit outside the try below. An exception here ends DoWork and reaches
                 // RunWorkerCompleted only as e.Error.
@@ -349,7 +349,7 @@ namespace eLinker.Stany
                         } catch (Exception ex)
                         {
                             erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Błąd mapowania kombinacji " + products[i].Combinations[kom].ProductData.Reference
-                                + "  produktu " + products[i].ProductData.Name + ": " + ex.Message, ERodzajInfo.ERROR));
+                                + "  produktu " + products[i].ProductData.Name + ": " + ex.Message, ERodzajInfo.Error));
                         }
                     } // koniec analizy kombinacji 
                 } // koniec wszyskich produktów z nexo
@@ -409,7 +409,7 @@ namespace eLinker.Stany
                         }
                         catch (Exception ex)
                         {
-                            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Błąd mapowania produktu: " + ex.Message, ERodzajInfo.ERROR));
+                            erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Błąd mapowania produktu: " + ex.Message, ERodzajInfo.Error));
                         }
                     }
 
@@ -466,7 +466,7 @@ namespace eLinker.Stany
             {
                 // Every failure inside this try becomes a log entry, so DoWork returns normally
                 // and RunWorkerCompleted receives no error.
-                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.ERROR));
+                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.Error));
             }
         }
         private void erpToShoperWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -519,8 +519,8 @@ namespace eLinker.Stany
             subProductsProgressBar.Value = 0;
 
             if (e.Error != null)
-                FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga(e.Error.Message, ERodzajInfo.ERROR), ETypyLogow.STANY_ErpToShop);
-            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.SUCCESS), ETypyLogow.STANY_ErpToShop);
+                FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga(e.Error.Message, ERodzajInfo.Error), ETypyLogow.STANY_ErpToShop);
+            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.Success), ETypyLogow.STANY_ErpToShop);
             // The save is not awaited, so the handler returns before the log is written.
             Logs.Zapisz_Stock_ErpToShop(listBoxLogi.Items).ConfigureAwait(false);
         }

@@ -115,13 +115,13 @@ namespace eLinker.Towary
                                     }
                                     else
                                     {
-                                        wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {NexoHelper.Towary.erroryOperacji}", ERodzajInfo.BLAD);
+                                        wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {NexoHelper.Towary.erroryOperacji}", ERodzajInfo.Blad);
                                         blednie++;
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {ex.Message}", ERodzajInfo.BLAD);
+                                    wiadomoscLog = new WiadomoscLoga($"Błąd dodawania wariantu {towaryNaModele[i].Warianty[k].Symbol}: {ex.Message}", ERodzajInfo.Blad);
                                     blednie++;
                                 }
                                 bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
@@ -133,7 +133,7 @@ namespace eLinker.Towary
                         }
                         catch (Exception ex)
                         {
-                            wiadomoscLog = new WiadomoscLoga($"{towaryNaModele[i].Symbol} {towaryNaModele[i].Nazwa}: {ex.Message}", ERodzajInfo.BLAD);
+                            wiadomoscLog = new WiadomoscLoga($"{towaryNaModele[i].Symbol} {towaryNaModele[i].Nazwa}: {ex.Message}", ERodzajInfo.Blad);
                             blednie++;
                             bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                         }
@@ -145,14 +145,14 @@ namespace eLinker.Towary
                 }
                 else
                 {
-                    wiadomoscLog = new WiadomoscLoga("Nie znaleziono asortymentów do konwersji", ERodzajInfo.INFO);
+                    wiadomoscLog = new WiadomoscLoga("Nie znaleziono asortymentów do konwersji", ERodzajInfo.Info);
                     bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
                 }
 
             }
             catch (Exception ex)
             {
-                wiadomoscLog = new WiadomoscLoga($"Błąd: {ex.Message}", ERodzajInfo.BLAD);
+                wiadomoscLog = new WiadomoscLoga($"Błąd: {ex.Message}", ERodzajInfo.Blad);
                 bgWorkerKonwersjiTw.ReportProgress(-1, wiadomoscLog);
             }
         }

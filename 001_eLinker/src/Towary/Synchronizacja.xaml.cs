@@ -193,7 +193,7 @@ namespace eLinker.Towary
 
             try
             {
-                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto wysyłanie towarów Subiekt nexo => Shoper", ERodzajInfo.SUCCESS));
+                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto wysyłanie towarów Subiekt nexo => Shoper", ERodzajInfo.Success));
                 BazaHelper.PobierzSchematSyncTowarow(NexoHelper.Towary.PobierzNazwyCen());
 
                 opisPrac = "Pobieranie towarów z nexo... (to może chwilę potrwać)";
@@ -274,7 +274,7 @@ namespace eLinker.Towary
             }
             catch (Exception ex)
             {
-                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.ERROR));
+                erpToShoperWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.Error));
             }
         }
 
@@ -285,7 +285,7 @@ namespace eLinker.Towary
 
             OdlaczPomocnikow();
             ZakonczUI(subiektShoperButtonPrzed, subiektShoperButtonPo);
-            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.SUCCESS), ETypyLogow.TW_ErpToShop);
+            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.Success), ETypyLogow.TW_ErpToShop);
             // The save is not awaited, so the handler returns before the log is written.
             Logs.Zapisz_Prod_ErpToShop(listBoxLogi.Items).ConfigureAwait(false);
         }
@@ -373,7 +373,7 @@ namespace eLinker.Towary
             try
             {
                 opisPrac = "Pobieranie danych o produktach w sklepie...";
-                shoperToErpWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto pobieranie towarów Shoper => Subiekt nexo", ERodzajInfo.SUCCESS));
+                shoperToErpWorker.ReportProgress(1, new WiadomoscLoga("Rozpoczęto pobieranie towarów Shoper => Subiekt nexo", ERodzajInfo.Success));
 
                 List<long> ShopIDProductsIDList;
                 if (eLinker_ParametryTowarow.RodzajSynchronizacjiTw == ERodzajSynchroTowarow.Wybrane)
@@ -520,7 +520,7 @@ namespace eLinker.Towary
             }
             catch (Exception ex)
             {
-                shoperToErpWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.ERROR));
+                shoperToErpWorker.ReportProgress(1, new WiadomoscLoga(ex.Message, ERodzajInfo.Error));
             }
         }
 
@@ -531,7 +531,7 @@ namespace eLinker.Towary
 
             OdlaczPomocnikow();
             ZakonczUI(shoperSubiektButtonPrzed, shoperSubiektButtonPo);
-            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.SUCCESS), ETypyLogow.TW_ShopToErp);
+            FunkcjeUI.DodajLogListBox(listBoxLogi, new WiadomoscLoga("ZAKOŃCZONO", ERodzajInfo.Success), ETypyLogow.TW_ShopToErp);
             // The save is not awaited, so the handler returns before the log is written.
             Logs.Zapisz_Prod_ShopToErp(listBoxLogi.Items).ConfigureAwait(false);
         }
